@@ -23,7 +23,6 @@ using EDISDataDefinitions;
 
 namespace TALMEBEX.EBTServices
 {
-    using TALMEBEX.ErrorMessageControllers.Interface;
 
     public class CardEBTService : FoodBenefitsIssuanceBase, ICardEBTService
     {
@@ -300,7 +299,7 @@ namespace TALMEBEX.EBTServices
                         voidedItemsToWrite = this.CreateVoidListOnline();
                         if (voidedItemsToWrite.Count > 0)
                         {
-                            EventArgs<bool, CardEBTWriteStep> eArgs = new EventArgs<bool, CardEBTWriteStep>(true, CardEBTWriteStep.VoidStep);
+                            EventArgs<bool, CardEBTWriteStep> eArgs = new EventArgs<bool, CardEBTWriteStep>(true, CardEBTWriteStep.cepVoidingBenefits);
                             this.OnBeforeWriteToCardOnline(this, eArgs);
                             if (eArgs.First)
                             {
@@ -309,7 +308,7 @@ namespace TALMEBEX.EBTServices
                                 // synchronously through OnlineCardTransactionResult, which sets
                                 // _lastCallSuccessful.
                                 this.WriteActiveOnlineBenefits(voidedItemsToWrite, "003", transactionId + "3");
-                                this.OnAfterWriteToCardOnline(this, new EventArgs<bool, string, CardEBTWriteStep>(this._lastCallSuccessful, this._lastOnlineResult, CardEBTWriteStep.VoidStep));
+                                this.OnAfterWriteToCardOnline(this, new EventArgs<bool, string, CardEBTWriteStep>(this._lastCallSuccessful, this._lastOnlineResult, CardEBTWriteStep.cepVoidingBenefits));
                                 voidWritten = this._lastCallSuccessful;
                             }
                         }
@@ -324,7 +323,7 @@ namespace TALMEBEX.EBTServices
                             itemsToWrite = this.GetBenefitsToWrite(dictToUse, false);
                             if (itemsToWrite.Count > 0)
                             {
-                                EventArgs<bool, CardEBTWriteStep> eArgs = new EventArgs<bool, CardEBTWriteStep>(true, CardEBTWriteStep.WriteStep);
+                                EventArgs<bool, CardEBTWriteStep> eArgs = new EventArgs<bool, CardEBTWriteStep>(true, CardEBTWriteStep.cepWritingBenefits);
                                 this.OnBeforeWriteToCardOnline(this, eArgs);
                                 if (eArgs.First)
                                 {
@@ -392,7 +391,7 @@ namespace TALMEBEX.EBTServices
                         if (base.SysParams.IsDeliveryModeOnline)
                         {
                             OnAfterWriteToCardOnline(this, new EventArgs<bool, string, CardEBTWriteStep>(
-                                _lastCallSuccessful, _lastOnlineResult, CardEBTWriteStep.WriteStep));
+                                _lastCallSuccessful, _lastOnlineResult, CardEBTWriteStep.cepWritingBenefits));
                         }
                         else
                         {

@@ -2,16 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TALMEBEX.ClinicServicesDataModule.Interface.BusinessEntities;
-using TALMEBEX.ClinicServicesDataModule.Services.Interface.BusinessEntities;
-using TALMEBEX.ClinicServicesDataModule.Services.Interface.BusinessEntities.ValueDefinition;
 using TALMEBEX.EBTServices.Interface.BusinessEntities.Custom;
 using TALMEBEX.EBTServices.Interface.BusinessEntities.Internal;
 using TALMEBEX.EBTServices.Interface.Services;
-using TALMEBEX.Infrastructure.Interface.Util;
-using TALMEBEX.Infrastructure.Interface.BusinessEntitiesBase;
-using TALMEBEX.Infrastructure.Interface.BusinessEntities.Custom;
-using TALMEBEX.Infrastructure.Interface.DataAggregator;
-using TALMEBEX.Infrastructure.Interface.Controller;
 
 
 namespace TALMEBEX.EBTServices

@@ -7,12 +7,9 @@ using TALMEBEX.ClinicServicesDataModule.Interface.BusinessEntities;
 using TALMEBEX.Infrastructure.Interface.BusinessEntities;
 using TALMEBEX.EBTServices.Interface.BusinessEntities.Custom;
 using EDISDataDefinitions;
-using ErrorMessageControllers.Interface;
 using TALMEBEX.ClinicServicesDataModule.Interface.Services;
-using LAClinicCountiesController.Interface;
 using System.Windows.Forms;
 using ebtAlias = TALMEBEX.ClinicServicesDataModule.Interface.BusinessEntities.cEBTIssuance;
-using TALMEBEX.Infrastructure.Interface.BusinessEntities.StateInformation;
 
 namespace TALMEBEX.EBTServices
 {

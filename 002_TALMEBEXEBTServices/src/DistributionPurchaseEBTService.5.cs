@@ -7,11 +7,8 @@ namespace TALMEBEX.EBTServices
     using EBTServices.Interface.BusinessEntities.Custom;
     using EBTServices.Interface.BusinessEntities.Helpers;
     using EBTServices.Interface.BusinessEntities.Internal;
-    using EBTServices.Interface.Reasons;
     using EBTServices.Interface.Services;
-    using ErrorMessageControllers.Interface;
     using Infrastructure.Interface.BusinessEntities;
-    using TALMEBEX.EBTServices.Interface.Extentions;
 
     ///-----------------------------------------------------------------------------------------------
     /// <summary>
@@ -33,7 +30,7 @@ namespace TALMEBEX.EBTServices
             DateTime endDate = default(DateTime);
             // startDate is seeded with the current period issuance date so GetIssuanceDates can
             // fill both bounds of that period.
-            this.GetIssuanceDates(ref startDate, ref endDate, false);
+            this.GetIssuanceDates(ref startDate, out endDate, false);
             IssuanceDates currPeriod = new IssuanceDates(startDate, endDate);
 
             // Without items for the current period nothing is checked and the result stays true.

@@ -9,7 +9,6 @@ using TALMEBEX.EBTServices.Interface.BusinessEntities.Internal;
 using TALMEBEX.EBTServices.Interface.Services;
 using TALMEBEX.Infrastructure.Interface;
 using TALMEBEX.Infrastructure.Interface.BusinessEntities;
-using TALMEBEX.Infrastructure.Interface.Data;
 
 namespace TALMEBEX.EBTServices
 {
@@ -35,7 +34,7 @@ namespace TALMEBEX.EBTServices
                     {
                         // Phase 1 keeps only bundles whose item equals this item, so only the same
                         // food can absorb the quantity.
-                        bundlesForParticipant = bundlesForParticipant.FindAll(bundle => bundle.ItemForBundle.Equals(item)).ToList();
+                        bundlesForParticipant = new ClientList<FoodBundle>(bundlesForParticipant.FindAll(bundle => bundle.ItemForBundle.Equals(item)));
                         message = ": This item only";
                     }
                     break;

@@ -12,9 +12,8 @@ using TALMEBEX.EBTServices.Interface.Services;
 using TALMEBEX.Infrastructure.Interface.BusinessEntities;
 using Microsoft.Practices.CompositeUI;
 using Microsoft.Practices.CompositeUI.EventBroker;
-using TALMEBEX.Infrastructure.Interface.EventArgs;
+using TALMEBEX.Infrastructure.Interface;
 using TALMEBEX.FoodRuleController.Interface.BusinessEntities;
-using TALMEBEX.ClinicServicesDataModule.Interface.Enums;
 
 #endregion Using Statements
 

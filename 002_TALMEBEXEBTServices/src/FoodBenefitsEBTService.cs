@@ -493,7 +493,7 @@ namespace TALMEBEX.EBTServices
         {
             var firstDate = startDate;
             var lastDate = default(DateTime);
-            GetIssuanceDates(ref firstDate, ref lastDate, false);
+            GetIssuanceDates(ref firstDate, out lastDate, false);
 
             var prevIssuance = FindMostRecentIssuance(part, firstDate);
 
@@ -529,7 +529,7 @@ namespace TALMEBEX.EBTServices
         {
             var firstDate = startDate;
             var lastDate = default(DateTime);
-            GetIssuanceDates(ref firstDate, ref lastDate, false);
+            GetIssuanceDates(ref firstDate, out lastDate, false);
             
             cParticipantRX package;
             cPProfileReadOnly profile;
@@ -694,7 +694,7 @@ namespace TALMEBEX.EBTServices
         {
             // Switching is only checked for users who have some food package access. The event
             // fires only when the call returns at least one entry.
-            if (Security.FoodPackagePermissionLevel(SecurityLevel.EXECUTE) != Level.NOACCESS)
+            if (Security.FoodPackagePermissionLevel(SecurityLevel.slExecute) != Level.NOACCESS)
             {
                 var dict = ClinicService.CreateParticipantRxs(CanAddExtraMonth);
                 if (dict != null && dict.Count > 0)

@@ -4,12 +4,10 @@ using System.Linq;
 using TALMEBEX.ClinicServicesDataModule.Interface.BusinessEntities;
 using TALMEBEX.EBTServices.Interface.Services;
 using TALMEBEX.Infrastructure.Interface.BusinessEntities;
-using TALMEBEX.Infrastructure.Interface.Service;
 using EBTI = TALMEBEX.EBTServices.Interface.BusinessEntities.Custom;
 using TALMEBEX.FoodRuleController.Interface.BusinessEntities;
 using TALMEBEX.EBTServices.Interface.BusinessEntities.Internal;
 using TALMEBEX.EBTServices.Interface.BusinessEntities.Custom;
-using TALMEBEX.ErrorMessageControllers.Interface.BusinessEntities;
 
 namespace TALMEBEX.EBTServices
 {

@@ -7,15 +7,8 @@ using TALMEBEX.EBTServices.Interface.BusinessEntities.Custom;
 using TALMEBEX.EBTServices.Interface.BusinessEntities.Internal;
 using Microsoft.Practices.ObjectBuilder;
 using Microsoft.Practices.CompositeUI;
-using Microsoft.Practices.CompositeUI.Services;
 using TALMEBEX.EBTServices.Interface.Services;
-using TALMEBEX.EBTServices.Interface.Services.SpecificFinders;
-using TALMEBEX.ErrorMessageControllers.Interface;
 using TALMEBEX.Infrastructure.Interface.BusinessEntities;
-using TALMEBEX.Infrastructure.Services;
-using TALMEBEX.LoginController.Interface.BusinessEntities;
-using TALMEBEX.LoginController.Interface.BusinessEntities.Custom;
-using PurchaseReturnItem = TALMEBEX.EBTServices.Interface.BusinessEntities.Custom.PurchaseReturnItem;
 
 namespace TALMEBEX.EBTServices
 {

@@ -13,8 +13,6 @@ namespace TALMEBEX.EBTServices
 {
     public partial class FoodIssuanceEBTService : FoodBenefitsIssuanceBase, IFoodIssuanceEBTService
     {
-        public IDistributionPurchaseEBTService DistService { get; }
-
         private List<cEBTCard> GetHotCardsForTransfer(IssuanceDates periodDates)
         {
             List<cEBTCard> cards = new List<cEBTCard>();

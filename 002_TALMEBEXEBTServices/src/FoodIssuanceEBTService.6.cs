@@ -5,24 +5,15 @@ using System.Windows.Forms;
 
 using TALMEBEX.EBTServices.Interface.BusinessEntities;
 using TALMEBEX.EBTServices.Interface.BusinessEntities.Custom;
-using TALMEBEX.EBTServices.Interface.BusinessEntities.HotPair;
-using TALMEBEX.EBTServices.Interface.BusinessEntities.Validation;
 using TALMEBEX.EBTServices.Interface.BusinessEntities.Internal;
-using TALMEBEX.EBTServices.Interface.Exceptions;
-using TALMEBEX.EBTServices.Interface.Exceptions.Delegates;
 using TALMEBEX.EBTServices.Interface.Services;
 using TALMEBEX.ClinicServicesDataModule.Interface;
 using TALMEBEX.ClinicServicesDataModule.Interface.BusinessEntities;
-using TALMEBEX.ClinicServicesDataModule.Interface.Exceptions;
-using TALMEBEX.ErrorMessageControllers.Interface;
 using TALMEBEX.FoodRuleController.Interface;
 using TALMEBEX.FoodRuleController.Interface.BusinessEntities;
 using TALMEBEX.LAClinicCountiesController.Interface.BusinessEntities;
 using TALMEBEX.Infrastructure.Interface.BusinessEntities;
-using TALMEBEX.Infrastructure.Interface.BusinessEntities.AuditLog;
-using TALMEBEX.Infrastructure.Interface.Exceptions.Delegates;
 using TALMEBEX.LoginController.Interface;
-using TALMEBEX.LoginController.Interface.BusinessEntities;
 
 namespace TALMEBEX.EBTServices
 {

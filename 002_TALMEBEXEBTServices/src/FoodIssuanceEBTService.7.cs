@@ -6,7 +6,6 @@ using System.Data;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Microsoft.Practices.CompositeUI;
-using Microsoft.Practices.CompositeUI.Utility;
 using Microsoft.Practices.ObjectBuilder;
 using TALMEBEX.ClinicServicesDataModule.Interface.BusinessEntities;
 using TALMEBEX.CodeController.Interface;
@@ -14,7 +13,6 @@ using TALMEBEX.CodeController.Interface.BusinessEntities;
 using TALMEBEX.EBTServices.Interface;
 using TALMEBEX.EBTServices.Interface.BusinessEntities.Custom;
 using TALMEBEX.EBTServices.Interface.Services;
-using TALMEBEX.EDISDataDefinitions.Definitions;
 using TALMEBEX.FoodRuleController.Interface;
 using TALMEBEX.FoodRuleController.Interface.BusinessEntities;
 #endregion

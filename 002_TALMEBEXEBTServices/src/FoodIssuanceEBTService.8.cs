@@ -3,7 +3,6 @@ using System.Linq;
 using TALMEBEX.ClinicServicesDataModule.Interface.BusinessEntities;
 using TALMEBEX.EBTServices.Interface.Services;
 using Microsoft.Practices.CompositeUI;
-using Microsoft.Practices.CompositeUI.SmartParts;
 
 namespace TALMEBEX.EBTServices
 {

@@ -10,7 +10,6 @@ using TALMEBEX.EBTServices.Interface.Services;
 using TALMEBEX.LoginController.Interface;
 using TALMEBEX.Infrastructure.Interface.CommonTypes;
 using TALMEBEX.CodeController.Interface;
-using DateRange = TALMEBEX.Infrastructure.Interface.CommonTypes.DateRange;
 using System.Xml.Serialization;
 
 using TALMEBEX.EDISDataDefinitions;
@@ -20,6 +19,9 @@ namespace TALMEBEX.EBTServices
 {
     public partial class FoodIssuanceEBTService : FoodBenefitsIssuanceBase, IFoodIssuanceEBTService
     {
+        private EbtIssuanceSummaryLibrary controllerEBTIssuanceSummaryLibrary = new EbtIssuanceSummaryLibrary();
+        private ConsumerControllerLibrary moConsumerControllerLibrary = new ConsumerControllerLibrary();
+        private EbtControllerLibrary moEBTControllerLibrary = new EbtControllerLibrary();
 
         private List<IssuanceDates> IdentifyReissuedDates(List<cParticipantEBTIssuance> issuances)
         {

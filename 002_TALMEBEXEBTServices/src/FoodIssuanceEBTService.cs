@@ -6,7 +6,6 @@ using Microsoft.Practices.CompositeUI;
 using Microsoft.Practices.CompositeUI.EventBroker;
 using EDISDataDefinitions;
 using TALMEBEX.Infrastructure.Interface.BusinessEntities;
-using TALMEBEX.Infrastructure.Interface.Services;
 using TALMEBEX.Infrastructure.Interface;
 using TALMEBEX.LoginController.Interface.Services;
 using TALMEBEX.ClinicServicesDataModule.Interface;
@@ -81,7 +80,7 @@ namespace TALMEBEX.EBTServices
             [EventSubscription("AfterReadFromCardOffline", ThreadOption.Publisher)]
             public void CardServiceAfterReadOffline(object sender, TALMEBEX.Infrastructure.Interface.EventArgs<bool> e)
             {
-                 EventArgs<CardAccess, bool, string> eventArgs = MakeAfterEventArgs(CardAccess.READ, e.Data, string.Empty);
+                 EventArgs<CardAccess, bool, string> eventArgs = MakeAfterEventArgs(CardAccess.caReadBenefits, e.Data, string.Empty);
                  OnAfterCardAccess(this, eventArgs);
 
             }
@@ -89,22 +88,22 @@ namespace TALMEBEX.EBTServices
             [EventSubscription("AfterReadFromCardOnline", ThreadOption.Publisher)]
             public void CardServiceAfterReadOnline(object sender, TALMEBEX.Infrastructure.Interface.EventArgs<bool, string> e)
             {
-                EventArgs<CardAccess, bool, string> eventArgs = MakeAfterEventArgs(CardAccess.READ, e.First, e.Second);
+                EventArgs<CardAccess, bool, string> eventArgs = MakeAfterEventArgs(CardAccess.caReadBenefits, e.First, e.Second);
                 OnAfterCardAccess(this, eventArgs);
             }
 
             [EventSubscription("AfterWriteToCardOffline", ThreadOption.Publisher)]
             public void CardServiceAfterWriteOffline(object sender, TALMEBEX.Infrastructure.Interface.EventArgs<bool> e)
             {
-                EventArgs<CardAccess, bool, string> eventArgs = MakeAfterEventArgs(CardAccess.WRITE, e.Data, string.Empty);
+                EventArgs<CardAccess, bool, string> eventArgs = MakeAfterEventArgs(CardAccess.caWriteBenefits, e.Data, string.Empty);
                 OnAfterCardAccess(this, eventArgs);
             }
 
             [EventSubscription("AfterWriteToCardOnline", ThreadOption.Publisher)]
             public void CardServiceAfterWriteOnline(object sender, TALMEBEX.Infrastructure.Interface.EventArgs<bool, string, CardEBTWriteStep> e)
             {
-                // Any online write step other than WRITE is reported as REISSUE.
-                CardAccess access =  e.Third == CardEBTWriteStep.WRITE ? CardAccess.WRITE : CardAccess.REISSUE;
+                // Any online write step other than cepWritingBenefits is reported as caWriteVoid.
+                CardAccess access =  e.Third == CardEBTWriteStep.cepWritingBenefits ? CardAccess.caWriteBenefits : CardAccess.caWriteVoid;
                 EventArgs<CardAccess, bool, string> eventArgs = MakeAfterEventArgs(access, e.First, e.Second);
                 OnAfterCardAccess(this, eventArgs);
             }
@@ -116,7 +115,7 @@ namespace TALMEBEX.EBTServices
                 // Before-events start with true. A subscriber can veto the card access by setting
                 // Second to false, and that answer is copied back to the card service's own event
                 // args.
-                EventArgs<CardAccess, bool> eventArgs = MakeBeforeEventArgs(CardAccess.READ);
+                EventArgs<CardAccess, bool> eventArgs = MakeBeforeEventArgs(CardAccess.caReadBenefits);
                 OnBeforeCardAccess(this, eventArgs);
                 e.Data = eventArgs.Second;
             }
@@ -124,7 +123,7 @@ namespace TALMEBEX.EBTServices
             [EventSubscription("BeforeReadFromCardOnline", ThreadOption.Publisher)]
             public void CardServiceBeforeReadOnline(object sender, TALMEBEX.Infrastructure.Interface.EventArgs<bool> e)
             {
-                EventArgs<CardAccess, bool> eventArgs = MakeBeforeEventArgs(CardAccess.READ);
+                EventArgs<CardAccess, bool> eventArgs = MakeBeforeEventArgs(CardAccess.caReadBenefits);
                 OnBeforeCardAccess(this, eventArgs);
                 e.Data = eventArgs.Second;
             }
@@ -132,7 +131,7 @@ namespace TALMEBEX.EBTServices
             [EventSubscription("BeforeWriteCardOffline", ThreadOption.Publisher)]
             public void CardServiceBeforeWriteOffline(object sender, TALMEBEX.Infrastructure.Interface.EventArgs<bool> e)
             {
-                EventArgs<CardAccess, bool> eventArgs = MakeBeforeEventArgs(CardAccess.WRITE);
+                EventArgs<CardAccess, bool> eventArgs = MakeBeforeEventArgs(CardAccess.caWriteBenefits);
                 OnBeforeCardAccess(this, eventArgs);
                 e.Data = eventArgs.Second;
             }
@@ -142,7 +141,7 @@ namespace TALMEBEX.EBTServices
             {
                 // This uses the same step mapping as the after-write handler, so the before and
                 // after events report the same access kind.
-                CardAccess access = e.Second == CardEBTWriteStep.WRITE ? CardAccess.WRITE : CardAccess.REISSUE;
+                CardAccess access = e.Second == CardEBTWriteStep.cepWritingBenefits ? CardAccess.caWriteBenefits : CardAccess.caWriteVoid;
                 EventArgs<CardAccess, bool> eventArgs = MakeBeforeEventArgs(access);
                 OnBeforeCardAccess(this, eventArgs);
                 e.First = eventArgs.Second;

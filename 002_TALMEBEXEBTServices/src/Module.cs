@@ -1,7 +1,6 @@
 using Microsoft.Practices.CompositeUI;
 using Microsoft.Practices.ObjectBuilder;
 using System.Reflection;
-using Microsoft.Practices.CompositeUI.Services;
 using System.Windows.Forms;
 
 namespace TALMEBEX.EBTServices

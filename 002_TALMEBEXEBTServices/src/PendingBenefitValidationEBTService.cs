@@ -18,7 +18,7 @@ namespace TALMEBEX.EBTServices
 		private ICardEBTService _cardService;
 		private IDistributionPurchaseEBTService _distService;
 
-		[EventSubscription("OnValidateBenefits", ThreadOption = ThreadOption.UserInterface)]
+		[EventSubscription("OnValidateBenefits", Thread = ThreadOption.UserInterface)]
 		public void ValidatePendingBenefits(object sender, Infrastructure.Interface.EventArgs<cBenefitFamilyDatasetEntity, decimal, string> e)
 		{
 			CurrentIncomeFamily = null;  // reset to get latest info from database

@@ -22,7 +22,14 @@ namespace TALMEBEX.EBTServices.Interface.Services
         NotValidatedStructureSave,
         NotValidatedBenefitsSave,
         NotValidated,
-        PreviouslyNotValidated
+        PreviouslyNotValidated,
+        NothingToValidate,
+        FailureNotHandled,
+        OfflineFailureNotHandled,
+        InCorrectState,
+        NoChange,
+        Rollback,
+        RollbackFailFurther
     }
 
     public enum CardAccess

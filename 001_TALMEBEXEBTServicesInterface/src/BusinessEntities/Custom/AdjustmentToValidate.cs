@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using TALMEBEX.ClinicServicesDataModule.Interface.Services;
 using TALMEBEX.ClinicServicesDataModule.Interface.BusinessEntities;
-using TALMEBEX.EDISDataDefinitions.Dtos;
 using TALMEBEX.FoodRuleController.Interface.BusinessEntities;
-using TALMEBEX.ErrorMessageControllers.Interface.BusinessEntities;
 
 namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Custom
 {
@@ -97,7 +95,11 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Custom
             Valid,
             StructureError,
             BenefitError,
-            FlagError
+            FlagError,
+            Ignore,
+            NotFound,
+            OkToSave,
+            ReadCard
         }
 
         /// <summary>

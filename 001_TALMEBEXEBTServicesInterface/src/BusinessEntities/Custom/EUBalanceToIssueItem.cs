@@ -1,4 +1,3 @@
-using TALMEBEX.EBTServices.Interface.BusinessEntities.Storage;
 
 namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Custom
 {

@@ -50,6 +50,8 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Custom
         /// This does not have to be set.
         /// </summary>
         public DateTime IssueDt { get; set; }
+        public DateTime Date { get; set; }
+        public bool IsReissued { get; set; }
 
         public override bool Equals(object obj)
         {

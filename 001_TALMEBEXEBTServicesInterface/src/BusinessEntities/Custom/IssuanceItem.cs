@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using TALMEBEX.ClinicServicesDataModule.Interface.BusinessEntities.Custom;
+using TALMEBEX.EDISDataDefinitions;
 
 namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Custom
 {
@@ -99,6 +101,16 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Custom
         public IssuanceItem()
         {
         }
+        /// <summary>
+        /// An issuance read back from the EBT processor starts at its earliest unique issuance and gets
+        /// a new ID that purchases use to refer to it.
+        /// </summary>
+        public IssuanceItem(EbtIssuance issuance)
+        {
+            this.ID = Guid.NewGuid();
+            this.TransactionStartDate = issuance.EBTUniquelIssuances.Min(unique => unique.UniqueIssuanceStartDate) ?? DateTime.MinValue;
+            this.IssuanceStartDate = this.TransactionStartDate.Date;
+        }
 
         public short Category { get; set; }
         public short SubCategory { get; set; }
@@ -107,6 +119,10 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Custom
 
         public bool IsNew { get; set; } = false;
         public bool DirectShipInd { get; set; } = false;
+        public Guid ID { get; set; }
+        public DateTime IssuanceStartDate { get; set; }
+        public DateTime TransactionStartDate { get; set; }
+        public List<IssuanceFood> EBTIssuedFoods { get; set; }
         public decimal Quantity
         {
             get

@@ -31,7 +31,11 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Custom {
       Valid,
       StructureError,
       BenefitError,
-      FlagError
+      FlagError,
+      Ignore,
+      NotFound,
+      OkToSave,
+      OkToSaveSentandFutureIssuanceInd
     }
 
     #endregion

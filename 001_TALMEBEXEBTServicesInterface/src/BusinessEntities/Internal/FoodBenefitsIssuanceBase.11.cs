@@ -1,13 +1,9 @@
 using System;
 using System.Collections.Generic;
-using EDIS.EBT.Common;
 using TALMEBEX.ClinicServicesDataModule.Interface.BusinessEntities;
-using EnumDefinitions = TALMEBEX.ClinicServicesDataModule.Interface.Definitions.Enumerations;
-using TALMEBEX.ClinicServicesDataModule.Interface.BusinessEntities.Collections;
 using TALMEBEX.EBTServices.Interface.BusinessEntities.Custom;
 using TALMEBEX.Infrastructure.Interface.BusinessEntities;
 using TALMEBEX.ClinicServicesDataModule.Interface.BusinessEntities.Custom;
-using TALMEBEX.Infrastructure.Interface.Exceptions;
 
 namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal
 {

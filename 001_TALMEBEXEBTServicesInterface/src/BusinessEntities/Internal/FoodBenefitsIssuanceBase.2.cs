@@ -14,7 +14,6 @@ using TALMEBEX.FoodRuleController.Interface.Services;
 using TALMEBEX.FoodRuleController.Interface.BusinessEntities;
 using TALMEBEX.Infrastructure.Interface.WICExtensions;
 using TALMEBEX.ClinicServicesDataModule.Interface.Enumerations;
-using TALMEBEX.ErrorMessageControllers.Interface.Services;
 using TALMEBEX.EBTServices.Interface.BusinessEntities.Custom;
 using TALMEBEX.ClinicServicesDataModule.Interface.BusinessEntities.Custom;
 using TALMEBEX.CodeController.Interface.Services;

@@ -8,22 +8,17 @@ using TALMEBEX.EBTServices.Interface.BusinessEntities.Helpers;
 using TALMEBEX.Infrastructure.Interface.BusinessEntities;
 using TALMEBEX.Infrastructure.Interface.WICExtensions;
 using TALMEBEX.ClinicServicesDataModule.Interface.BusinessEntities;
-using TALMEBEX.ClinicServicesDataModule.Interface.BusinessEntities.DataSetEntities;
 using TALMEBEX.SystemParameterController.Interface.Services;
 using TALMEBEX.FoodRuleController.Interface.Services;
 using TALMEBEX.FoodRuleController.Interface.BusinessEntities;
 using TALMEBEX.ErrorMessageController.Interface.Services;
-using TALMEBEX.SystemAdminCSProxyService.BusinessEntities;
 using TALMEBEX.CodeController.Interface.Services;
 using TALMEBEX.LAClinicCountiesController.Interface.Services;
 using TALMEBEX.SecurityController.Interface.Services;
-using TALMEBEX.EBTServices.Interface.BusinessEntities.EBTResponses;
-using TALMEBEX.CodeController.Interface.BusinessEntities.CodeEntities;
 
 using TALMEBEX.SystemAdminCSProxyService;
 using TALMEBEX.LoginController.Interface.Services;
 using TALMEBEX.ProfileFallbackController.Interface.Services;
-using TALMEBEX.ProfileFallbackController.Interface.BusinessEntities.DTOs.Input;
 
 
 namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal

@@ -1,0 +1,87 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Microsoft.Practices.CompositeUI;
+using TALMEBEX.ClinicServicesDataModule.Interface.Services;
+using TALMEBEX.EBTServices;
+using TALMEBEX.EBTServices.Interface.BusinessEntities.Custom;
+using TALMEBEX.EBTServices.Interface.Services;
+using TALMEBEX.Infrastructure.Interface.BusinessEntities;
+using TALMEBEX.LoginController.Interface.Services;
+using TALMEBEX.SecurityController.Interface.Services;
+using TALMEBEX.Stubs.EBTProcessor;
+using TALMEBEX.Stubs.SignIn;
+
+namespace TALMEBEX.Shell
+{
+    /// <summary>
+    /// Does the CAB shell's part: builds the root WorkItem, loads the modules, loads a benefit
+    /// family and runs the jobs named on the command line.
+    /// </summary>
+    public static class Program
+    {
+        public static readonly string[] Jobs = { "load", "issuances", "issue", "read", "transfer", "resend", "purchase", "validate", "history" };
+
+        public static int Main(string[] args)
+        {
+            if (args.Length == 0 || args.Skip(1).Any(job => !Jobs.Contains(job)))
+            {
+                Console.WriteLine("usage: TALMEBEX.Shell.exe <family id> [" + string.Join("|", Jobs) + "]...");
+                return 1;
+            }
+            WorkItem root = Start();
+            LoadFamily(root, new Guid(args[0]));
+            foreach (string job in args.Skip(1))
+            {
+                Console.WriteLine("== " + job);
+                RunJob(root, job, Console.Out);
+            }
+            return 0;
+        }
+
+        /// <summary>Creates the root WorkItem with the stand-ins, then loads 003's module and the EBT module.</summary>
+        public static WorkItem Start()
+        {
+            WorkItem root = new WorkItem();
+            root.Services.Add<ILoginService>(new LoginService());
+            root.Services.Add<ISecurityService>(new SecurityService());
+            root.Items.Add(new EBTProcessorStandIn());
+            LoadModule(root.Items.AddNew<TALMEBEX.Infrastructure.Module>());
+            LoadModule(root.Items.AddNew<TALMEBEX.EBTServices.Module>());
+            return root;
+        }
+
+        private static void LoadModule(ModuleInit module)
+        {
+            module.Load();
+            module.AddServices();
+        }
+
+        /// <summary>Loads the family through the clinic data module and points the card services at it.</summary>
+        public static void LoadFamily(WorkItem root, Guid familyId)
+        {
+            IClinicServicesDataModuleService clinic = root.Services.Get<IClinicServicesDataModuleService>(true);
+            clinic.GetBenefitFamily(familyId);
+            clinic.CurrentIncomeFamily = clinic.BenefitFamily.cIncomeFamilyList[0];
+            decimal cardNr = clinic.CurrentIncomeFamily.CurrentActiveCard?.CardNr ?? 0;
+            ICardEBTService card = root.Services.Get<ICardEBTService>(true);
+            card.SetBenefitFamilyDataSetEntity(clinic.BenefitFamilyDatasetEntity);
+            card.SetEBTCardNr(cardNr);
+            IPendingBenefitValidationEBTService validation = root.Services.Get<IPendingBenefitValidationEBTService>(true);
+            validation.SetBenefitFamilyDataSetEntity(clinic.BenefitFamilyDatasetEntity);
+            validation.SetEBTCardNr(cardNr);
+        }
+
+        public static void RunJob(WorkItem root, string job, TextWriter output)
+        {
+            switch (job)
+            {
+                case "load":
+                    foreach (Type service in new[] { typeof(IFoodIssuanceEBTService), typeof(IFoodBenefitsEBTService), typeof(ICardEBTService), typeof(IDistributionPurchaseEBTService), typeof(IPendingBenefitValidationEBTService) })
+                        output.WriteLine(service.Name + ": " + root.Services.Get(service, true).GetType().FullName);
+                    break;
+            }
+        }
+    }
+}
