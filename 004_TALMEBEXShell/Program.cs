@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Microsoft.Practices.CompositeUI;
+using TALMEBEX.ClinicServicesDataModule.Interface.BusinessEntities;
+using TALMEBEX.ClinicServicesDataModule.Interface.BusinessEntities.Custom;
 using TALMEBEX.ClinicServicesDataModule.Interface.Services;
 using TALMEBEX.EBTServices;
 using TALMEBEX.EBTServices.Interface.BusinessEntities.Custom;
@@ -81,7 +83,23 @@ namespace TALMEBEX.Shell
                     foreach (Type service in new[] { typeof(IFoodIssuanceEBTService), typeof(IFoodBenefitsEBTService), typeof(ICardEBTService), typeof(IDistributionPurchaseEBTService), typeof(IPendingBenefitValidationEBTService) })
                         output.WriteLine(service.Name + ": " + root.Services.Get(service, true).GetType().FullName);
                     break;
+                case "issuances":
+                    IFoodBenefitsEBTService benefits = root.Services.Get<IFoodBenefitsEBTService>(true);
+                    benefits.InitializeIssuances();
+                    PrintIssuances(benefits.CurrentBenefitFamily, output);
+                    foreach (Alert alert in benefits.CurrentAlerts)
+                        output.WriteLine("alert " + alert.Number + " " + alert.Title + ": " + alert.Alert);
+                    output.WriteLine("new: " + benefits.HasNewBenefits + ", removed: " + benefits.HasRemovedBenefits + ", reissued: " + benefits.HasReissuedBenefits + ", extra month allowed: " + benefits.CanAddExtraMonth);
+                    break;
             }
+        }
+
+        private static void PrintIssuances(cBenefitFamily family, TextWriter output)
+        {
+            foreach (cParticipant part in family.CurrentParticipants)
+                foreach (cParticipantEBTIssuance issuance in part.cParticipantEBTIssuanceList.Where(i => i.isNew))
+                    output.WriteLine(part.FullNameFirstNameFirst + ": " + issuance.PackageName + " " + issuance.FirstUseDtDate?.ToString("yyyy-MM-dd") + " to " + issuance.LastUseDtDate?.ToString("yyyy-MM-dd") + ": "
+                        + string.Join(", ", issuance.cParticipantEBTIssueFoodList.Select(food => food.Quantity + " x " + food.PCon_ID)));
         }
     }
 }

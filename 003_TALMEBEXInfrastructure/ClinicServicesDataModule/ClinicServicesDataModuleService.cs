@@ -36,7 +36,7 @@ namespace TALMEBEX.ClinicServicesDataModule
 
         private static string FamilyFolder
         {
-            get { return ConfigurationManager.AppSettings["BenefitFamilyFolder"] ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Families"); }
+            get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["BenefitFamilyFolder"] ?? "Families"); }
         }
 
         public cBenefitFamilyDatasetEntity BenefitFamilyDatasetEntity
