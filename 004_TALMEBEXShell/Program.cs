@@ -9,6 +9,7 @@ using TALMEBEX.ClinicServicesDataModule.Interface.Services;
 using TALMEBEX.EBTServices;
 using TALMEBEX.EBTServices.Interface.BusinessEntities.Custom;
 using TALMEBEX.EBTServices.Interface.Services;
+using TALMEBEX.EDISDataDefinitions;
 using TALMEBEX.Infrastructure.Interface.BusinessEntities;
 using TALMEBEX.LoginController.Interface.Services;
 using TALMEBEX.SecurityController.Interface.Services;
@@ -73,6 +74,7 @@ namespace TALMEBEX.Shell
             IPendingBenefitValidationEBTService validation = root.Services.Get<IPendingBenefitValidationEBTService>(true);
             validation.SetBenefitFamilyDataSetEntity(clinic.BenefitFamilyDatasetEntity);
             validation.SetEBTCardNr(cardNr);
+            root.Services.Get<IFoodIssuanceEBTService>(true).Reset();
         }
 
         public static void RunJob(WorkItem root, string job, TextWriter output)
@@ -91,7 +93,69 @@ namespace TALMEBEX.Shell
                         output.WriteLine("alert " + alert.Number + " " + alert.Title + ": " + alert.Alert);
                     output.WriteLine("new: " + benefits.HasNewBenefits + ", removed: " + benefits.HasRemovedBenefits + ", reissued: " + benefits.HasReissuedBenefits + ", extra month allowed: " + benefits.CanAddExtraMonth);
                     break;
+                case "issue":
+                    AddNewIssuances(root);
+                    IFoodIssuanceEBTService issuance = root.Services.Get<IFoodIssuanceEBTService>(true);
+                    output.WriteLine("to write: " + issuance.HasAnythingToWrite + ", card " + issuance.IssuanceDescriptionForSignature);
+                    output.WriteLine("written: " + issuance.IssueBenefits());
+                    PrintItems(issuance.ItemsOnCard, output);
+                    break;
+                case "read":
+                    ICardEBTService card = root.Services.Get<ICardEBTService>(true);
+                    output.WriteLine("active card in reader: " + card.VerifyActiveCardInReader());
+                    Dictionary<IssuanceDates, ClientList<IssuanceItem>> onCard;
+                    output.WriteLine("read: " + card.ReadActiveCard(out onCard));
+                    PrintItems(onCard, output);
+                    break;
+                case "transfer":
+                    IFoodIssuanceEBTService transfer = root.Services.Get<IFoodIssuanceEBTService>(true);
+                    output.WriteLine("transfers pending: " + transfer.AnyTransfersPending + ", card read first: " + transfer.DoesTransferRequireCardRead);
+                    PrintItems(transfer.ItemsToTransfer, output);
+                    output.WriteLine("transferred: " + transfer.IssueBenefits(forTransfer: true));
+                    break;
+                case "resend":
+                    ICardEBTService resend = root.Services.Get<ICardEBTService>(true);
+                    output.WriteLine("resend id: " + resend.ResendBenefits() + ", successful: " + resend.LastCallSuccessful + ", result: " + resend.LastOnlineResult);
+                    break;
+                case "purchase":
+                    AddNewIssuances(root);
+                    IDistributionPurchaseEBTService purchase = root.Services.Get<IDistributionPurchaseEBTService>(true);
+                    IssuanceItem item = purchase.ItemsToIssue.Values.SelectMany(items => items).First();
+                    purchase.UpdatePurchasedFood(item, 1);
+                    output.WriteLine(item.FullDescription + ": purchased " + purchase.GetPurchasedFoodQuantity(item) + ", new " + purchase.GetNewPurchases(item) + ", total " + purchase.GetTotalPurchases(item)
+                        + ", distributed " + purchase.GetTotalDistributions(item) + ", undistributed " + purchase.GetUndistributedQuantity(item));
+                    ClientList<Alert> alerts;
+                    output.WriteLine("valid: " + purchase.ValidateItemsToIssue(out alerts) + ", saved: " + purchase.SavePurchasedFood());
+                    break;
+                case "validate":
+                    IPendingBenefitValidationEBTService validation = root.Services.Get<IPendingBenefitValidationEBTService>(true);
+                    output.WriteLine("validation: " + validation.Validate());
+                    break;
+                case "history":
+                    FoodIssuanceEBTService history = (FoodIssuanceEBTService)root.Services.Get<IFoodIssuanceEBTService>(true);
+                    foreach (cParticipant part in history.CurrentBenefitFamily.CurrentParticipants)
+                    {
+                        FoodIssuancePersonHistory personHistory = history.RetrieveFoodIssuancePersonHistory(part, DateTime.Today.AddYears(-1), DateTime.Today);
+                        output.WriteLine(part.FullNameFirstNameFirst + ": " + (personHistory == null ? "no history" : personHistory.IssuedItemsList.Count + " issued, " + personHistory.PurchaseItemsList.Count + " purchases"));
+                    }
+                    break;
             }
+        }
+
+        /// <summary>Hands the new issuances to the distribution service, as the issuance screen does.</summary>
+        private static void AddNewIssuances(WorkItem root)
+        {
+            IFoodBenefitsEBTService benefits = root.Services.Get<IFoodBenefitsEBTService>(true);
+            benefits.InitializeIssuances();
+            foreach (cParticipant part in benefits.CurrentBenefitFamily.CurrentParticipants)
+                foreach (cParticipantEBTIssuance issuance in part.cParticipantEBTIssuanceList.Where(i => i.isNew))
+                    root.Services.Get<IDistributionPurchaseEBTService>(true).AddToNewIssuances(issuance);
+        }
+
+        private static void PrintItems(Dictionary<IssuanceDates, ClientList<IssuanceItem>> items, TextWriter output)
+        {
+            foreach (var period in items)
+                output.WriteLine(period.Key.FirstDate.ToString("yyyy-MM-dd") + " to " + period.Key.LastDate.ToString("yyyy-MM-dd") + ": " + string.Join(", ", period.Value.Select(item => item.FullDescription)));
         }
 
         private static void PrintIssuances(cBenefitFamily family, TextWriter output)
