@@ -1,5 +1,6 @@
 // Stand-in for what the smart cards and the online EBT processor's accounts hold: one XML file per card
-// (offline, named by card number) or account (online, named by economic unit number) in the folder of setting EBTCardFolder.
+// (offline, named by card number) or account (online, named by economic unit number) in the folder of setting
+// EBTCardFolder (relative to the program's folder; default Cards).
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -21,14 +22,15 @@ namespace TALMEBEX.Stubs.EBTProcessor
 
         /// <summary>Online units are "2.50"; offline units are hundredths, "250".</summary>
         public bool Online { get; set; }
-        /// <summary>The income family of the last write.</summary>
+        /// <summary>The income family and the card of the last write.</summary>
         public Guid IncomeFamilyId { get; set; }
+        public string CardNumber { get; set; }
         public List<BenefitsData> Periods { get; set; } = new List<BenefitsData>();
         public List<CardTransaction> Transactions { get; set; } = new List<CardTransaction>();
 
         private static string Folder
         {
-            get { return ConfigurationManager.AppSettings["EBTCardFolder"] ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Cards"); }
+            get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["EBTCardFolder"] ?? "Cards"); }
         }
 
         /// <summary>The file of that card or account number, or null when there is none.</summary>
@@ -51,11 +53,18 @@ namespace TALMEBEX.Stubs.EBTProcessor
             return Directory.Exists(Folder) ? Directory.GetFiles(Folder, "*.xml").Select(Path.GetFileNameWithoutExtension) : Enumerable.Empty<string>();
         }
 
+        /// <summary>The file number of a card: its own file (offline), else the account last written with that card (online).</summary>
+        public static string NumberOf(string cardNumber)
+        {
+            return File.Exists(Path.Combine(Folder, cardNumber + ".xml")) ? cardNumber
+                : Numbers().FirstOrDefault(number => Load(number).CardNumber == cardNumber) ?? cardNumber;
+        }
+
         /// <summary>
         /// Drops the voided periods and replaces or adds the written ones, matched by start date (as
         /// CardEBTService expects the result), then saves. A card or account with no file gets one.
         /// </summary>
-        public static void Write(string number, bool online, Guid incomeFamilyId, IEnumerable<BenefitsData> voids, IEnumerable<BenefitsData> writes, string transactionId)
+        public static void Write(string number, bool online, Guid incomeFamilyId, string cardNumber, IEnumerable<BenefitsData> voids, IEnumerable<BenefitsData> writes, string transactionId)
         {
             DateTime now = DateTime.Now;
             CardFile file = Load(number);
@@ -65,6 +74,7 @@ namespace TALMEBEX.Stubs.EBTProcessor
                 file.Transactions.Add(new CardTransaction { TransactionDateTime = now, TransactionUniqueId = transactionId });
             }
             file.IncomeFamilyId = incomeFamilyId;
+            file.CardNumber = cardNumber;
 
             List<BenefitsData> before = file.Periods.ToList();
             file.Periods.RemoveAll(period => voids.Any(v => v.StartDate == period.StartDate) || writes.Any(w => w.StartDate == period.StartDate));

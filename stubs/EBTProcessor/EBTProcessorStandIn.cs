@@ -68,7 +68,7 @@ namespace TALMEBEX.Stubs.EBTProcessor
             if (inReader)
             {
                 List<BenefitsData> voids = e.Third.FindAll(data => data.ItemCode.Count == 1 && data.ItemCode[0] == "1");
-                CardFile.Write(e.First, false, e.Fourth.ID, voids, e.Third.Except(voids).ToList(), DateTime.Now.ToString("yyyyMMddHHmmssfff"));
+                CardFile.Write(e.First, false, e.Fourth.ID, e.First, voids, e.Third.Except(voids).ToList(), DateTime.Now.ToString("yyyyMMddHHmmssfff"));
             }
             CardReaderTransactionSuccess(this, new EventArgs<bool>(inReader));
         }
@@ -99,7 +99,7 @@ namespace TALMEBEX.Stubs.EBTProcessor
                 }
             }
             cIncomeFamily incomeFamily = e.Second.cIncomeFamilyList.Find(family => family.EconomicUnitNr == e.First);
-            CardFile.Write(e.First.ToString(), true, incomeFamily == null ? Guid.Empty : incomeFamily.ID, isVoid ? e.Fourth : none, isVoid ? none : e.Fourth, e.Sixth);
+            CardFile.Write(e.First.ToString(), true, incomeFamily == null ? Guid.Empty : incomeFamily.ID, e.Third, isVoid ? e.Fourth : none, isVoid ? none : e.Fourth, e.Sixth);
             OnlineCardTransactionResult(this, new EventArgs<string>("S"));
         }
 

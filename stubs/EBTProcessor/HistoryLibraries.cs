@@ -1,5 +1,5 @@
 // Stand-in for the EBT processor's history service clients that FoodIssuanceEBTService.9.cs calls: they answer from
-// the card files (CardFile) of the number asked for. Issuances are the periods the file holds; purchases are its
+// the card file (CardFile) of the card number asked for (offline its own file, online the account last written with it). Issuances are the periods the file holds; purchases are its
 // transactions (the opening one with balance 0, then the units a write lowered). No adjustments are kept.
 using System;
 using System.Collections.Generic;
@@ -26,7 +26,7 @@ namespace TALMEBEX.EDISDataDefinitions
         /// <summary>The file's transactions; a food id is the item code read as a number ("05012" is 5012).</summary>
         public static List<EbtCardHistoryTransaction> Transactions(string number)
         {
-            CardFile file = CardFile.Load(number);
+            CardFile file = CardFile.Load(CardFile.NumberOf(number));
             return file == null ? new List<EbtCardHistoryTransaction>() : file.Transactions.Select(transaction => new EbtCardHistoryTransaction
             {
                 TransactionDateTime = transaction.TransactionDateTime,
@@ -39,13 +39,14 @@ namespace TALMEBEX.EDISDataDefinitions
 
     public class EbtIssuanceSummaryLibrary
     {
-        /// <summary>The account's issuances, one per period it holds; its ID is the account number.</summary>
+        /// <summary>The issuances of the card's file, one per period it holds; its ID is the file's number.</summary>
         public EbtAccountIssuanceSummary LoadFromEbtService(string ebtCardNumber)
         {
-            CardFile file = CardFile.Load(ebtCardNumber);
+            string number = CardFile.NumberOf(ebtCardNumber);
+            CardFile file = CardFile.Load(number);
             return new EbtAccountIssuanceSummary
             {
-                ID = long.Parse(ebtCardNumber),
+                ID = long.Parse(number),
                 EBTAdjustments = new List<EbtAdjustment>(),
                 EBTIssuanceList = CardHistory.Periods(file).Select(period => new EbtIssuance
                 {
@@ -72,7 +73,7 @@ namespace TALMEBEX.EDISDataDefinitions
         /// <summary>One issuance ("ISSU") per period on the participant's account, with its first and last use dates.</summary>
         public List<cParticipantEBTIssuance> loadIssuDates(cParticipant participant)
         {
-            return CardHistory.Periods(CardFile.Load(participant.EBTAccountNumber)).Select(period => new cParticipantEBTIssuance
+            return CardHistory.Periods(CardFile.Load(CardFile.NumberOf(participant.EBTAccountNumber))).Select(period => new cParticipantEBTIssuance
             {
                 Part_ID = participant.ID,
                 EBTIssueTypeCd = "ISSU",
@@ -84,13 +85,13 @@ namespace TALMEBEX.EDISDataDefinitions
 
     public class EbtControllerLibrary
     {
-        /// <summary>The transactions of the account whose summary ID (its number) is given.</summary>
+        /// <summary>The transactions of the file whose summary ID (its number) is given.</summary>
         public List<EbtCardHistoryTransaction> RetrieveEBTCardHistory(long summaryId)
         {
             return CardHistory.Transactions(summaryId.ToString());
         }
 
-        /// <summary>The account's transactions; the files do not tell participants apart, so county and participant are not used.</summary>
+        /// <summary>The card's transactions; the files do not tell participants apart, so county and participant are not used.</summary>
         public List<EbtCardHistoryTransaction> RetrieveARHistory(string ebtAccountNumber, int countyId, int participantId)
         {
             return CardHistory.Transactions(ebtAccountNumber);

@@ -1,0 +1,40 @@
+using System;
+using System.IO;
+using Microsoft.Practices.CompositeUI;
+using TALMEBEX.Shell;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TALMEBEX.EBTServices.Tests
+{
+    /// <summary>
+    /// Starts the shell's root WorkItem on a fresh copy of the sample family with no card files,
+    /// by smart card or online as EBT.EBTDeliveryMethod is set in the reference data.
+    /// </summary>
+    public static class ShellRun
+    {
+        public static readonly Guid SampleFamilyId = new Guid("00000000-0000-0000-0007-000000000001");
+        public static readonly string Folder = AppDomain.CurrentDomain.BaseDirectory;
+
+        public static WorkItem Start(bool online = false)
+        {
+            string cards = Path.Combine(Folder, "TestCards");
+            if (Directory.Exists(cards))
+                Directory.Delete(cards, true);
+            Directory.CreateDirectory(Path.Combine(Folder, "TestFamilies"));
+            File.Copy(Path.Combine(Folder, "SampleFamily", SampleFamilyId + ".xml"), FamilyFile, true);
+            string parameters = Path.Combine(Folder, "Data", "SystemParameters.xml");
+            string text = File.ReadAllText(parameters);
+            File.WriteAllText(parameters, online ? text.Replace(">Smart Card<", ">Online<") : text.Replace(">Online<", ">Smart Card<"));
+            WorkItem root = Program.Start();
+            Program.LoadFamily(root, SampleFamilyId);
+            return root;
+        }
+
+        public static string FamilyFile
+        {
+            get { return Path.Combine(Folder, "TestFamilies", SampleFamilyId + ".xml"); }
+        }
+    }
+}
