@@ -137,6 +137,12 @@ namespace TALMEBEX.Shell
                     {
                         FoodIssuancePersonHistory personHistory = history.RetrieveFoodIssuancePersonHistory(part, DateTime.Today.AddYears(-1), DateTime.Today);
                         output.WriteLine(part.FullNameFirstNameFirst + ": " + (personHistory == null ? "no history" : personHistory.IssuedItemsList.Count + " issued, " + personHistory.PurchaseItemsList.Count + " purchases"));
+                        if (personHistory == null)
+                            continue;
+                        foreach (IssuanceItem issued in personHistory.IssuedItemsList)
+                            output.WriteLine("  issued from " + issued.IssuanceStartDate.ToString("yyyy-MM-dd") + ": " + string.Join(", ", issued.EBTIssuedFoods.Select(food => food.UnitsIssued + " x food " + food.MdmFoodId)));
+                        foreach (PersonPurchaseItem bought in personHistory.PurchaseItemsList)
+                            output.WriteLine("  purchase " + bought.TransactionUniqueId + " on " + bought.PurchaseDate.ToString("yyyy-MM-dd") + ": " + (bought.Foods.Count == 0 ? "nothing taken off" : string.Join(", ", bought.Foods.Select(food => food.Quantity.ToString()))));
                     }
                     break;
             }
