@@ -111,7 +111,8 @@ namespace TALMEBEX.Shell
                     IFoodIssuanceEBTService transfer = root.Services.Get<IFoodIssuanceEBTService>(true);
                     output.WriteLine("transfers pending: " + transfer.AnyTransfersPending + ", card read first: " + transfer.DoesTransferRequireCardRead);
                     PrintItems(transfer.ItemsToTransfer, output);
-                    output.WriteLine("transferred: " + transfer.IssueBenefits(forTransfer: true));
+                    if (transfer.AnyTransfersPending)
+                        output.WriteLine("transferred: " + transfer.IssueBenefits(forTransfer: true));
                     break;
                 case "resend":
                     ICardEBTService resend = root.Services.Get<ICardEBTService>(true);
