@@ -120,12 +120,19 @@ namespace TALMEBEX.Shell
                 case "purchase":
                     AddNewIssuances(root);
                     IDistributionPurchaseEBTService purchase = root.Services.Get<IDistributionPurchaseEBTService>(true);
-                    IssuanceItem item = purchase.ItemsToIssue.Values.SelectMany(items => items).First();
+                    IssuanceItem item = purchase.ItemsToIssue.Values.SelectMany(items => items).First(i => i.DirectShipInd);
+                    output.WriteLine("direct ship allowed: " + purchase.AllowDirectShip + ", " + item.FullDescription + " to issue: " + item.Quantity);
                     purchase.UpdatePurchasedFood(item, 1);
-                    output.WriteLine(item.FullDescription + ": purchased " + purchase.GetPurchasedFoodQuantity(item) + ", new " + purchase.GetNewPurchases(item) + ", total " + purchase.GetTotalPurchases(item)
+                    output.WriteLine("purchased " + purchase.GetPurchasedFoodQuantity(item) + ", saved: " + purchase.SavePurchasedFood());
+                    // The purchase figures are built from the saved food, so the screen rebuilds the issuance.
+                    List<cParticipantEBTIssuance> pending = purchase.NewIssuances.ToList();
+                    purchase.ClearNewAndDeletedIssuances();
+                    pending.ForEach(purchase.AddToNewIssuances);
+                    item = purchase.ItemsToIssue.Values.SelectMany(items => items).First(i => i.Equals(item));
+                    output.WriteLine(item.FullDescription + " to issue: " + item.Quantity + ", new " + purchase.GetNewPurchases(item) + ", previous " + purchase.GetPreviousPurchases(item) + ", total " + purchase.GetTotalPurchases(item)
                         + ", distributed " + purchase.GetTotalDistributions(item) + ", undistributed " + purchase.GetUndistributedQuantity(item));
                     ClientList<Alert> alerts;
-                    output.WriteLine("valid: " + purchase.ValidateItemsToIssue(out alerts) + ", saved: " + purchase.SavePurchasedFood());
+                    output.WriteLine("valid: " + purchase.ValidateItemsToIssue(out alerts));
                     break;
                 case "validate":
                     IPendingBenefitValidationEBTService validation = root.Services.Get<IPendingBenefitValidationEBTService>(true);
