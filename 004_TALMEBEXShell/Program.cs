@@ -121,7 +121,12 @@ namespace TALMEBEX.Shell
                 case "purchase":
                     AddNewIssuances(root);
                     IDistributionPurchaseEBTService purchase = root.Services.Get<IDistributionPurchaseEBTService>(true);
-                    IssuanceItem item = purchase.ItemsToIssue.Values.SelectMany(items => items).First(i => i.DirectShipInd);
+                    IssuanceItem item = purchase.ItemsToIssue.Values.SelectMany(items => items).FirstOrDefault(i => i.DirectShipInd);
+                    if (item == null)
+                    {
+                        output.WriteLine("no direct-ship item to issue");
+                        break;
+                    }
                     output.WriteLine("direct ship allowed: " + purchase.AllowDirectShip + ", " + item.FullDescription + " to issue: " + item.Quantity);
                     purchase.UpdatePurchasedFood(item, 1);
                     output.WriteLine("purchased " + purchase.GetPurchasedFoodQuantity(item) + ", saved: " + purchase.SavePurchasedFood());
