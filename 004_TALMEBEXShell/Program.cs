@@ -128,8 +128,11 @@ namespace TALMEBEX.Shell
                     output.WriteLine("valid: " + purchase.ValidateItemsToIssue(out alerts) + ", saved: " + purchase.SavePurchasedFood());
                     break;
                 case "validate":
-                    IPendingBenefitValidationEBTService validation = root.Services.Get<IPendingBenefitValidationEBTService>(true);
-                    output.WriteLine("validation: " + validation.Validate());
+                    IClinicServicesDataModuleService clinic = root.Services.Get<IClinicServicesDataModuleService>(true);
+                    cIncomeFamily family = clinic.CurrentIncomeFamily;
+                    PrintLastIssuance(family, "before: ", output);
+                    output.WriteLine("validation: " + root.Items.AddNew<ValidateBenefitsHost>().Validate(clinic.BenefitFamilyDatasetEntity, family.CurrentActiveCard.CardNr));
+                    PrintLastIssuance(family, "after: ", output);
                     break;
                 case "history":
                     FoodIssuanceEBTService history = (FoodIssuanceEBTService)root.Services.Get<IFoodIssuanceEBTService>(true);
@@ -156,6 +159,18 @@ namespace TALMEBEX.Shell
         {
             foreach (var period in items)
                 output.WriteLine(period.Key.FirstDate.ToString("yyyy-MM-dd") + " to " + period.Key.LastDate.ToString("yyyy-MM-dd") + ": " + string.Join(", ", period.Value.Select(item => item.FullDescription)));
+        }
+
+        /// <summary>Prints the issuances of the family's latest issue date: type, send date and host, unique issuance numbers.</summary>
+        private static void PrintLastIssuance(cIncomeFamily family, string label, TextWriter output)
+        {
+            List<cEBTIssuance> issuances = family.cEBTCardList.SelectMany(card => card.cEBTIssuanceList).ToList();
+            DateTimeOffset? last = issuances.Select(issue => (DateTimeOffset?)issue.IssueDt).Max();
+            if (last == null)
+                output.WriteLine(label + "no issuance");
+            foreach (cEBTIssuance issue in issuances.Where(issue => issue.IssueDt == last))
+                output.WriteLine(label + issue.EBTIssueTypeCd.Trim() + " " + issue.IssueDt.ToString("yyyy-MM-dd HH:mm:ss") + ", sent " + (issue.SendDt?.ToString("yyyy-MM-dd HH:mm:ss") ?? "-") + " " + (issue.SendFileNm ?? "-")
+                    + ", unique " + string.Join(" ", issue.cEBTUniqueIssuanceList.Select(unique => unique.FirstUseDtAsSaved.ToString("yyyy-MM-dd") + "#" + unique.UniqueIssuanceNr)));
         }
 
         private static void PrintIssuances(cBenefitFamily family, TextWriter output)

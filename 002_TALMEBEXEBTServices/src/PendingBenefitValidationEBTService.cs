@@ -325,7 +325,7 @@ namespace TALMEBEX.EBTServices
 
 		private BenefitValidationResult ValidateIssuances()
 		{
-			IssuanceToValidate.IssueValidationResults valid = IssuanceToValidate.IssueValidationResults.NotFound;
+			IssuanceToValidate.IssueValidationResults valid = IssuanceToValidate.IssueValidationResults.Valid;
 			BenefitValidationResult returnValue = BenefitValidationResult.NothingToValidate;
 			RestartValidation();
 			// A failed card read sets _lastValidationResult directly but returns
@@ -346,17 +346,17 @@ namespace TALMEBEX.EBTServices
 			valid = CheckLastIssuance();
 			switch (valid)
 			{
-				case IssuanceToValidate.IssueValidationResults.Ignore:
+				case IssuanceToValidate.IssueValidationResults.StructureError:
 					RemoveLastIssuance();
 					returnValue = SaveBenefitFamilyChanges() ? BenefitValidationResult.Rollback : BenefitValidationResult.RollbackFailFurther;
 					break;
-				case IssuanceToValidate.IssueValidationResults.OkToSaveSentandFutureIssuanceInd:
+				case IssuanceToValidate.IssueValidationResults.FlagError:
 					SetFlags();
 					returnValue = SaveBenefitFamilyChanges() ? BenefitValidationResult.NoChange : BenefitValidationResult.FailureNotHandled;
 					break;
 			}
 
-			if (valid == IssuanceToValidate.IssueValidationResults.OkToSave)
+			if (valid == IssuanceToValidate.IssueValidationResults.BenefitError)
 			{
 				if (SysParams.IsDeliveryModeOnline && !InDisconnectedMode)
 				{
@@ -446,7 +446,7 @@ namespace TALMEBEX.EBTServices
 
 		private BenefitValidationResult ValidateAdjustments()
 		{
-			var valid = AdjustmentToValidate.AdjustValidationResults.NotFound;
+			var valid = AdjustmentToValidate.AdjustValidationResults.Valid;
 			AdjustmentToValidate whichOne = null;
 			var returnValue = BenefitValidationResult.NothingToValidate;
 			RestartValidation();
@@ -466,19 +466,19 @@ namespace TALMEBEX.EBTServices
 			valid = CheckAdjustments(out whichOne);
 			switch (valid)
 			{
-				case AdjustmentToValidate.AdjustValidationResults.Ignore:
+				case AdjustmentToValidate.AdjustValidationResults.StructureError:
 					RemoveAdjustment(whichOne);
 					returnValue = SaveBenefitFamilyChanges() ? BenefitValidationResult.Rollback : BenefitValidationResult.RollbackFailFurther;
 					break;
-				case AdjustmentToValidate.AdjustValidationResults.ReadCard:
+				case AdjustmentToValidate.AdjustValidationResults.FlagError:
 					SetAdjustFlags(whichOne);
-					// ReadCard marks the adjustment as sent but still reports Rollback or
+					// FlagError marks the adjustment as sent but still reports Rollback or
 					// RollbackFailFurther.
 					returnValue = SaveBenefitFamilyChanges() ? BenefitValidationResult.Rollback : BenefitValidationResult.RollbackFailFurther;
 					break;
 			}
 
-			if (valid == AdjustmentToValidate.AdjustValidationResults.OkToSave)
+			if (valid == AdjustmentToValidate.AdjustValidationResults.BenefitError)
 			{
 				if (SysParams.IsDeliveryModeOnline && !InDisconnectedMode)
 				{
@@ -488,7 +488,7 @@ namespace TALMEBEX.EBTServices
 					switch (status)
 					{
 						case 1000: // no change needed
-							// whichOne is never null here, because OkToSave is only returned
+							// whichOne is never null here, because BenefitError is only returned
 							// together with the adjustment that produced it.
 							SetAdjustFlags(whichOne);
 							if (SaveBenefitFamilyChanges())
@@ -586,30 +586,30 @@ namespace TALMEBEX.EBTServices
 		}
 
 		/// <summary>
-		/// Combines results by precedence: Ignore outranks OkToSave, which outranks
-		/// OkToSaveSentandFutureIssuanceInd, which outranks NotFound. For example, results OkToSave
-		/// then Ignore give Ignore.
+		/// Combines results by precedence: StructureError outranks BenefitError, which outranks
+		/// FlagError, which outranks Valid. For example, results BenefitError then StructureError
+		/// give StructureError.
 		/// </summary>
 		private IssuanceToValidate.IssueValidationResults CheckLastIssuance()
 		{
-			IssuanceToValidate.IssueValidationResults returnValue = IssuanceToValidate.IssueValidationResults.NotFound;
+			IssuanceToValidate.IssueValidationResults returnValue = IssuanceToValidate.IssueValidationResults.Valid;
 			foreach (var issue in IssuancesToValidate)
 			{
 				switch (issue.ValidateIssuance)
 				{
-					case IssuanceToValidate.IssueValidationResults.Ignore:
-						returnValue = IssuanceToValidate.IssueValidationResults.Ignore;
+					case IssuanceToValidate.IssueValidationResults.StructureError:
+						returnValue = IssuanceToValidate.IssueValidationResults.StructureError;
 						break;
-					case IssuanceToValidate.IssueValidationResults.OkToSave:
-						if (returnValue != IssuanceToValidate.IssueValidationResults.Ignore)
+					case IssuanceToValidate.IssueValidationResults.BenefitError:
+						if (returnValue != IssuanceToValidate.IssueValidationResults.StructureError)
 						{
-							returnValue = IssuanceToValidate.IssueValidationResults.OkToSave;
+							returnValue = IssuanceToValidate.IssueValidationResults.BenefitError;
 						}
 						break;
-					case IssuanceToValidate.IssueValidationResults.OkToSaveSentandFutureIssuanceInd:
-						if (returnValue == IssuanceToValidate.IssueValidationResults.NotFound)
+					case IssuanceToValidate.IssueValidationResults.FlagError:
+						if (returnValue == IssuanceToValidate.IssueValidationResults.Valid)
 						{
-							returnValue = IssuanceToValidate.IssueValidationResults.OkToSaveSentandFutureIssuanceInd;
+							returnValue = IssuanceToValidate.IssueValidationResults.FlagError;
 						}
 						break;
 				}
@@ -618,33 +618,32 @@ namespace TALMEBEX.EBTServices
 		}
 
 		/// <summary>
-		/// Uses the same precedence as CheckLastIssuance, with ReadCard in place of the
-		/// sent-and-future result. Unlike that method, it returns the first decisive adjustment
-		/// through whichOne instead of scanning them all.
+		/// Uses the same precedence as CheckLastIssuance. Unlike that method, it returns the first
+		/// decisive adjustment through whichOne instead of scanning them all.
 		/// </summary>
 		private AdjustmentToValidate.AdjustValidationResults CheckAdjustments(out AdjustmentToValidate whichOne)
 		{
-			AdjustmentToValidate.AdjustValidationResults returnValue = AdjustmentToValidate.AdjustValidationResults.NotFound;
+			AdjustmentToValidate.AdjustValidationResults returnValue = AdjustmentToValidate.AdjustValidationResults.Valid;
 			whichOne = null;
 			foreach (var adjust in AdjustmentsToValidate)
 			{
 				switch (adjust.ValidateAdjustment)
 				{
-					case AdjustmentToValidate.AdjustValidationResults.Ignore:
-						returnValue = AdjustmentToValidate.AdjustValidationResults.Ignore;
+					case AdjustmentToValidate.AdjustValidationResults.StructureError:
+						returnValue = AdjustmentToValidate.AdjustValidationResults.StructureError;
 						whichOne = adjust;
 						break;
-					case AdjustmentToValidate.AdjustValidationResults.OkToSave:
-						if (returnValue != AdjustmentToValidate.AdjustValidationResults.Ignore)
+					case AdjustmentToValidate.AdjustValidationResults.BenefitError:
+						if (returnValue != AdjustmentToValidate.AdjustValidationResults.StructureError)
 						{
-							returnValue = AdjustmentToValidate.AdjustValidationResults.OkToSave;
+							returnValue = AdjustmentToValidate.AdjustValidationResults.BenefitError;
 							whichOne = adjust;
 						}
 						break;
-					case AdjustmentToValidate.AdjustValidationResults.ReadCard:
-						if (returnValue == AdjustmentToValidate.AdjustValidationResults.NotFound)
+					case AdjustmentToValidate.AdjustValidationResults.FlagError:
+						if (returnValue == AdjustmentToValidate.AdjustValidationResults.Valid)
 						{
-							returnValue = AdjustmentToValidate.AdjustValidationResults.ReadCard;
+							returnValue = AdjustmentToValidate.AdjustValidationResults.FlagError;
 							whichOne = adjust;
 						}
 						break;

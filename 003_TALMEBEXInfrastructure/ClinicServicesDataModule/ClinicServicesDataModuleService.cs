@@ -211,8 +211,14 @@ namespace TALMEBEX.ClinicServicesDataModule
             {
                 List<cWICBusinessObject> records = new List<cWICBusinessObject>();
                 Directory.CreateDirectory(FamilyFolder);
+                // As the database does, issuance rows inserted by one save get the save's time as InsertDt.
+                DateTime insertDt = DateTime.Now;
                 foreach (cBenefitFamily family in _entity.cBenefitFamilyList)
                 {
+                    family.cIncomeFamilyList.SelectMany(income => income.cEBTCardList).SelectMany(card => card.cEBTIssuanceList)
+                        .Where(issue => issue.isNew).ToList().ForEach(issue => issue.InsertDt = insertDt);
+                    family.cFamilyMemberList.SelectMany(member => member.cParticipantList).SelectMany(part => part.cParticipantEBTIssuanceList)
+                        .Where(issue => issue.isNew).ToList().ForEach(issue => issue.InsertDt = insertDt);
                     FamilyXml.Write("cBenefitFamily", family, records).Save(FamilyPath(family.ID));
                 }
                 records.ForEach(record => record.isNew = false);

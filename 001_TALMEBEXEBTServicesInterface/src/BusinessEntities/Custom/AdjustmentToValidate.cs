@@ -95,11 +95,7 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Custom
             Valid,
             StructureError,
             BenefitError,
-            FlagError,
-            Ignore,
-            NotFound,
-            OkToSave,
-            ReadCard
+            FlagError
         }
 
         /// <summary>

@@ -31,11 +31,7 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Custom {
       Valid,
       StructureError,
       BenefitError,
-      FlagError,
-      Ignore,
-      NotFound,
-      OkToSave,
-      OkToSaveSentandFutureIssuanceInd
+      FlagError
     }
 
     #endregion
