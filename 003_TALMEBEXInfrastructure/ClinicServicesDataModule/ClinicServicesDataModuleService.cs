@@ -211,12 +211,16 @@ namespace TALMEBEX.ClinicServicesDataModule
             {
                 List<cWICBusinessObject> records = new List<cWICBusinessObject>();
                 Directory.CreateDirectory(FamilyFolder);
-                // As the database does, issuance rows inserted by one save get the save's time as InsertDt.
+                // As the database does, issuance rows inserted by one save get the save's time as InsertDt,
+                // and unique issuance rows without a number get the next one.
                 DateTime insertDt = DateTime.Now;
                 foreach (cBenefitFamily family in _entity.cBenefitFamilyList)
                 {
-                    family.cIncomeFamilyList.SelectMany(income => income.cEBTCardList).SelectMany(card => card.cEBTIssuanceList)
-                        .Where(issue => issue.isNew).ToList().ForEach(issue => issue.InsertDt = insertDt);
+                    List<cEBTIssuance> cardIssues = family.cIncomeFamilyList.SelectMany(income => income.cEBTCardList).SelectMany(card => card.cEBTIssuanceList).ToList();
+                    cardIssues.Where(issue => issue.isNew).ToList().ForEach(issue => issue.InsertDt = insertDt);
+                    List<cEBTUniqueIssuance> uniques = cardIssues.SelectMany(issue => issue.cEBTUniqueIssuanceList).ToList();
+                    long lastUniqueNr = uniques.Max(unique => unique.UniqueIssuanceNr) ?? 0;
+                    uniques.Where(unique => !(unique.UniqueIssuanceNr > 0)).ToList().ForEach(unique => unique.UniqueIssuanceNr = ++lastUniqueNr);
                     family.cFamilyMemberList.SelectMany(member => member.cParticipantList).SelectMany(part => part.cParticipantEBTIssuanceList)
                         .Where(issue => issue.isNew).ToList().ForEach(issue => issue.InsertDt = insertDt);
                     FamilyXml.Write("cBenefitFamily", family, records).Save(FamilyPath(family.ID));
