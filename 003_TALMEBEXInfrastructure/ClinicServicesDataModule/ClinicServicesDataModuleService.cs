@@ -213,6 +213,7 @@ namespace TALMEBEX.ClinicServicesDataModule
                 Directory.CreateDirectory(FamilyFolder);
                 foreach (cBenefitFamily family in _entity.cBenefitFamilyList)
                 {
+                    NumberUniqueIssuances(family);
                     FamilyXml.Write("cBenefitFamily", family, records).Save(FamilyPath(family.ID));
                 }
                 records.ForEach(record => record.isNew = false);
@@ -221,6 +222,18 @@ namespace TALMEBEX.ClinicServicesDataModule
             {
                 LastSaveServiceMessage = true;
                 _entity.cServiceMessages.Add(ex.Message);
+            }
+        }
+
+        /// <summary>Gives each unique issuance saved without a number (none or 0) the family's next one, as the store numbers new rows.</summary>
+        private static void NumberUniqueIssuances(cBenefitFamily family)
+        {
+            List<cEBTUniqueIssuance> uniques = family.cIncomeFamilyList.SelectMany(incomeFamily => incomeFamily.cEBTCardList)
+                .SelectMany(card => card.cEBTIssuanceList).SelectMany(issue => issue.cEBTUniqueIssuanceList).ToList();
+            long next = uniques.Max(unique => unique.UniqueIssuanceNr) ?? 0;
+            foreach (cEBTUniqueIssuance unique in uniques.Where(unique => (unique.UniqueIssuanceNr ?? 0) == 0))
+            {
+                unique.UniqueIssuanceNr = ++next;
             }
         }
 
