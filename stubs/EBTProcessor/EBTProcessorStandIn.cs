@@ -112,6 +112,7 @@ namespace TALMEBEX.Stubs.EBTProcessor
         {
             bool held = CardFile.Numbers().Select(CardFile.Load).Any(file => file.Online && file.IncomeFamilyId == e.First);
             e.Second = held ? 1000L : 1002L;
+            OnlineCardTransactionResult(this, new EventArgs<string>("S"));
         }
     }
 }
