@@ -65,8 +65,9 @@ namespace TALMEBEX.EBTServices.Tests
             CardFile card = CardFile.Load("6001000000000002");
             var period = Assert.Single(card.Periods);
             Assert.Equal(DateTime.Today.ToString("yyyy/MM/01"), period.StartDate);
-            Assert.Equal(new[] { "01001", "03000", "05000", "19000", "21001" }, period.ItemCode);
-            Assert.Equal(new[] { "400", "100", "300", "4700", "900" }, period.AvailableUnits);
+            // The direct-ship formula is sent to the family, not loaded on the card.
+            Assert.Equal(new[] { "01001", "03000", "05000", "19000" }, period.ItemCode);
+            Assert.Equal(new[] { "400", "100", "300", "4700" }, period.AvailableUnits);
         }
 
         [Fact]
@@ -83,7 +84,7 @@ namespace TALMEBEX.EBTServices.Tests
             CardFile account = CardFile.Load("7001");
             Assert.Equal("6001000000000002", account.CardNumber);
             var period = Assert.Single(account.Periods);
-            Assert.Equal(new[] { "4.00", "1.00", "3.00", "47.00", "9.00" }, period.AvailableUnits);
+            Assert.Equal(new[] { "4.00", "1.00", "3.00", "47.00" }, period.AvailableUnits);
             Assert.Equal(new[] { number }, period.AllUniqueBenefitIDs);
         }
 
