@@ -168,10 +168,12 @@ namespace TALMEBEX.Shell
         private static void AddNewIssuances(WorkItem root)
         {
             IFoodBenefitsEBTService benefits = root.Services.Get<IFoodBenefitsEBTService>(true);
+            IDistributionPurchaseEBTService distribution = root.Services.Get<IDistributionPurchaseEBTService>(true);
             benefits.InitializeIssuances();
+            distribution.ClearNewAndDeletedIssuances();
             foreach (cParticipant part in benefits.CurrentBenefitFamily.CurrentParticipants)
                 foreach (cParticipantEBTIssuance issuance in part.cParticipantEBTIssuanceList.Where(i => i.isNew))
-                    root.Services.Get<IDistributionPurchaseEBTService>(true).AddToNewIssuances(issuance);
+                    distribution.AddToNewIssuances(issuance);
         }
 
         private static void PrintItems(Dictionary<IssuanceDates, ClientList<IssuanceItem>> items, TextWriter output)
