@@ -28,10 +28,10 @@ namespace TALMEBEX.Infrastructure.Interface.BusinessEntities
         }
     }
 
-    /// <summary>Base of the business entities: isNew marks a record not yet saved.</summary>
+    /// <summary>Base of the business entities: isNew marks a record not yet saved (a loaded one is set false).</summary>
     public class cWICBusinessObject
     {
-        public bool isNew { get; set; }
+        public bool isNew { get; set; } = true;
     }
 
     public class cUserApplicationSettings

@@ -151,11 +151,6 @@ namespace TALMEBEX.ClinicServicesDataModule.Interface.BusinessEntities
     /// <summary>One write of benefits to a card: the issued foods and the unique issuance numbers of their periods.</summary>
     public class cEBTIssuance : cWICBusinessObject
     {
-        public cEBTIssuance()
-        {
-            isNew = true;
-        }
-
         public Guid ID { get; set; }
         public Guid EBTC_ID { get; set; }
         public string EBTIssueTypeCd { get; set; }
@@ -240,11 +235,6 @@ namespace TALMEBEX.ClinicServicesDataModule.Interface.BusinessEntities
     /// <summary>A change of the benefits on a card outside an issuance (TransTypeCd B2I, MAN, CRDB...).</summary>
     public class cEBTAdjustmentTransaction : cWICBusinessObject
     {
-        public cEBTAdjustmentTransaction()
-        {
-            isNew = true;
-        }
-
         public Guid ID { get; set; }
         public Guid EBTC_ID { get; set; }
         public string ManAdjReason { get; set; }
@@ -296,11 +286,6 @@ namespace TALMEBEX.ClinicServicesDataModule.Interface.BusinessEntities
     /// <summary>Food of an income family bought or kept back and not yet distributed (direct ship, formula).</summary>
     public class cEBTUndistributedFood : cWICBusinessObject
     {
-        public cEBTUndistributedFood()
-        {
-            isNew = true;
-        }
-
         public Guid ID { get; set; }
         public Guid IncF_ID { get; set; }
         public Guid PCon_ID { get; set; }

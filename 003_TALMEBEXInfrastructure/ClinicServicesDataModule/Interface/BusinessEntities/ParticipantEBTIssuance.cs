@@ -11,11 +11,6 @@ namespace TALMEBEX.ClinicServicesDataModule.Interface.BusinessEntities
     /// </summary>
     public class cParticipantEBTIssuance : cWICBusinessObject
     {
-        public cParticipantEBTIssuance()
-        {
-            isNew = true;
-        }
-
         public Guid ID { get; set; }
         public Guid Part_ID { get; set; }
         public Guid PRx_ID { get; set; }
