@@ -33,6 +33,13 @@ namespace TALMEBEX.Stubs.EBTProcessor
             get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["EBTCardFolder"] ?? "Cards"); }
         }
 
+        /// <summary>The periods of that card or account number; none when it has no file.</summary>
+        public static List<BenefitsData> PeriodsOf(string number)
+        {
+            CardFile file = Load(number);
+            return file == null ? new List<BenefitsData>() : file.Periods;
+        }
+
         /// <summary>The file of that card or account number, or null when there is none.</summary>
         public static CardFile Load(string number)
         {

@@ -34,12 +34,6 @@ namespace TALMEBEX.Stubs.EBTProcessor
             return cardNr != ConfigurationManager.AppSettings["CardNotInReader"];
         }
 
-        private static List<BenefitsData> Periods(string number)
-        {
-            CardFile file = CardFile.Load(number);
-            return file == null ? new List<BenefitsData>() : file.Periods;
-        }
-
         [EventSubscription(Topics.GetCardStatus)]
         public void GetCardStatus(object sender, EventArgs<string> e)
         {
@@ -52,7 +46,7 @@ namespace TALMEBEX.Stubs.EBTProcessor
             bool inReader = InReader(e.First);
             if (inReader)
             {
-                CardReadBenefitList(this, new EventArgs<List<BenefitsData>>(Periods(e.First)));
+                CardReadBenefitList(this, new EventArgs<List<BenefitsData>>(CardFile.PeriodsOf(e.First)));
             }
             CardReaderTransactionSuccess(this, new EventArgs<bool>(inReader));
         }
@@ -76,7 +70,7 @@ namespace TALMEBEX.Stubs.EBTProcessor
         [EventSubscription(ReadBenefitsTopic)]
         public void ReadBenefits(object sender, EventArgs<long, cIncomeFamily, string, bool> e)
         {
-            CardReadBenefitList(this, new EventArgs<List<BenefitsData>>(Periods(e.First.ToString())));
+            CardReadBenefitList(this, new EventArgs<List<BenefitsData>>(CardFile.PeriodsOf(e.First.ToString())));
             OnlineCardTransactionResult(this, new EventArgs<string>("S"));
         }
 

@@ -18,11 +18,6 @@ namespace TALMEBEX.EDISDataDefinitions
             return DateTime.ParseExact(benefitDate, "yyyy/MM/dd", CultureInfo.InvariantCulture);
         }
 
-        public static List<BenefitsData> Periods(CardFile file)
-        {
-            return file == null ? new List<BenefitsData>() : file.Periods;
-        }
-
         /// <summary>The file's transactions; a food id is the item code read as a number ("05012" is 5012).</summary>
         public static List<EbtCardHistoryTransaction> Transactions(string number)
         {
@@ -48,7 +43,7 @@ namespace TALMEBEX.EDISDataDefinitions
             {
                 ID = long.Parse(number),
                 EBTAdjustments = new List<EbtAdjustment>(),
-                EBTIssuanceList = CardHistory.Periods(file).Select(period => new EbtIssuance
+                EBTIssuanceList = (file?.Periods ?? new List<BenefitsData>()).Select(period => new EbtIssuance
                 {
                     EbtCardNumber = ebtCardNumber,
                     DELIVERY_FULFIL_LOCATION_NAME = period.IssuingSiteID,
@@ -73,7 +68,7 @@ namespace TALMEBEX.EDISDataDefinitions
         /// <summary>One issuance ("ISSU") per period on the participant's account, with its first and last use dates.</summary>
         public List<cParticipantEBTIssuance> loadIssuDates(cParticipant participant)
         {
-            return CardHistory.Periods(CardFile.Load(CardFile.NumberOf(participant.EBTAccountNumber))).Select(period => new cParticipantEBTIssuance
+            return CardFile.PeriodsOf(CardFile.NumberOf(participant.EBTAccountNumber)).Select(period => new cParticipantEBTIssuance
             {
                 Part_ID = participant.ID,
                 EBTIssueTypeCd = "ISSU",
