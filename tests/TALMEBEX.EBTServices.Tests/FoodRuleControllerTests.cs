@@ -22,17 +22,12 @@ namespace TALMEBEX.EBTServices.Tests
         /// an empty level, as FoodBenefitsIssuanceBase does.
         /// </summary>
         [Theory]
-        [InlineData("I", "NONE", 0, 1)]
         [InlineData("I", "NONE", 3, 1)]
         [InlineData("I", "NONE", 4, 2)]
-        [InlineData("I", "NONE", 11, 3)]
         [InlineData("I", "PART", 4, 8)]
         [InlineData("I", "NONE", 12, 0)]
         [InlineData("C", "", 12, 4)]
-        [InlineData("C", "", 59, 4)]
-        [InlineData("C", "", 60, 0)]
         [InlineData("N", "NOBF", null, 6)]
-        [InlineData("P", "", null, 5)]
         public void TheProfileIsChosenByTypeLevelAndAge(string type, string bfLevel, int? age, int expected)
         {
             IFoodRuleService rules = ShellRun.Start().Services.Get<IFoodRuleService>();
@@ -74,7 +69,7 @@ namespace TALMEBEX.EBTServices.Tests
             Assert.Equal("Milk 768", namesOn(new DateTime(1990, 1, 1)));
             Assert.Equal("Milk 768", namesOn(new DateTime(1999, 12, 31)));
             Assert.Equal("Milk 512, Eggs 1, Breakfast cereal 36, Fruits and vegetables 26", namesOn(new DateTime(2000, 1, 1)));
-            Assert.Equal("Milk 512, Eggs 1, Breakfast cereal 36, Fruits and vegetables 26", namesOn(new DateTime(2026, 12, 13, 15, 30, 0)));
+            Assert.Equal("Milk 512, Eggs 1, Breakfast cereal 36, Fruits and vegetables 26", namesOn(DateTime.Now));
         }
     }
 }

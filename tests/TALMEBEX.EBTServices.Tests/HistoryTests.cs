@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using Microsoft.Practices.CompositeUI;
 using TALMEBEX.ClinicServicesDataModule.Interface.BusinessEntities;
+using TALMEBEX.EBTServices.Interface.BusinessEntities.Custom;
 using TALMEBEX.EBTServices.Interface.Services;
 using TALMEBEX.EDISDataDefinitions;
 using TALMEBEX.Shell;
@@ -25,7 +26,9 @@ namespace TALMEBEX.EBTServices.Tests
             var issued = Assert.Single(history.IssuedItemsList);
             Assert.Equal(new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1), issued.IssuanceStartDate);
             Assert.Contains(issued.EBTIssuedFoods, food => food.MdmFoodId == 1001 && food.UnitsIssued == 4);
-            Assert.Single(history.PurchaseItemsList);
+            IssuanceDates dates = Assert.Single(history.IssuanceDatesList);
+            Assert.Equal(issued.IssuanceStartDate, dates.Date);
+            Assert.False(dates.IsReissued);
         }
 
         [Fact]

@@ -64,8 +64,12 @@ namespace TALMEBEX.EBTServices.Tests
             Assert.Equal("10208", alert.Number);
         }
 
+        /// <summary>
+        /// A certification that ends on the period's first day leaves no days past it, whatever the
+        /// day of the issue: the 1/3 package comes, not the 2/3 one.
+        /// </summary>
         [Fact]
-        public void WithProrationAllowedAPeriodIssuedMidCycleGetsThePackagesProratedFoods()
+        public void WithProrationAllowedACertificationEndingOnThePeriodsFirstDayGetsTheOneThirdPackage()
         {
             string parameters = Path.Combine(ShellRun.Folder, "Data", "SystemParameters.xml");
             string text = File.ReadAllText(parameters);
@@ -74,17 +78,20 @@ namespace TALMEBEX.EBTServices.Tests
             {
                 IFoodBenefitsEBTService benefits = ShellRun.Start().Services.Get<IFoodBenefitsEBTService>();
                 cParticipant mother = benefits.CurrentBenefitFamily.CurrentParticipants[0];
+                mother.cCertificationList[0].CertificationEndDtToUse = PeriodStart;
                 cParticipantRX package = mother.cParticipantRXList[0];
-                package.SRx1_ID = package.SRX2_ID = Guid.NewGuid();
+                package.SRx1_ID = Guid.NewGuid();
+                package.SRX2_ID = Guid.NewGuid();
+                package.cFIFoodItemList.Add(new cFIFoodItem { SRX_ID = package.SRx1_ID, FISeqNr = 1, ContainerID = new Guid("00000000-0000-0000-0004-000000001001"), ItemQt = 1, OddEvenCd = "BOTH" });
                 package.cFIFoodItemList.Add(new cFIFoodItem { SRX_ID = package.SRX2_ID, FISeqNr = 1, ContainerID = new Guid("00000000-0000-0000-0004-000000001001"), ItemQt = 2, OddEvenCd = "BOTH" });
 
                 benefits.InitializeIssuances();
 
                 cParticipantEBTIssuance issuance = NewIssuance(mother);
                 Assert.Equal(PeriodStart, issuance.FirstUseDtDate);
-                Assert.Equal(2, Quantity(issuance, "00000000-0000-0000-0004-000000001001"));
+                Assert.Equal(1, Quantity(issuance, "00000000-0000-0000-0004-000000001001"));
                 Assert.Single(issuance.cParticipantEBTIssueFoodList);
-                Assert.Contains(issuance.ProrationCd, new[] { "1", "2" });
+                Assert.Equal("1", issuance.ProrationCd);
             }
             finally
             {

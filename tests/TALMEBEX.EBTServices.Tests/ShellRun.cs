@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Text.RegularExpressions;
 using Microsoft.Practices.CompositeUI;
 using TALMEBEX.Shell;
 using Xunit;
@@ -27,7 +29,9 @@ namespace TALMEBEX.EBTServices.Tests
             if (Directory.Exists(cards))
                 Directory.Delete(cards, true);
             Directory.CreateDirectory(Path.Combine(Folder, "TestFamilies"));
-            File.Copy(Path.Combine(Folder, "SampleFamily", family + ".xml"), Path.Combine(Folder, "TestFamilies", family + ".xml"), true);
+            int months = (DateTime.Today.Year - 2026) * 12 + DateTime.Today.Month - 12;
+            File.WriteAllText(Path.Combine(Folder, "TestFamilies", family + ".xml"), Regex.Replace(File.ReadAllText(Path.Combine(Folder, "SampleFamily", family + ".xml")), @"\d{4}-\d\d-\d\d",
+                date => DateTime.ParseExact(date.Value, "yyyy-MM-dd", CultureInfo.InvariantCulture).AddMonths(months).ToString("yyyy-MM-dd")));
             string parameters = Path.Combine(Folder, "Data", "SystemParameters.xml");
             string text = File.ReadAllText(parameters);
             File.WriteAllText(parameters, online ? text.Replace(">Smart Card<", ">Online<") : text.Replace(">Online<", ">Smart Card<"));
