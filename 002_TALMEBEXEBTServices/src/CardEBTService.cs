@@ -412,11 +412,12 @@ namespace TALMEBEX.EBTServices
         /// Builds the card contents expected after a successful write, without reading the card
         /// again. It starts from the last read, drops every period that was voided, then replaces
         /// or appends each written period matched by start date. The result is ordered newest
-        /// first. If nothing was read before, it returns an empty list.
+        /// first. If nothing was read before, it starts from an empty card.
         /// </summary>
         private ClientList<BenefitsData> GetLatestBenefits(ClientList<BenefitsData> writeBenefits, ClientList<BenefitsData> voidBenefits)
         {
             ClientList<BenefitsData> result = new ClientList<BenefitsData>();
+            this._lastReadBenefits = this._lastReadBenefits ?? new ClientList<BenefitsData>();
 
             if (this._lastReadBenefits != null)
             {
@@ -1147,11 +1148,11 @@ namespace TALMEBEX.EBTServices
             if (base.SysParams.IsDeliveryModeOffline && !forTransfer)
             {
                 // HasCardBeenRead may have marked the card as unread and left an empty cache, so
-                // the card is read for real before merging.
+                // the card is read for real before merging; a failed read stops the write.
                 if (this._didNotReadCard)
                 {
                     this._itemsOnCard = null;
-                    this.ReadItemsOnCard();
+                    if (!this.ForceReadItemsOnCard()) throw new CardServiceReadCardException();
                     this._didNotReadCard = false;
                 }
 
@@ -1217,8 +1218,8 @@ namespace TALMEBEX.EBTServices
             {
                 DateTime currentStart = base.CurrentPeriodIssuanceDate;
                 // Distinct stops an adjustment with several matching foods from being summed more
-                // than once. The summing below still includes every food of the adjustment, not
-                // only those in the current period.
+                // than once. The summing below counts only the adjustment's foods of the current
+                // period.
                 List<cEBTAdjustmentTransaction> correct = base.CurrentIncomeFamily.cEBTCardList.Cast<cEBTCard>()
                     .Where(card => card.IsAHotCard || card.IsAnActiveCard)
                     .SelectMany(card => card.cEBTAdjustmentTransactionList.Cast<cEBTAdjustmentTransaction>(), (card, adjust) => new { card, adjust })
@@ -1234,7 +1235,7 @@ namespace TALMEBEX.EBTServices
                 {
                     foreach (cEBTAdjustmentFood food in adjust.cEBTAdjustmentFoodList)
                     {
-                        if (food.PCon_ID != null && food.Quantity != null)
+                        if (food.PCon_ID != null && food.Quantity != null && food.FirstUseDtAsSaved.HasValue && food.FirstUseDtAsSaved.Value.Date == currentStart.Date)
                         {
                             Guid prodId = food.PCon_ID.Value;
                             decimal qty = food.Quantity.Value;
@@ -1378,11 +1379,10 @@ namespace TALMEBEX.EBTServices
                         if (tempTest > 99)
                         {
                             // After tempTest++ the value can only be 100 here, so this wraps it to
-                            // 0. ToString() then gives "0", and the result is "990" rather than
-                            // "9900".
+                            // 0, and the result is "9900".
                             tempTest -= 100;
                         }
-                        newIssuanceSiteId = "99" + tempTest.ToString();
+                        newIssuanceSiteId = "99" + tempTest.ToString("00");
                     }
                     // This runs when the current id does not match the "99" rotation pattern.
                     // Example: "123" becomes "991" + "00000123".

@@ -276,13 +276,13 @@ namespace TALMEBEX.EBTServices
                         // FoodRuleDetail builds up the quantity across all food quantities, so one
                         // detail's running total is shared by every item that maps to it.
                         var multiplierForValidation = fc.MultiplierForValidation;
-                        // Need to round the share size 2 digits (7 lbs vs. 7.04%) since rounding is done in the issue in Excel.
-                        detail.Quantity = Math.Round(detail.Quantity, 2);
                         // The container quantity is turned into category units through the
                         // validation multiplier. For example, 2 containers at 3.5 give 7 units,
                         // checked against MaxUnits.
                         var amount = foodQty.ItemQuantityDecimal*multiplierForValidation;
                         detail.Quantity = detail.Quantity + amount;
+                        // Need to round the share size 2 digits (7 lbs vs. 7.04%) since rounding is done in the issue in Excel.
+                        detail.Quantity = Math.Round(detail.Quantity, 2);
 
                         // Every item that pushes the total over MaxUnits is flagged, not only the
                         // first one.
@@ -472,7 +472,7 @@ namespace TALMEBEX.EBTServices
                 {
                     thisIssue = (from issue in part.cParticipantEBTIssuanceList.Cast<cParticipantEBTIssuance>()
                                  where issue.FirstUseDtAsSaved.HasValue && issue.FirstUseDtAsSaved.Value.Date == currFirstDate.Date
-                                 orderby issue.CreateDt.Value descending
+                                 orderby issue.CreateDt descending
                                  select issue).FirstOrDefault();
 
                     // A date whose newest issuance is already a REMO has already been withdrawn,

@@ -179,8 +179,8 @@ namespace TALMEBEX.EBTServices
                                                    && adjust.TransactionDt >= lastIssue.IssueDt
                                                 from food in adjust.cEBTAdjustmentFoodList.Cast<cEBTAdjustmentFood>()
                                                 where food.FirstUseDtAsSaved.HasValue && food.LastUseDtAsSaved.HasValue
-                                                   && food.FirstUseDtAsSaved.Value.Date == periodDates.FirstDate
-                                                   && food.LastUseDtAsSaved.Value.Date == periodDates.LastDate
+                                                   && food.FirstUseDtAsSaved.Value.Date == periodDates.FirstDate.Date
+                                                   && food.LastUseDtAsSaved.Value.Date == periodDates.LastDate.Date
                                                 orderby adjust.TransactionDt
                                                 select food).ToList();
         // Manual adjustments are applied in transaction-date order on top of the issued food, so

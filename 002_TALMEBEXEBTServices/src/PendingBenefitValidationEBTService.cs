@@ -328,16 +328,15 @@ namespace TALMEBEX.EBTServices
 			IssuanceToValidate.IssueValidationResults valid = IssuanceToValidate.IssueValidationResults.Valid;
 			BenefitValidationResult returnValue = BenefitValidationResult.NothingToValidate;
 			RestartValidation();
-			// A failed card read sets _lastValidationResult directly but returns
-			// NothingToValidate. Validate then overwrites the field with its own combination of
-			// results, so this assignment does not survive.
+			// A failed card read sets _lastValidationResult directly and returns the same
+			// OfflineFailureNotHandled, which Validate then reports.
 			if (SysParams.IsDeliveryModeOnline && RequiresCardReadForIssuance)
 			{
 				if (!CardService.ReadItemsOnCard())
 				{
 					_lastValidationResult = BenefitValidationResult.OfflineFailureNotHandled;
 					RestartValidation();
-					return returnValue;
+					return BenefitValidationResult.OfflineFailureNotHandled;
 				}
 			}
 

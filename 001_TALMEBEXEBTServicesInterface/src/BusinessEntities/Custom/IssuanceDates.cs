@@ -68,9 +68,8 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Custom
 
         public override int GetHashCode()
         {
-            // Hashes the full DateTime values, so dates equal by day but with different times can
-            // hash differently.
-            return (unchecked(17 * 23) + FirstDate.GetHashCode()) * 23 + LastDate.GetHashCode();
+            // Hashes the date parts only, as Equals compares them.
+            return (unchecked(17 * 23) + FirstDate.Date.GetHashCode()) * 23 + LastDate.Date.GetHashCode();
         }
 
         public override string ToString()

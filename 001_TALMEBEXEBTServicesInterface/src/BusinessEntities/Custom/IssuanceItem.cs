@@ -7,9 +7,9 @@ using TALMEBEX.EDISDataDefinitions;
 namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Custom
 {
     /// <summary>
-    /// Equality and ordering use different keys: Equals matches on ContainerID alone, GetHashCode
-    /// mixes Category, SubCategory and PeriodDates, and Compare orders by Category then
-    /// SubCategory. Keep this in mind before using items as dictionary keys or in sorted sets.
+    /// Equality and ordering use different keys: Equals and GetHashCode use ContainerID alone,
+    /// and Compare orders by Category then SubCategory. Keep this in mind before using items in
+    /// sorted sets.
     /// </summary>
     [Serializable]
     public class IssuanceItem : IEqualityComparer<IssuanceItem>, IComparer<IssuanceItem>
@@ -316,9 +316,7 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Custom
             // checked builds.
             unchecked
             {
-                hash = hash * 27 + this.Category.GetHashCode();
-                hash = hash * 27 + this.SubCategory.GetHashCode();
-                hash = hash * 27 + this.PeriodDates.GetHashCode();
+                hash = hash * 27 + this.ContainerID.GetHashCode();
             }
             return hash;
         }

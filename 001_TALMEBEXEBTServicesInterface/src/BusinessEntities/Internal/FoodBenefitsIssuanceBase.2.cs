@@ -38,10 +38,10 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal
                     retVal = tempIncomeFamily.CurrentIncomeDeterm;
                     if (retVal != null)
                     {
-                        // The determination is dropped while recorded date plus IncomeMaxDays is
-                        // still after today. Example: recorded on the 1st with 30 max days, it
-                        // stays null until the 31st.
-                        if (retVal.RecordedDtToUse.Date.AddDays(SysParams.IncomeMaxDays) > DateTime.Now.Date)
+                        // The determination is dropped once recorded date plus IncomeMaxDays is
+                        // before today. Example: recorded on the 1st with 30 max days, it is
+                        // null from the 32nd.
+                        if (retVal.RecordedDtToUse.Date.AddDays(SysParams.IncomeMaxDays) < DateTime.Now.Date)
                         {
                             retVal = null;
                         }

@@ -16,7 +16,7 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal {
             // issuance date, a transfer period starts on that date, and the transfer time is not
             // up. Otherwise every card in the family is searched.
             var cards = (CurrentActiveCard != null && firstDate.Date == this.CurrentPeriodIssuanceDate.Date
-                    && GetAllTransferDates(null).Exists(id => id.FirstDate.Date == firstDate)
+                    && GetAllTransferDates(null).Exists(id => id.FirstDate.Date == firstDate.Date)
                     && !TransferTimeUp(firstDate))
                             ? new List<cEBTCard> { CurrentActiveCard }
                             : CurrentIncomeFamily.cEBTCardList.Cast<cEBTCard>().ToList();
@@ -31,7 +31,7 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal {
 				 where food.FirstUseDtAsSaved !=null && food.LastUseDtAsSaved != null
 				 where food.FirstUseDtAsSaved.Value.Date == firstDate.Date
 				 select  ItemFromAdjustmentFood(food))
-					.ToList();
+					.Where(item => item != null).ToList();
 		}
 
         protected void UpdateABCCBCItemsToItems(DateTime firstDate, List<IssuanceItem> itemsForDate, bool checkAllCorrections = false) {

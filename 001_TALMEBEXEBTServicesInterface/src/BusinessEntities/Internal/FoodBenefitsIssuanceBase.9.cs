@@ -20,8 +20,9 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal
                 // default date.
                 DateTimeOffset lastIssueDate = (from issue in cardToUse.cEBTIssuanceList.Cast<cEBTIssuance>() where ignoreTransfer ? issue.EBTIssueTypeCd != "TRAN" : true from unique in issue.cEBTUniqueIssuanceList.Cast<cEBTUniqueIssuance>() where unique.FirstUseDtAsSaved.Date == firstDate.Date select issue).OrderByDescending(e => e.IssueDtAsSaved).Select(e => e.IssueDtAsSaved).FirstOrDefault();
 
-                // Every issuance sharing lastIssueDate contributes, not just one.
-                foreach (cEBTIssuedFood food in (from issue in cardToUse.cEBTIssuanceList.Cast<cEBTIssuance>() where issue.IssueDtAsSaved == lastIssueDate from food in issue.cEBTIssuedFoodList.Cast<cEBTIssuedFood>() where food.FirstUseDtAsSaved.Date == firstDate.Date select food).ToList())
+                // Every issuance sharing lastIssueDate contributes, not just one; transfers too
+                // unless ignoreTransfer is set.
+                foreach (cEBTIssuedFood food in (from issue in cardToUse.cEBTIssuanceList.Cast<cEBTIssuance>() where issue.IssueDtAsSaved == lastIssueDate where ignoreTransfer ? issue.EBTIssueTypeCd != "TRAN" : true from food in issue.cEBTIssuedFoodList.Cast<cEBTIssuedFood>() where food.FirstUseDtAsSaved.Date == firstDate.Date select food).ToList())
                 {
                     cEBTIssuedFood existingFood = foodToTransfer.Find(eif => eif.PCon_ID == food.PCon_ID && eif.FirstUseDtAsSaved.Date == firstDate.Date);
                     // Matching PCon_ID adds quantities; new items are cloned so the card's own

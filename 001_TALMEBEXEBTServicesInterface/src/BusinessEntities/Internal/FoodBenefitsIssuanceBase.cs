@@ -684,10 +684,9 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal
                     GetIssuanceDates(ref startDate, out date, false);
 
                     // Provisional periods are counted in months from the certification start date.
-                    // If no proof is missing, or no snapshot is found, cnt stays -1, so
-                    // startDate.AddMonths(-1) is before any period on or after the start and every
-                    // such period is blocked.
-                    if (testFdtu >= startDate.AddMonths(cnt))
+                    // If no proof is missing, or no snapshot is found, cnt stays -1 and no period
+                    // is blocked here.
+                    if (cnt != -1 && testFdtu >= startDate.AddMonths(cnt))
                     {
                         if (checkForAlerts)
                         {
