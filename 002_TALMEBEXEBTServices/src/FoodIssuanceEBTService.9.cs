@@ -39,25 +39,24 @@ namespace TALMEBEX.EBTServices
                 .Select(issue => issue.FirstUseDtAsSaved.Value.Date)
                 .Distinct()
                 .ToList();
-            // This keeps REIS/RELO dates that are also in issueDates. Since issueDates was built
-            // to exclude every reissue date, the overlap is empty here.
+            // This keeps REIS/RELO dates that are not in issueDates. Since issueDates was built
+            // to exclude every reissue date, this is every reissue date.
             List<DateTime> remReissueDates = issuances
-                .Where(issue => (issue.EBTIssueTypeCd == "REIS" || issue.EBTIssueTypeCd == "RELO") && issue.FirstUseDtAsSaved.HasValue && issueDates.Contains(issue.FirstUseDtAsSaved.Value.Date))
+                .Where(issue => (issue.EBTIssueTypeCd == "REIS" || issue.EBTIssueTypeCd == "RELO") && issue.FirstUseDtAsSaved.HasValue && !issueDates.Contains(issue.FirstUseDtAsSaved.Value.Date))
                 .Select(issue => issue.FirstUseDtAsSaved.Value.Date)
                 .Distinct()
                 .ToList();
 
-            // IsReissued is true for a date in remReissueDates, or for a date in neither
-            // issueDates nor reissueDates. With REIS on the 3rd and ISSU on the 5th, the 3rd is
-            // false and the 5th is false. A date whose only records carry another type code is
-            // true.
+            // IsReissued is true for a date in remReissueDates. With REIS on the 3rd and ISSU on
+            // the 5th, the 3rd is true and the 5th is false. A date whose only records carry
+            // another type code is false.
             List<IssuanceDates> allDates = issuances
                 .Where(issue => issue.FirstUseDtAsSaved != null)
                 .Select(issue => issue.FirstUseDtAsSaved.Value.Date)
                 .Distinct().Select(dt => new IssuanceDates()
                 {
                     Date = dt,
-                    IsReissued = remReissueDates.Contains(dt) || (!issueDates.Contains(dt) && !reissueDates.Contains(dt))
+                    IsReissued = remReissueDates.Contains(dt)
                 }).ToList();
 
             return allDates;
@@ -196,15 +195,14 @@ namespace TALMEBEX.EBTServices
                     // This local shadows the dictionary key parameter, so both branches of the
                     // conditional below pass the same TransactionUniqueId.
                     string key = val.TransactionUniqueId;
-                    // First throws when no issued item has a TransactionStartDate before the
-                    // transaction, and also when cardHistory holds no zero-balance row. The
-                    // day-of-year test compares only the day within the year, so the same day in
-                    // another year also matches.
+                    // The purchase belongs to the latest issued item that started before it, and to
+                    // none when no issued item did. The zero-balance test compares whole dates, and
+                    // a history with no zero-balance row takes the purchase's own id.
                     return
                         new PersonPurchaseItem
-                            (participant.CountyId, history.IssuedItemsList.First(t => t.TransactionStartDate < val.TransactionDateTime).ID,
+                            (participant.CountyId, history.IssuedItemsList.LastOrDefault(t => t.TransactionStartDate < val.TransactionDateTime)?.ID,
                             PurchaseItem.NormalPurchase,
-                            TimeSpan.FromDays(cardHistory.First(trans => trans.NewBalance == 0).TransactionDateTime.DayOfYear).CompareTo(TimeSpan.FromDays(DateTime.Now.DayOfYear)) == 0 ? key : val.TransactionUniqueId,
+                            cardHistory.FirstOrDefault(trans => trans.NewBalance == 0)?.TransactionDateTime.Date == DateTime.Now.Date ? key : val.TransactionUniqueId,
                             val.TransactionDateTime.Date,
                             val.EBTFoods.Select(
                                 food =>
@@ -303,17 +301,16 @@ namespace TALMEBEX.EBTServices
             var cardTransactions = cardHistory.ToDictionary(
                 key => key,
                 val => new PersonPurchaseItem
-                    (participant.CountyId, history.IssuedItemsList.FirstOrDefault(t => t.TransactionStartDate < val.TransactionDateTime).ID,
+                    (participant.CountyId, history.IssuedItemsList.LastOrDefault(t => t.TransactionStartDate < val.TransactionDateTime)?.ID,
                     PurchaseItem.NormalPurchase,
-                    TimeSpan.FromDays(cardHistory.First(trans => trans.NewBalance == 0).TransactionDateTime.DayOfYear).CompareTo(TimeSpan.FromDays(DateTime.Now.DayOfYear)) == 0 ? "firstrandomrowforclinicpurchase" : val.TransactionUniqueId,
+                    cardHistory.FirstOrDefault(trans => trans.NewBalance == 0)?.TransactionDateTime.Date == DateTime.Now.Date ? "firstrandomrowforclinicpurchase" : val.TransactionUniqueId,
                     val.TransactionDateTime.Date,
                     val.EBTFoods.Select(
                         food =>
                             new BenefitPurchasedFood(0, Convert.ToDecimal(food.Value))).ToList()));
 
             // There are no adjustments in the AR path, so only card foods make up each purchase.
-            // FirstOrDefault(...).ID still throws when no issued item started before the
-            // transaction.
+            // A purchase belongs to the latest issued item that started before it, or to none.
             history.PurchaseItemsList = cardTransactions.Select(item => item.Value).ToList();
             return history;
         }
