@@ -64,6 +64,35 @@ namespace TALMEBEX.EBTServices.Tests
             Assert.Equal("10208", alert.Number);
         }
 
+        /// <summary>Next month was issued last week; an older record of it carries no creation date.</summary>
+        [Fact]
+        public void ASavedPeriodThatIsNoLongerAvailableIsWithdrawn()
+        {
+            IFoodBenefitsEBTService benefits = ShellRun.Start().Services.Get<IFoodBenefitsEBTService>();
+            cParticipant mother = benefits.CurrentBenefitFamily.CurrentParticipants[0];
+            DateTime next = PeriodStart.AddMonths(1);
+            foreach (DateTimeOffset? created in new DateTimeOffset?[] { DateTimeOffset.Now.AddDays(-7), null })
+                mother.cParticipantEBTIssuanceList.Add(new cParticipantEBTIssuance { isNew = false, EBTIssueTypeCd = "ISSU", CreateDt = created, FirstUseDt = next, FirstUseDtAsSaved = next, LastUseDt = next.AddMonths(1).AddDays(-1), LastUseDtAsSaved = next.AddMonths(1).AddDays(-1) });
+
+            benefits.InitializeIssuances();
+
+            Assert.Equal(new[] { "ISSU", "REMO" }, mother.cParticipantEBTIssuanceList.Where(issuance => issuance.isNew).Select(issuance => issuance.EBTIssueTypeCd).OrderBy(code => code));
+            Assert.True(benefits.HasRemovedBenefits);
+        }
+
+        [Fact]
+        public void AProvisionalCertificationWithNoProofMissingStillGetsItsIssuance()
+        {
+            IFoodBenefitsEBTService benefits = ShellRun.Start().Services.Get<IFoodBenefitsEBTService>();
+            cParticipant infant = benefits.CurrentBenefitFamily.CurrentParticipants[1];
+            infant.cCertificationList[0].ApplicationTypeCd = "PROV";
+
+            benefits.InitializeIssuances();
+
+            Assert.NotNull(NewIssuance(infant));
+            Assert.Empty(benefits.CurrentAlerts);
+        }
+
         /// <summary>
         /// A certification that ends on the period's first day leaves no days past it, whatever the
         /// day of the issue: the 1/3 package comes, not the 2/3 one.
