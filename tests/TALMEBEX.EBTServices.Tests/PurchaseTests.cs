@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using Microsoft.Practices.CompositeUI;
@@ -44,6 +45,23 @@ namespace TALMEBEX.EBTServices.Tests
             cEBTUndistributedFood saved = Assert.Single(Undistributed(root));
             Assert.Equal(Formula(root.Services.Get<IDistributionPurchaseEBTService>()).ContainerID, saved.PCon_ID);
             Assert.Equal(1, saved.Quantity);
+        }
+
+        [Fact]
+        public void ACardCorrectionOfAContainerNotInTheCatalogueIsPassedOver()
+        {
+            WorkItem root = ShellRun.Start();
+            DateTime start = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
+            root.Services.Get<IClinicServicesDataModuleService>().CurrentIncomeFamily.CurrentActiveCard.cEBTAdjustmentTransactionList.Add(new cEBTAdjustmentTransaction
+            {
+                TransTypeCd = "MAN", TransactionDt = DateTimeOffset.Now,
+                cEBTAdjustmentFoodList = { new cEBTAdjustmentFood { PCon_ID = Guid.NewGuid(), Quantity = 2, FirstUseDtAsSaved = start, LastUseDtAsSaved = start.AddMonths(1).AddDays(-1) } }
+            });
+            StringWriter output = new StringWriter();
+
+            Program.RunJob(root, "purchase", output);
+
+            Assert.Contains("to issue: 8.0, new 0, previous 1, total 1, distributed 1, undistributed 0", output.ToString());
         }
 
         [Fact]
