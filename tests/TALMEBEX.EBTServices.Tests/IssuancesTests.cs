@@ -80,6 +80,20 @@ namespace TALMEBEX.EBTServices.Tests
             Assert.True(benefits.HasRemovedBenefits);
         }
 
+        /// <summary>4.00003 gallons are 512.00384 fluid ounces, 512.00 rounded: the rule's maximum, not past it.</summary>
+        [Fact]
+        public void AQuantityWhoseUnitsRoundToTheRulesMaximumIsIssued()
+        {
+            IFoodBenefitsEBTService benefits = ShellRun.Start().Services.Get<IFoodBenefitsEBTService>();
+            cParticipant mother = benefits.CurrentBenefitFamily.CurrentParticipants[0];
+            mother.cParticipantRXList[0].cFIFoodItemList.Single(item => item.ContainerID == new Guid("00000000-0000-0000-0004-000000001001")).ItemQt = 4.00003m;
+
+            benefits.InitializeIssuances();
+
+            Assert.NotNull(NewIssuance(mother));
+            Assert.Empty(benefits.CurrentAlerts);
+        }
+
         [Fact]
         public void AProvisionalCertificationWithNoProofMissingStillGetsItsIssuance()
         {

@@ -48,6 +48,10 @@ namespace TALMEBEX.EBTServices.Tests
             Assert.Equal(new[] { thisPeriod.AddMonths(1).AddDays(-1), thisPeriod.AddMonths(2).AddDays(-1) }, periods.Select(period => period.Key.LastDate));
             Assert.Equal(new[] { "01001:4.00", "21001:9.00" }, periods[0].Value.Select(item => item.CatSubCatCode + ":" + item.Quantity.ToString("0.00")));
             Assert.Equal(new[] { "03000:1.50" }, periods[1].Value.Select(item => item.CatSubCatCode + ":" + item.Quantity.ToString("0.00")));
+            // Keys match as Equals does: a period by its days, an item by its container.
+            Assert.True(onCard.ContainsKey(new IssuanceDates(thisPeriod.AddHours(9), thisPeriod.AddMonths(1).AddDays(-1).AddHours(9))));
+            IssuanceItem milk = periods[0].Value[0];
+            Assert.Contains(new IssuanceItem(milk.Category, milk.SubCategory, periods[1].Key, milk.ContainerID), new HashSet<IssuanceItem>(periods[0].Value));
         }
 
         [Fact]
