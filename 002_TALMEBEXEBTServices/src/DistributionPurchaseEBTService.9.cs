@@ -217,12 +217,12 @@ namespace TALMEBEX.EBTServices
                 if (lastIssue != null)
                 {
                     // The period counts as issued only when both the first and last use dates of
-                    // some issued food match the period exactly.
+                    // some issued food fall on the period's days.
                     result = lastIssue.Where(issue =>
                                              issue.cEBTIssuedFoodList.Exists(
                                                  food =>
-                                                 (food.FirstUseDtAsSaved.Date == periodDates.FirstDate) &&
-                                                 (food.LastUseDtAsSaved.Date == periodDates.LastDate))).Count() > 0;
+                                                 (food.FirstUseDtAsSaved.Date == periodDates.FirstDate.Date) &&
+                                                 (food.LastUseDtAsSaved.Date == periodDates.LastDate.Date))).Count() > 0;
                 }
             }
             return result;
