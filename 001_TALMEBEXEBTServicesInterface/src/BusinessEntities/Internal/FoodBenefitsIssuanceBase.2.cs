@@ -40,7 +40,7 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal
                     {
                         // The determination is dropped once recorded date plus IncomeMaxDays is
                         // before today. Example: recorded on the 1st with 30 max days, it is
-                        // null from the 32nd.
+                        // kept through the 31st and null after it.
                         if (retVal.RecordedDtToUse.Date.AddDays(SysParams.IncomeMaxDays) < DateTime.Now.Date)
                         {
                             retVal = null;
