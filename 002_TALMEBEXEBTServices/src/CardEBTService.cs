@@ -1151,9 +1151,7 @@ namespace TALMEBEX.EBTServices
                 // the card is read for real before merging; a failed read stops the write.
                 if (this._didNotReadCard)
                 {
-                    this._itemsOnCard = null;
                     if (!this.ForceReadItemsOnCard()) throw new CardServiceReadCardException();
-                    this._didNotReadCard = false;
                 }
 
                 IssuanceDates currentDate = new IssuanceDates(base.CurrentPeriodIssuanceDate, "");

@@ -47,8 +47,8 @@ namespace TALMEBEX.EBTServices.Tests
             cParticipant mother = service.CurrentBenefitFamily.CurrentParticipants.First();
             string number = CardFile.NumberOf(mother.EBTAccountNumber);
             BenefitsData thisMonth = CardFile.Load(number).Periods.Single();
-            DateTime lastMonth = CardHistory(thisMonth.StartDate).AddMonths(-1);
-            BenefitsData previous = new BenefitsData { StartDate = lastMonth.ToString("yyyy/MM/dd"), EndDate = lastMonth.AddMonths(1).AddDays(-1).ToString("yyyy/MM/dd"), ItemCode = { "03000" }, AvailableUnits = { "100" } };
+            DateTime lastMonth = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(-1);
+            BenefitsData previous = ReadTests.Period(lastMonth, new[] { "03000" }, new[] { "100" });
             thisMonth.AvailableUnits[0] = "300";
             CardFile.Write(number, false, Guid.Empty, number, new BenefitsData[0], new[] { previous, thisMonth }, "milk");
             CardFile file = CardFile.Load(number);
@@ -69,11 +69,6 @@ namespace TALMEBEX.EBTServices.Tests
             Save(number, file);
             Assert.Equal("milk", Assert.Single(service.RetrieveFoodIssuancePersonHistory(mother, DateTime.Today.AddYears(-2), DateTime.Today).PurchaseItemsList).TransactionUniqueId);
             Assert.Equal("milk", Assert.Single(service.RetrieveARFoodIssuancePersonHistory(mother, DateTime.Today.AddYears(-2)).PurchaseItemsList).TransactionUniqueId);
-        }
-
-        private static DateTime CardHistory(string benefitDate)
-        {
-            return DateTime.ParseExact(benefitDate, "yyyy/MM/dd", null);
         }
 
         private static void Save(string number, CardFile file)

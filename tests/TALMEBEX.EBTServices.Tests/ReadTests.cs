@@ -16,7 +16,7 @@ namespace TALMEBEX.EBTServices.Tests
 {
     public class ReadTests
     {
-        private static BenefitsData Period(DateTime first, string[] itemCodes, string[] units)
+        internal static BenefitsData Period(DateTime first, string[] itemCodes, string[] units)
         {
             return new BenefitsData
             {
