@@ -23,8 +23,8 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal
                 list = GetProratedFoodItems(prorationValue, package);
                 // The result starts with the prorated items already present in AllFoodItems and is
                 // then extended with matching items from the populated list.
-                ClientList<cFIFoodItem> list2 = package.PopulateFoodItemProdContainerFields(list, prorationValue, false);
-                if (list2 != null)
+                ClientList<cFIFoodItem> populatedItems = package.PopulateFoodItemProdContainerFields(list, prorationValue, false);
+                if (populatedItems != null)
                 {
                     Guid? pkgID = GetProrationID(prorationValue, package);
                     if (pkgID.HasValue)
@@ -32,10 +32,10 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal
                         // Only items from the combined list that belong to the prorated package
                         // are added to the result. All other items, including those with no
                         // SRX_ID, go into AllFoodItems so they stay available for other packages.
-                        list.AddRange(from fi in list2
+                        list.AddRange(from fi in populatedItems
                                       where fi.SRX_ID == pkgID.Value
                                       select fi);
-                        AllFoodItems.AddRange(from fi in list2
+                        AllFoodItems.AddRange(from fi in populatedItems
                                               where !fi.SRX_ID.HasValue || fi.SRX_ID.Value != pkgID.Value
                                               select fi);
                     }
@@ -97,9 +97,9 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal
                 }
                 // One file per local calendar day, named by the date as yyyyMMdd.
                 string fileName = "TALMEBEX_" + time.ToString("yyyyMMdd") + ".log";
-                string str3 = Path.Combine(path, fileName);
-                string str4 = Thread.CurrentThread.ManagedThreadId.ToString() + "-" + time.ToString("HH:mm:ss") + ":" + text;
-                File.AppendAllText(str3, str4 + Environment.NewLine);
+                string filePath = Path.Combine(path, fileName);
+                string logLine = Thread.CurrentThread.ManagedThreadId.ToString() + "-" + time.ToString("HH:mm:ss") + ":" + text;
+                File.AppendAllText(filePath, logLine + Environment.NewLine);
             }
         }
 
@@ -114,10 +114,10 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal
 
         protected byte? GetProfileAgeFromDate(cParticipant part, DateTime firstDate, DateTime lastDate, out DateTime effectiveDate, out string partTypeCd)
         {
-            byte? nullable = null;
+            byte? profileAge = null;
             partTypeCd = string.Empty;
             effectiveDate = firstDate;
-            DateTime rTimeDate = lastDate;
+            DateTime typeLookupDate = lastDate;
             // Within the current period and with an unchanged package, the participant type is
             // looked up as of the certification start instead of the last date. That certification
             // is the one in force when the latest issuance was created, or the current one when no
@@ -129,10 +129,10 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal
                 certification = (maxIssuance != null) && maxIssuance.CreateDt.HasValue ? part.CertificationAsOf(maxIssuance.CreateDt.Value.DateTime) : part.CurrentCertification;
                 if (certification != null)
                 {
-                    rTimeDate = certification.StartDt.DateTime;
+                    typeLookupDate = certification.StartDt.DateTime;
                 }
             }
-            cParticipantType latestParticipantType = part.GetLatestParticipantType(rTimeDate);
+            cParticipantType latestParticipantType = part.GetLatestParticipantType(typeLookupDate);
             if (latestParticipantType == null)
             {
                 latestParticipantType = part.CurrentParticipantType;
@@ -161,15 +161,15 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal
             }
             // Ages above 255 months do not fit in a byte, so they return null while partTypeCd is
             // still set.
-            if ((age <= 0xff) && (age >= 0))
+            if ((age <= byte.MaxValue) && (age >= 0))
             {
-                nullable = new byte?(Convert.ToByte(age));
+                profileAge = Convert.ToByte(age);
                 if ((partTypeCd == "I") && (age >= 12))
                 {
                     partTypeCd = "C";
                 }
             }
-            return nullable;
+            return profileAge;
         }
 
         protected List<IssuanceDates> GetValidIssuanceDates()
@@ -246,14 +246,14 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal
             IssuanceItem item = null;
             if ((food.ItemQt > decimal.Zero) || newQuantity.HasValue)
             {
-                short num;
-                short num2;
+                short categoryNr;
+                short subCategoryNr;
                 string fidc;
                 string productSizeCD;
                 string decimalBasedIssuanceCd;
-                if (GetProductInfo(food.PCon_ID, out fidc, out productSizeCD, out decimalBasedIssuanceCd, out num, out num2))
+                if (GetProductInfo(food.PCon_ID, out fidc, out productSizeCD, out decimalBasedIssuanceCd, out categoryNr, out subCategoryNr))
                 {
-                    item = new IssuanceItem(num, num2, periodDates, food.PCon_ID, fidc, productSizeCD, decimalBasedIssuanceCd) { Quantity = newQuantity ?? food.ItemQt };
+                    item = new IssuanceItem(categoryNr, subCategoryNr, periodDates, food.PCon_ID, fidc, productSizeCD, decimalBasedIssuanceCd) { Quantity = newQuantity ?? food.ItemQt };
                 }
             }
             return item;
@@ -346,57 +346,57 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal
 
         protected bool HasFamilyChanged(DateTime firstDate)
         {
-            bool flag = false;
+            bool familyChanged = false;
             // Without an earlier EBT issuance the family is treated as unchanged.
             cEBTIssuance issuance = FindLastEBTIssuance(firstDate, false, false);
             if (issuance != null)
             {
-                DateTime date = issuance.IssueDtAsSaved.DateTime;
+                DateTime lastIssueDate = issuance.IssueDtAsSaved.DateTime;
                 foreach (cParticipant part in AvailableParticipants)
                 {
-                    bool flag2;
+                    bool isDeceased;
                     ProrationReason reason;
-                    int profileAge;
+                    int daysProrated;
                     byte? packageAmt;
-                    bool flag3;
+                    bool fullTransferForVOC;
                     // A termination since the last issue date counts as a change right away.
-                    if (CheckIfTerminated(part, firstDate, new DateTime?(date), out flag2))
+                    if (CheckIfTerminated(part, firstDate, lastIssueDate, out isDeceased))
                     {
-                        flag = true;
+                        familyChanged = true;
                         break;
                     }
-                    reason = GetProrationInfo(part, firstDate, out profileAge, out packageAmt, out flag3);
+                    reason = GetProrationInfo(part, firstDate, out daysProrated, out packageAmt, out fullTransferForVOC);
                     if ((reason == ProrationReason.FamilyMemberChanged) || (reason == ProrationReason.FamilyNewMember))
                     {
-                        // A changed or new member only counts when not terminated for the month
-                        // and the package amount for the member's age differs from the prorated
-                        // one.
-                        if (!flag2 && packageAmt.HasValue && GetPackageAmount(profileAge, firstDate) != packageAmt.Value)
+                        // A changed or new member only counts when not deceased
+                        // and the package amount for the prorated days differs from that of the most
+                        // recent issuance.
+                        if (!isDeceased && packageAmt.HasValue && GetPackageAmount(daysProrated, firstDate) != packageAmt.Value)
                         {
-                            flag = true;
+                            familyChanged = true;
                             break;
                         }
                     }
                 }
             }
-            return flag;
+            return familyChanged;
         }
 
         public bool IsParticipantUnavailable(cParticipant part, DateTime firstDate)
         {
-            bool terminatedForMonth;
+            bool isDeceased;
             // Each check runs only if the previous ones passed: termination, then the issuance
             // date being valid, then being over age on the date.
-            bool isTerminated = CheckIfTerminated(part, firstDate, null, out terminatedForMonth);
-            if (!isTerminated)
+            bool unavailable = CheckIfTerminated(part, firstDate, null, out isDeceased);
+            if (!unavailable)
             {
-                isTerminated = !ValidateParticipantIssuanceDate(part, firstDate.Date, false);
+                unavailable = !ValidateParticipantIssuanceDate(part, firstDate.Date, false);
             }
-            if (!isTerminated)
+            if (!unavailable)
             {
-                isTerminated = part.get_IsOveraged(firstDate.Date);
+                unavailable = part.get_IsOveraged(firstDate.Date);
             }
-            return isTerminated;
+            return unavailable;
         }
 
         protected cParticipantRX GetIssuedPackage(cParticipantEBTIssuance issue)
@@ -445,9 +445,9 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal
                 // In a non-calendar cycle a start after day 28 is pulled back to the 28th, so
                 // every month has that start day and AddMonths never clamps. For example, a start
                 // of 31 January becomes 28 January with a last date of 27 February.
-                if (firstDate.Day > 0x1c)
+                if (firstDate.Day > 28)
                 {
-                    firstDate = new DateTime(firstDate.Year, firstDate.Month, 0x1c);
+                    firstDate = new DateTime(firstDate.Year, firstDate.Month, 28);
                 }
                 lastDate = firstDate.AddMonths(1).AddDays(-1.0);
             }
@@ -455,8 +455,8 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal
 
         protected Dictionary<cParticipant, ClientList<DateTime>> DetermineAllAvailableIssuancePeriods()
         {
-            Dictionary<int, DateTime> dictionary = new Dictionary<int, DateTime>();
-            Dictionary<cParticipant, ClientList<DateTime>> dictionary2 = new Dictionary<cParticipant, ClientList<DateTime>>();
+            Dictionary<int, DateTime> latestPeriodByMonths = new Dictionary<int, DateTime>();
+            Dictionary<cParticipant, ClientList<DateTime>> periodsByParticipant = new Dictionary<cParticipant, ClientList<DateTime>>();
             foreach (cParticipant part in AvailableParticipants)
             {
                 ClientList<DateTime> availableIssuancePeriods = DetermineAvailableIssuancePeriods(part);
@@ -464,43 +464,43 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal
                 // so callers see no key for them.
                 if (availableIssuancePeriods.Count > 0)
                 {
-                    dictionary2.Add(part, availableIssuancePeriods);
+                    periodsByParticipant.Add(part, availableIssuancePeriods);
                     // The first participant seen with a given issuance months value sets that
                     // group's latest period, and later participants can only raise it.
-                    if (!dictionary.ContainsKey((int)part.FIIssuanceMonths))
+                    if (!latestPeriodByMonths.ContainsKey(part.FIIssuanceMonths))
                     {
-                        dictionary.Add((int)part.FIIssuanceMonths, availableIssuancePeriods.Last<DateTime>());
+                        latestPeriodByMonths.Add(part.FIIssuanceMonths, availableIssuancePeriods.Last<DateTime>());
                     }
-                    if (dictionary[(int)part.FIIssuanceMonths] < availableIssuancePeriods.Last<DateTime>())
+                    if (latestPeriodByMonths[part.FIIssuanceMonths] < availableIssuancePeriods.Last<DateTime>())
                     {
-                        dictionary[(int)part.FIIssuanceMonths] = availableIssuancePeriods.Last<DateTime>();
+                        latestPeriodByMonths[part.FIIssuanceMonths] = availableIssuancePeriods.Last<DateTime>();
                     }
                 }
             }
-            foreach (cParticipant part2 in dictionary2.Keys)
+            foreach (cParticipant part in periodsByParticipant.Keys)
             {
-                ClientList<DateTime> source = dictionary2[part2];
-                DateTime time = dictionary[(int)part2.FIIssuanceMonths];
+                ClientList<DateTime> periods = periodsByParticipant[part];
+                DateTime latestPeriod = latestPeriodByMonths[part.FIIssuanceMonths];
                 // Each participant's periods are extended a month at a time up to the latest last
                 // period among participants sharing the same issuance months value, and extension
                 // stops at the first month that fails validation.
-                while (source.Last<DateTime>() < time)
+                while (periods.Last<DateTime>() < latestPeriod)
                 {
-                    DateTime item = source.Last<DateTime>().Date.AddMonths(1);
-                    if (!ValidateParticipantIssuanceDate(part2, item, false))
+                    DateTime nextPeriod = periods.Last<DateTime>().Date.AddMonths(1);
+                    if (!ValidateParticipantIssuanceDate(part, nextPeriod, false))
                     {
                         break;
                     }
-                    source.Add(item);
+                    periods.Add(nextPeriod);
                 }
                 // At most four periods are kept per participant; any extra are removed from the
                 // end, so the earliest periods survive.
-                while (source.Count > 4)
+                while (periods.Count > 4)
                 {
-                    source.RemoveAt(source.Count - 1);
+                    periods.RemoveAt(periods.Count - 1);
                 }
             }
-            return dictionary2;
+            return periodsByParticipant;
         }
     }
 }
