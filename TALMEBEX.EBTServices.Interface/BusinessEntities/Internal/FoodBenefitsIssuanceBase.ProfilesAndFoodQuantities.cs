@@ -18,7 +18,7 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal
 		{
 			bool addMonth = true;
 			DateTime firstDate = this.CurrentPeriodIssuanceDate;
-			List<cParticipantEBTIssuance> issuance = part.cParticipantEBTIssuanceList
+			List<cParticipantEBTIssuance> issuances = part.cParticipantEBTIssuanceList
 				.Cast<cParticipantEBTIssuance>()
 				.Where(
 					(issue) => !issue.isNew
@@ -30,13 +30,13 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal
 				.ToList<cParticipantEBTIssuance>();
 			// No saved issue-type issuance on or after the current period start means there is
 			// nothing to extend.
-			if (issuance.Count == 0)
+			if (issuances.Count == 0)
 			{
 				addMonth = false;
 			}
 			else
 			{
-				cParticipantEBTIssuance firstIssued = issuance.FirstOrDefault();
+				cParticipantEBTIssuance firstIssued = issuances.FirstOrDefault();
 				if (firstIssued != null)
 				{
 					// An issuance created today does not count toward an extra month, so running
@@ -64,13 +64,13 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal
 			newReissue = false;
 			forcedReissue = false;
 
-			DateTime packageStartDate;
+			DateTime lastDate;
 			// startDate is passed by reference and may be moved to the issuance date, so every
 			// lookup below uses the adjusted value.
-			this.GetIssuanceDates(ref startDate, out packageStartDate);
+			this.GetIssuanceDates(ref startDate, out lastDate);
 			cParticipantEBTIssuance existingIssuance = this.FindMostRecentIssuance(part, startDate);
 			cParticipantEBTIssuance deletedIssuance = this.FindDeletedIssuance(part, startDate);
-			package = this.FindNewPackage(part, packageStartDate);
+			package = this.FindNewPackage(part, lastDate);
 			profile = null;
 			if (package != null)
 			{
@@ -133,15 +133,15 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal
 		protected cPProfileReadOnly GetParticipantProfileForPackage(cParticipant part, DateTime startDate, bool toggleSpecialDiet = false)
 		{
 			cPProfileReadOnly profile = null;
-			DateTime packageStartDate;
-			this.GetIssuanceDates(ref startDate, out packageStartDate);
-			cParticipantRX package = this.FindNewPackage(part, packageStartDate);
+			DateTime lastDate;
+			this.GetIssuanceDates(ref startDate, out lastDate);
+			cParticipantRX package = this.FindNewPackage(part, lastDate);
 
 			if (part != null && package != null)
 			{
 				string partTypeCode;
 				DateTime refDt;
-				byte? age = this.GetProfileAgeFromDate(part, startDate, packageStartDate, out refDt, out partTypeCode);
+				byte? age = this.GetProfileAgeFromDate(part, startDate, lastDate, out refDt, out partTypeCode);
 
 				bool useCurrentProfile = false;
 				// if participant is not an infant or child, and if the package is unchanged
@@ -150,7 +150,7 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal
 				bool notChildOrInfant = !partTypeCode.IsEqual("I") && !partTypeCode.IsEqual("C");
 				if (notChildOrInfant && this.IsWithinCurrentPeriod(startDate))
 				{
-					if (!HasParticipantPackageChanged(part, startDate, packageStartDate))
+					if (!HasParticipantPackageChanged(part, startDate, lastDate))
 					{
 						useCurrentProfile = true;
 					}
@@ -159,7 +159,7 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal
 				// A non-breastfeeding woman with a certification termination keeps her current
 				// profile when any of her infants is over 6 months old on the termination date.
 				if (partTypeCode == "B"
-					&& part.GetBFLevel(refDt, startDate, packageStartDate) == "NOBF"
+					&& part.GetBFLevel(refDt, startDate, lastDate) == "NOBF"
 					&& part.CurrentCertificationTermination != null)
 				{
 
@@ -193,7 +193,7 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal
 				if (profile == null)
 				{
 					// Children are looked up with an empty breastfeeding level.
-					string bfLevel = partTypeCode != "C" ? part.GetBFLevel(refDt, startDate, packageStartDate) : String.Empty;
+					string bfLevel = partTypeCode != "C" ? part.GetBFLevel(refDt, startDate, lastDate) : String.Empty;
 					bool multiples = (partTypeCode == "P" || partTypeCode == "B") ? part.Multiples : false;
 					bool specialDiet = toggleSpecialDiet ? !package.SpecialDietIn : package.SpecialDietIn;
 
