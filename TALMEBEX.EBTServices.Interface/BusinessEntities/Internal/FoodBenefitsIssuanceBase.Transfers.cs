@@ -168,11 +168,11 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal
             // first must see if proration is really allowed
             if (SysParams.FIProrateAllowed)
             {
-                int prognantOnOff;
-                byte? breastFeeding;
+                int daysProrated;
+                byte? origProrationAmount;
                 bool anyChildsFirstIssuanceAfter;
 
-                reason = GetProrationInfo(part, firstDate, out prognantOnOff, out breastFeeding, out anyChildsFirstIssuanceAfter);
+                reason = GetProrationInfo(part, firstDate, out daysProrated, out origProrationAmount, out anyChildsFirstIssuanceAfter);
 
                 bool firstIssuanceDateEqual; // date equal
                 bool firstIssuanceAlreadyExists; // issuance exists
@@ -216,19 +216,19 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal
                         // use the proration code of the most recent issuance if there is one
                         cParticipantEBTIssuance iss = FindMostRecentIssuance(part, firstDate);
                         // With no earlier issuance for the period, the amount falls back to the
-                        // pregnancy and date rule, as in the else branch.
+                        // prorated days and date rule, as in the else branch.
                         if (null != iss)
                         {
                             packageAmount = GetPackageAmount(iss.ProrationCd);
                         }
                         else
                         {
-                            packageAmount = GetPackageAmount(prognantOnOff, firstDate);
+                            packageAmount = GetPackageAmount(daysProrated, firstDate);
                         }
                     }
                     else
                     {
-                        packageAmount = GetPackageAmount(prognantOnOff, firstDate);
+                        packageAmount = GetPackageAmount(daysProrated, firstDate);
                     }
                 }
             }
