@@ -345,7 +345,7 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal
                 cCertificationTermination certTerm = (cert != null ? cert.CurrentCertificationTerm : null);
                 cApplication app = GetApplicationForParticipant(part, firstDate);
                 cParticipantEBTIssuance issuance = part.CurrentEBTIssuance;
-                cParticipantRetrieval dateToUse = part.RecentParticipantRetrieval;
+                cParticipantRetrieval recentRetrieval = part.RecentParticipantRetrieval;
                 DateTime currentDate = DateTime.Now;
 
                 //Certification Terminated between compDate and firstDate:
@@ -395,7 +395,7 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal
                 }
 
                 //Food Prorate issuance for fractional issuance cycle if benefits are used before the issuance date.
-                if (dateToUse != null && this.SysParams.IsRollingIssuanceCycle && issuance != null)
+                if (recentRetrieval != null && this.SysParams.IsRollingIssuanceCycle && issuance != null)
                 {
                     if (issuance.FirstUseDtAsSaved != null)
                     {
@@ -452,10 +452,10 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal
                     daysProrated = daysTilIssuance;
                     prorationReason = ProrationReason.LessThanAMonth;
                 }
-                cParticipantEBTIssuance retVal = FindMostRecentIssuance(part, firstDate);
-                if (retVal != null)
+                cParticipantEBTIssuance mostRecentIssuance = FindMostRecentIssuance(part, firstDate);
+                if (mostRecentIssuance != null)
                 {
-                    origProrationAmount = GetPackageAmount(retVal.ProrationCd);
+                    origProrationAmount = GetPackageAmount(mostRecentIssuance.ProrationCd);
                 }
             }
             return prorationReason;
@@ -765,9 +765,9 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal
                         if (_csService.LastSaveServiceMessage)
                         {
                             string message = "";
-                            foreach (string text in _csService.BenefitFamilyDatasetEntity.cServiceMessages)
+                            foreach (string serviceMessage in _csService.BenefitFamilyDatasetEntity.cServiceMessages)
                             {
-                                message = (message + text + Environment.NewLine);
+                                message = (message + serviceMessage + Environment.NewLine);
                             }
                             throw new Exception(message);
                         }
