@@ -15,16 +15,16 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal
 
                 // The active card takes precedence; the hot card is checked only when no active
                 // card is set.
-                TALMEBEX.ClinicServicesDataModule.Interface.BusinessEntities.cEBTCard eBTCard = 
+                cEBTCard card = 
                     CurrentActiveCard != null ? CurrentActiveCard : CurrentHotCard;
                 
                 // With neither card present the result stays false.
-                if (eBTCard != null)
+                if (card != null)
                 {
                     // A card counts as pending when any remote issuance in status "NOTS" or "AVAL"
                     // has at least one food item whose first-use date is on or after the current
                     // period issuance date. Items under other statuses are never considered.
-                    result = (from ri in eBTCard.cEBTRemoteIssuanceList.Cast<cEBTRemoteIssuance>()
+                    result = (from ri in card.cEBTRemoteIssuanceList.Cast<cEBTRemoteIssuance>()
                               where(ri.StatusCd == "NOTS"
                                     || ri.StatusCd == "AVAL")
                               from rf in ri.cEBTRemoteIssuedFoodList.Cast<cEBTRemoteIssuedFood>()
