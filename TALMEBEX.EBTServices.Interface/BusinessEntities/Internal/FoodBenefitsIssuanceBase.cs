@@ -429,10 +429,10 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal
             int numOfCounts = part.FIIssuanceMonths + (AddExtraMonth(part) ? 1 : 0);
             for (int index = 0; index < numOfCounts; index++)
             {
-                DateTime lastDateToUse = fdtu.AddMonths(index);
-                if (ValidateParticipantIssuanceDate(part, lastDateToUse))
+                DateTime firstDateToUse = fdtu.AddMonths(index);
+                if (ValidateParticipantIssuanceDate(part, firstDateToUse))
                 {
-                    recs.Add(lastDateToUse);
+                    recs.Add(firstDateToUse);
                 }
             }
 
@@ -444,14 +444,14 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal
 
         private void ValidateDatesAgainstTransfers(List<DateTime> datesToIssue)
         {
-            List<DateTime> lastDatesToIssue;
+            List<DateTime> transferDates;
             if (AnyTransfersPending)
             {
-                lastDatesToIssue = GetTransferDatesFromIssuances();
+                transferDates = GetTransferDatesFromIssuances();
                 //  removed valid dates that are not in the list
                 datesToIssue.ToList<DateTime>().ForEach(dt =>
                 {
-                    if (!lastDatesToIssue.Contains(dt))
+                    if (!transferDates.Contains(dt))
                     {
                         datesToIssue.Remove(dt);
                     }
