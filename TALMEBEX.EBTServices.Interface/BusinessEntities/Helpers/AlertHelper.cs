@@ -52,10 +52,10 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Helpers
         private Alert CreateAlert(int errorNum, string label, params string[] subst)
         {
             Alert alert = null;
-            cErrorMessage lbl = _errorService.GetErrorMessage(errorNum);
-            if (lbl != null)
+            cErrorMessage errorMessage = _errorService.GetErrorMessage(errorNum);
+            if (errorMessage != null)
             {
-                String msg = lbl.PublicErrorDc;
+                String msg = errorMessage.PublicErrorDc;
                 // The subst values fill the {0}, {1}... placeholders in order, so every caller's
                 // argument order must match the stored message text.
                 if (subst.Length > 0)
@@ -193,8 +193,8 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Helpers
         {
             // The name and date are merged into a single argument, so message 10201 expects only
             // one placeholder, for example "Ann Lee beginning March 1, 2024".
-            string theBuilder = String.Format(FORMAT_PART_BEGIN_DATE, part.FullNameFirstNameFirst, startDate);
-            return CreateParticipantAlert(part, 10201, theBuilder);
+            string partBeginDate = String.Format(FORMAT_PART_BEGIN_DATE, part.FullNameFirstNameFirst, startDate);
+            return CreateParticipantAlert(part, 10201, partBeginDate);
         }
 
         public Alert Error10221MaxUnitsExceeded(cParticipant part, cParticipantRX package, FoodRuleDetail detail, FoodRuleCategory cat,
@@ -233,9 +233,9 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Helpers
             // below one.
             string maxUnitStr  = String.Format(FORMAT_DEC_UOM, maxUnits, uom);
             string actUnitStr  = String.Format(FORMAT_DEC_UOM, actualUnits, uom);
-            string theString   = detailNames + " (" + dates.ToString() + ")";
+            string title       = detailNames + " (" + dates.ToString() + ")";
 
-            return CreateAlert(31044, theString, detailNames, itemDescs, maxUnitStr, actUnitStr);
+            return CreateAlert(31044, title, detailNames, itemDescs, maxUnitStr, actUnitStr);
         }
 
         public Alert Error10217NoInterviewUnderTwoYears(cParticipant part)
