@@ -133,15 +133,15 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Custom
 
         public FoodBundleDetail AddBundleDetail(FoodRuleCategory category, FoodRuleDetail ruleToUse, List<FoodRuleDetail> rulesForDetail)
         {
-            FoodBundleDetail foodBundle = new FoodBundleDetail(category, ruleToUse, rulesForDetail);
+            FoodBundleDetail bundleDetail = new FoodBundleDetail(category, ruleToUse, rulesForDetail);
 
             // Prevent duplicate categories
             if (!CompatibleFoods.Exists(cf => cf.Category.Equals(category))) // IMPORTANT!
             {
-                CompatibleFoods.Add(foodBundle);
+                CompatibleFoods.Add(bundleDetail);
             }
                 
-            return foodBundle;
+            return bundleDetail;
         }
 
         /// <summary>
@@ -197,8 +197,7 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Custom
 
         public override string ToString()
         {
-            string str = DetailForFoodQuantity.Category.ToString() + " - " + Dates.ToString() + " - " + Participant.FullNameFirstNameFirst;
-            return str;
+            return DetailForFoodQuantity.Category.ToString() + " - " + Dates.ToString() + " - " + Participant.FullNameFirstNameFirst;
         }
     }
 
