@@ -174,7 +174,7 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Custom
 
                     // Only the first food line with both first and last use dates sets the period;
                     // later lines are not compared to the card.
-                    var issueDt =
+                    var periodOnCard =
                         (from IssuanceDates id in Help.ItemsOnCard.Keys
                          where id.Equals(periodInAdjustment)
                          select id).FirstOrDefault();
@@ -182,13 +182,13 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Custom
 
                     // Either no food line has a full date range or the card holds no matching
                     // period.
-                    if (periodInAdjustment == null || issueDt == null) return false;
+                    if (periodInAdjustment == null || periodOnCard == null) return false;
 
                     // TransactionDt must have a value at this point, or reading Value throws.
                     var dtIssued = TruncateIssueDt(Adjustment.TransactionDt.Value);
                     // The period matches but was issued at a different minute, so it is treated as
                     // a different issuance.
-                    if (issueDt.IssueDt != dtIssued) return false;
+                    if (periodOnCard.IssueDt != dtIssued) return false;
 
 
                 }
