@@ -82,18 +82,18 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Custom {
         if ( _removedIssuancesForIssuance == null ) {
           _removedIssuancesForIssuance = new List<cEUIssuanceRemoved>();
 
-          var removedDates = ( from card in Help.CurrentIncomeFamily.cEBTCardList.Cast<cEBTCard>()
+          var cardIssueDts = ( from card in Help.CurrentIncomeFamily.cEBTCardList.Cast<cEBTCard>()
                                where ( card.IsAnActiveCard || card.IsAHotCard )
                                from issue in card.cEBTIssuanceList.Cast<cEBTIssuance>()
                                select new { card, issue } ).OrderByDescending( e => e.issue.IssueDt ).Select( e => e.issue.IssueDt.DateTime ).Distinct().ToList();
 
-          if ( removedDates.Count > 0 ) {
+          if ( cardIssueDts.Count > 0 ) {
             DateTime removedDt = DateTime.MinValue;
-            if ( removedDates.Count > 1 ) {
+            if ( cardIssueDts.Count > 1 ) {
               // The dates are sorted newest first and made distinct, so index 1 is the
               // second-newest issue date on an active or hot card. With a single issue date the
               // cutoff stays at DateTime.MinValue and every removal record is considered.
-              removedDt = removedDates[1]; // make the check two iterations back
+              removedDt = cardIssueDts[1]; // make the check two iterations back
             }
             _removedIssuancesForIssuance = ( from rissue
                                                 in Help.CurrentIncomeFamily.cEUIssuanceRemovedList.Cast<cEUIssuanceRemoved>()
@@ -323,19 +323,19 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Custom {
                     break;
                   }
                   else {
-                    var scratch = datesFromUnique.Find( id => id.Equals( date ) );
+                    var uniqueDates = datesFromUnique.Find( id => id.Equals( date ) );
                     // Only for paper cards do we expect new foods to show up on existing ID's.
                     long benefitId;
                     // An issuance site ID that parses as a number is treated as a paper-card
                     // benefit ID and looked up among the IDs for that date. Any other ID must
                     // equal the card's ID exactly.
-                    if ( long.TryParse( scratch.IssuanceSiteID, out benefitId ) ) { // Paper card
-                      if ( !Help.UniqueBenefitIDsByDate( scratch.FirstDate.Date ).Contains( benefitId ) ) {
+                    if ( long.TryParse( uniqueDates.IssuanceSiteID, out benefitId ) ) { // Paper card
+                      if ( !Help.UniqueBenefitIDsByDate( uniqueDates.FirstDate.Date ).Contains( benefitId ) ) {
                         result = false;
                         break;
                       }
                     }
-                    else if ( scratch.IssuanceSiteID != date.IssuanceSiteID ) { // Electronic card                    
+                    else if ( uniqueDates.IssuanceSiteID != date.IssuanceSiteID ) { // Electronic card                    
                         result = false;
                         break;
                     }
