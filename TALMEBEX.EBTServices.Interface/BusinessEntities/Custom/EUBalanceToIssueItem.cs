@@ -102,12 +102,12 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Custom
             }
             set
             {
-                decimal x;
+                decimal quantity;
                 // Text that does not parse as a decimal is ignored and leaves the current quantity
                 // unchanged.
-                if (decimal.TryParse(value, out x))
+                if (decimal.TryParse(value, out quantity))
                 {
-                    _realItem.NewQuantity = x;
+                    _realItem.NewQuantity = quantity;
                 }
             }
         }
