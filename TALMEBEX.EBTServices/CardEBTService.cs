@@ -1083,10 +1083,9 @@ namespace TALMEBEX.EBTServices
                              items.Add(item);
                          }
                      }
-                     DateTime issueDTween = startDate;
                      // Direct-ship items are taken from the issuance record at quantity 0, because
                      // the card does not hold them.
-                     List<IssuanceItem> directShipItems = this.GetDirectShipItems(issueDTween, 0);
+                     List<IssuanceItem> directShipItems = this.GetDirectShipItems(startDate, 0);
 
                      if (directShipItems.Count > 0)
                      {
@@ -1218,7 +1217,7 @@ namespace TALMEBEX.EBTServices
                 // Distinct stops an adjustment with several matching foods from being summed more
                 // than once. The summing below counts only the adjustment's foods of the current
                 // period.
-                List<cEBTAdjustmentTransaction> correct = base.CurrentIncomeFamily.cEBTCardList.Cast<cEBTCard>()
+                List<cEBTAdjustmentTransaction> corrections = base.CurrentIncomeFamily.cEBTCardList.Cast<cEBTCard>()
                     .Where(card => card.IsAHotCard || card.IsAnActiveCard)
                     .SelectMany(card => card.cEBTAdjustmentTransactionList.Cast<cEBTAdjustmentTransaction>(), (card, adjust) => new { card, adjust })
                     .Where(c => c.adjust.TransTypeCd.Trim() == "MAN")
@@ -1228,8 +1227,8 @@ namespace TALMEBEX.EBTServices
                     .Distinct()
                     .ToList();
 
-                Dictionary<Guid, decimal> dicts = new Dictionary<Guid, decimal>();
-                foreach (cEBTAdjustmentTransaction adjust in correct)
+                Dictionary<Guid, decimal> netQuantityByContainer = new Dictionary<Guid, decimal>();
+                foreach (cEBTAdjustmentTransaction adjust in corrections)
                 {
                     foreach (cEBTAdjustmentFood food in adjust.cEBTAdjustmentFoodList)
                     {
@@ -1237,19 +1236,19 @@ namespace TALMEBEX.EBTServices
                         {
                             Guid prodId = food.PCon_ID.Value;
                             decimal qty = food.Quantity.Value;
-                            if (dicts.ContainsKey(prodId))
+                            if (netQuantityByContainer.ContainsKey(prodId))
                             {
-                                dicts[prodId] += qty;
+                                netQuantityByContainer[prodId] += qty;
                             }
                             else
                             {
-                                dicts.Add(prodId, qty);
+                                netQuantityByContainer.Add(prodId, qty);
                             }
                         }
                     }
                 }
                 
-                return dicts.Values.Where(qty => qty > 0).Count() > 0;
+                return netQuantityByContainer.Values.Where(qty => qty > 0).Count() > 0;
             }
         }
 
@@ -1367,20 +1366,20 @@ namespace TALMEBEX.EBTServices
                 }
                 else
                 {
-                    int tempTest;
+                    int siteSequence;
                     // This rotates the two digits after a "99" prefix and wraps past 99. For
                     // example "9912..." gives "9913", and "9999..." gives "9900". The result is
                     // always four characters, unlike the twelve-character forms.
-                    if (issuanceSiteId.StartsWith("99") && issuanceSiteId.Length > 3 && int.TryParse(issuanceSiteId.Substring(2, 2), out tempTest))
+                    if (issuanceSiteId.StartsWith("99") && issuanceSiteId.Length > 3 && int.TryParse(issuanceSiteId.Substring(2, 2), out siteSequence))
                     {
-                        tempTest++;
-                        if (tempTest > 99)
+                        siteSequence++;
+                        if (siteSequence > 99)
                         {
-                            // After tempTest++ the value can only be 100 here, so this wraps it to
+                            // After siteSequence++ the value can only be 100 here, so this wraps it to
                             // 0, and the result is "9900".
-                            tempTest -= 100;
+                            siteSequence -= 100;
                         }
-                        newIssuanceSiteId = "99" + tempTest.ToString("00");
+                        newIssuanceSiteId = "99" + siteSequence.ToString("00");
                     }
                     // This runs when the current id does not match the "99" rotation pattern.
                     // Example: "123" becomes "991" + "00000123".
