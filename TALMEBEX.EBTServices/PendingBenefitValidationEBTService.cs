@@ -188,14 +188,13 @@ namespace TALMEBEX.EBTServices
 						foreach (var issue in _issuancesToValidate.ToList())
 						{
 							var noIssueSendStatus = !issue.Issuance.SendDt.HasValue || string.IsNullOrEmpty(issue.Issuance.SendFileNm);
-							// The name reads inverted: this is true when any linked adjustment is
-							// still unsent.
-							var noAdjusts = issue.AdjustmentsForIssuance.Exists(ai => !ai.SendDt.HasValue || string.IsNullOrEmpty(ai.SendFileNm));
+							// True when any linked adjustment is still unsent.
+							var adjustsUnsent = issue.AdjustmentsForIssuance.Exists(ai => !ai.SendDt.HasValue || string.IsNullOrEmpty(ai.SendFileNm));
 
 							// An issuance is dropped only when it and all of its adjustments are
 							// marked as sent. Iterating over a copy lets the loop remove from the
 							// list.
-							if (!noIssueSendStatus && !noAdjusts)
+							if (!noIssueSendStatus && !adjustsUnsent)
 							{
 								_issuancesToValidate.Remove(issue);
 							}
@@ -848,14 +847,14 @@ namespace TALMEBEX.EBTServices
 				CardService.ItemsToIssue = new Dictionary<IssuanceDates, ClientList<IssuanceItem>>();
 				// Union and Distinct rely on IssuanceDates equality. Every date key gets an empty
 				// item list, so writing to the card clears those periods.
-				var someMoreIssues = IssuancesToValidate.SelectMany(vissue => vissue.Issuance.cEBTIssuedFoodList.Cast<cEBTIssuedFood>(),
+				var periodsToClear = IssuancesToValidate.SelectMany(vissue => vissue.Issuance.cEBTIssuedFoodList.Cast<cEBTIssuedFood>(),
 						(vissue, food) => new IssuanceDates(food.FirstUseDtAsSaved.Date, food.LastUseDtAsSaved.Date, "", null))
 					.Union(IssuancesToValidate.SelectMany(vissue => vissue.Issuance.cEBTUniqueIssuanceList.Cast<cEBTUniqueIssuance>(),
 						(vissue, unique) => new IssuanceDates(unique.FirstUseDtAsSaved.Date, ""))
 						).Distinct().ToList();
-				foreach(var issuance in someMoreIssues)
+				foreach(var period in periodsToClear)
 				{
-					CardService.ItemsToIssue.Add(new IssuanceDates(issuance), new ClientList<IssuanceItem>());
+					CardService.ItemsToIssue.Add(new IssuanceDates(period), new ClientList<IssuanceItem>());
 				}
 				returnValue = CardService.WriteToActiveCard(out _);
 			}
@@ -918,13 +917,13 @@ namespace TALMEBEX.EBTServices
 					}
 					foreach (var food in issue.cEBTIssuedFoodList.Cast<cEBTIssuedFood>())
 					{
-						var unique = issue.cEBTUniqueIssuanceList.Cast<cEBTUniqueIssuance>().Where(u => u.FirstUseDtAsSaved.Date == food.FirstUseDtAsSaved.Date)
+						var uniqueNr = issue.cEBTUniqueIssuanceList.Cast<cEBTUniqueIssuance>().Where(u => u.FirstUseDtAsSaved.Date == food.FirstUseDtAsSaved.Date)
 							.Select(u => u.UniqueIssuanceNr).FirstOrDefault();
 						// Food with no unique issuance on the same first-use date is skipped.
 						// UniqueIssuanceNr is compared with null, which means it is nullable.
-						if (unique != null)
+						if (uniqueNr != null)
 						{
-							IssuanceDates period = new IssuanceDates(food.FirstUseDtAsSaved.Date, food.LastUseDtAsSaved.Date, unique.ToString());
+							IssuanceDates period = new IssuanceDates(food.FirstUseDtAsSaved.Date, food.LastUseDtAsSaved.Date, uniqueNr.ToString());
 
 							ClientList<IssuanceItem> value = null;
 							if (returnValue.ContainsKey(period))
@@ -1040,11 +1039,11 @@ namespace TALMEBEX.EBTServices
 				}
 			}
 
-			foreach (var val in returnValue.Keys.ToList())
+			foreach (var period in returnValue.Keys.ToList())
 			{
 				// Each item list is replaced with one sorted by Category and then SubCategory.
 				// Keys are copied first so the dictionary can be changed while looping.
-				returnValue[val] = new ClientList<IssuanceItem>(returnValue[val].OrderBy(ii => ii.Category).ThenBy(ii => ii.SubCategory));
+				returnValue[period] = new ClientList<IssuanceItem>(returnValue[period].OrderBy(ii => ii.Category).ThenBy(ii => ii.SubCategory));
 			}
 			return returnValue;
 		}
