@@ -31,8 +31,7 @@ namespace TALMEBEX.EBTServices
 			CardService.SetBenefitFamilyDataSetEntity(e.First);
 			CardService.SetEBTCardNr(e.Second);
 
-			var result = Validate();
-			e.Third = result.ToString();
+			e.Third = Validate().ToString();
 		}
 
 		[ServiceDependency]
@@ -1003,8 +1002,7 @@ namespace TALMEBEX.EBTServices
 						value = new ClientList<IssuanceItem>();
 						// Online, the key takes the newest adjustment's UniqueNr, because adjusts
 						// is sorted newest first. Offline it stays empty.
-						var id = SysParams.IsDeliveryModeOnline ? adjusts[0].UniqueNr.ToString() : "";
-						adjustDates.IssuanceSiteID = id;
+						adjustDates.IssuanceSiteID = SysParams.IsDeliveryModeOnline ? adjusts[0].UniqueNr.ToString() : "";
 						returnValue.Add(adjustDates, value);
 					}
 					else
@@ -1084,7 +1082,7 @@ namespace TALMEBEX.EBTServices
 			{
 				cUserApplicationSettings setting = _loginService.GetUserApplicationSetting();
 				// The login counts as disconnected when either setting flag is set.
-				return Convert.ToBoolean(setting.IsDisconnectedLogin || setting.ConnecetdNDT);
+				return setting.IsDisconnectedLogin || setting.ConnecetdNDT;
 			}
 		}
 
