@@ -95,7 +95,7 @@ namespace TALMEBEX.EBTServices
             {
                 var result = false;
                 // True as soon as any available participant qualifies for an extra month.
-                foreach (var participant in (List<cParticipant>)AvailableParticipants)
+                foreach (var participant in AvailableParticipants)
                 {
                     if (AddExtraMonth(participant))
                     {
@@ -134,7 +134,7 @@ namespace TALMEBEX.EBTServices
         {
             if (CurrentBenefitFamily != null)
             {
-                foreach (var part in (List<cParticipant>)CurrentBenefitFamily.CurrentParticipants)
+                foreach (var part in CurrentBenefitFamily.CurrentParticipants)
                 {
                     RemoveNewIssuances(part);
                 }
@@ -150,7 +150,7 @@ namespace TALMEBEX.EBTServices
             var firstDates = new ClientList<DateTime>();
             foreach (var part in issuancePeriods.Keys)
             {
-                foreach (var currFirstDate in (List<DateTime>)issuancePeriods[part])
+                foreach (var currFirstDate in issuancePeriods[part])
                 {
                     cParticipantRX package;
                     cPProfileReadOnly profile;
@@ -674,7 +674,7 @@ namespace TALMEBEX.EBTServices
             //Only non-issued issuances are being removed
             RemoveAllNewIssuances(); 
 
-            foreach(var part in (List<cParticipant>)CurrentBenefitFamily.CurrentParticipants)
+            foreach(var part in CurrentBenefitFamily.CurrentParticipants)
             {
                 foreach (cParticipantEBTIssuance issuance in part.cParticipantEBTIssuanceList)
                 {
