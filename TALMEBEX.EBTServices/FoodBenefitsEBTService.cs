@@ -188,8 +188,8 @@ namespace TALMEBEX.EBTServices
             {
                 if(part.BirthDtDate.HasValue)
                 {
-                    var check = GetIssuancePeriodAsOfAge(part, 6);
-                    if(currDate >= check)
+                    var sixMonthPeriod = GetIssuancePeriodAsOfAge(part, 6);
+                    if(currDate >= sixMonthPeriod)
                     {
                         Alerts.Error4827InfantBFDesc(part);
                         isValid = false;
@@ -654,18 +654,18 @@ namespace TALMEBEX.EBTServices
 
         private string GetEBTIssueTypeCode(bool isReissue, bool isNewReissue)
         {
-            var eventType = "";
+            var issueTypeCd = "";
             if (isReissue)
             {
                 if (isNewReissue)
-                    eventType = "REIS";
+                    issueTypeCd = "REIS";
                 else
-                    eventType = "RELO";
+                    issueTypeCd = "RELO";
             }
             else
-                eventType = "ISSU";
+                issueTypeCd = "ISSU";
 
-            return eventType;
+            return issueTypeCd;
         }
 
         private void UpdateExistingIssuances()
