@@ -95,7 +95,7 @@ namespace TALMEBEX.EBTServices
             {
                 var result = false;
                 // True as soon as any available participant qualifies for an extra month.
-                foreach (var participant in (List<cParticipant>)AvailableParticipants)
+                foreach (var participant in AvailableParticipants)
                 {
                     if (AddExtraMonth(participant))
                     {
@@ -134,7 +134,7 @@ namespace TALMEBEX.EBTServices
         {
             if (CurrentBenefitFamily != null)
             {
-                foreach (var part in (List<cParticipant>)CurrentBenefitFamily.CurrentParticipants)
+                foreach (var part in CurrentBenefitFamily.CurrentParticipants)
                 {
                     RemoveNewIssuances(part);
                 }
@@ -150,7 +150,7 @@ namespace TALMEBEX.EBTServices
             var firstDates = new ClientList<DateTime>();
             foreach (var part in issuancePeriods.Keys)
             {
-                foreach (var currFirstDate in (List<DateTime>)issuancePeriods[part])
+                foreach (var currFirstDate in issuancePeriods[part])
                 {
                     cParticipantRX package;
                     cPProfileReadOnly profile;
@@ -188,8 +188,8 @@ namespace TALMEBEX.EBTServices
             {
                 if(part.BirthDtDate.HasValue)
                 {
-                    var check = GetIssuancePeriodAsOfAge(part, 6);
-                    if(currDate >= check)
+                    var sixMonthPeriod = GetIssuancePeriodAsOfAge(part, 6);
+                    if(currDate >= sixMonthPeriod)
                     {
                         Alerts.Error4827InfantBFDesc(part);
                         isValid = false;
@@ -654,18 +654,18 @@ namespace TALMEBEX.EBTServices
 
         private string GetEBTIssueTypeCode(bool isReissue, bool isNewReissue)
         {
-            var eventType = "";
+            var issueTypeCd = "";
             if (isReissue)
             {
                 if (isNewReissue)
-                    eventType = "REIS";
+                    issueTypeCd = "REIS";
                 else
-                    eventType = "RELO";
+                    issueTypeCd = "RELO";
             }
             else
-                eventType = "ISSU";
+                issueTypeCd = "ISSU";
 
-            return eventType;
+            return issueTypeCd;
         }
 
         private void UpdateExistingIssuances()
@@ -674,7 +674,7 @@ namespace TALMEBEX.EBTServices
             //Only non-issued issuances are being removed
             RemoveAllNewIssuances(); 
 
-            foreach(var part in (List<cParticipant>)CurrentBenefitFamily.CurrentParticipants)
+            foreach(var part in CurrentBenefitFamily.CurrentParticipants)
             {
                 foreach (cParticipantEBTIssuance issuance in part.cParticipantEBTIssuanceList)
                 {
