@@ -101,7 +101,7 @@ namespace TALMEBEX.EBTServices
 
                 foreach (IssuanceItem item in issuanceItemsForRule)
                 {
-                    FoodBundle bd = (FoodBundle)CurrentBundlesForIssuance.Find(
+                    FoodBundle bd = CurrentBundlesForIssuance.Find(
                         bun => bun.MatchesIssuanceItem(item) && bun.Participant.ID == part.ID);
 
                     if (bd != null)

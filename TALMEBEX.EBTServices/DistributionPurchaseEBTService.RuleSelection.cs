@@ -131,7 +131,7 @@ namespace TALMEBEX.EBTServices
             else
                 participants = CurrentBenefitFamily.CurrentParticipants;
 
-            List<cParticipantEBTIssuance> todaysNewIssueItems = participants.Cast<cParticipant>().SelectMany(part => part.cParticipantEBTIssuanceList.Cast<cParticipantEBTIssuance>(), (part, issue) => new { part, issue }).Where(c => ((cWICBusinessObject)c.issue).isNew).Select(c => c.issue).ToList();
+            List<cParticipantEBTIssuance> todaysNewIssueItems = participants.Cast<cParticipant>().SelectMany(part => part.cParticipantEBTIssuanceList.Cast<cParticipantEBTIssuance>(), (part, issue) => new { part, issue }).Where(c => c.issue.isNew).Select(c => c.issue).ToList();
 
             // One timestamp is shared so every new issuance in this run gets the same creation
             // time.

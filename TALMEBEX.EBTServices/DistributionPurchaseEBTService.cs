@@ -107,7 +107,7 @@ namespace TALMEBEX.EBTServices
       public void RollbackPurchasedFood()
       {
          //New food are not persisted so simply remove it from the lists
-         ((List<cEBTUndistributedFood>)CurrentIncomeFamily.cEBTUndistributedFoodList).RemoveAll(
+         CurrentIncomeFamily.cEBTUndistributedFoodList.RemoveAll(
             (cEBTUndistributedFood und) => und.isNew);
 
          // Each purchased item is matched to undistributed food by container and by the date part
@@ -116,15 +116,15 @@ namespace TALMEBEX.EBTServices
          // quantity.
          foreach (IssuanceItem item in PurchasedFood)
          {
-            cEBTUndistributedFood undFood = ((List<cEBTUndistributedFood>)CurrentIncomeFamily.cEBTUndistributedFoodList).Cast<cEBTUndistributedFood>().Where(
+            cEBTUndistributedFood undFood = CurrentIncomeFamily.cEBTUndistributedFoodList.Cast<cEBTUndistributedFood>().Where(
                (cEBTUndistributedFood und) => und.PCon_ID == item.ContainerID && und.FirstUseDtAsSaved.Date == item.PeriodDates.FirstDate.Date).FirstOrDefault();
 
             if (undFood != null)
             {
                if (item.IsNew)
                {
-                  ((List<cEBTUndistributedFood>)CurrentIncomeFamily.cEBTUndistributedFoodList).Remove(undFood);
-                  ((List<cEBTUndistributedFood>)CurrentIncomeFamily.cEBTUndistributedFoodDeletedList).Add(undFood);
+                  CurrentIncomeFamily.cEBTUndistributedFoodList.Remove(undFood);
+                  CurrentIncomeFamily.cEBTUndistributedFoodDeletedList.Add(undFood);
                }
                else
                {
