@@ -106,9 +106,7 @@ namespace TALMEBEX.EBTServices
 
                 // Items are sorted by category and subcategory code before replacing the period's
                 // entry.
-                ClientList<IssuanceItem> newAllItemsClientList = new ClientList<IssuanceItem>(itemsToIssue.OrderBy(ii => ii.CatSubCatCode));
-
-                itemsToCheck[currentPeriod] = newAllItemsClientList;
+                itemsToCheck[currentPeriod] = new ClientList<IssuanceItem>(itemsToIssue.OrderBy(ii => ii.CatSubCatCode));
             }
         }
 

@@ -47,7 +47,6 @@ namespace TALMEBEX.EBTServices
         /// </summary>
         private decimal FindPurchaseQuantityPrevious(IssuanceItem item)
         {
-            DateTime currentDate = item.PeriodDates.FirstDate;
             decimal quantity = 0;
             IssuanceItem purchase = GetPurchasedFood(item);
             if (purchase != null)

@@ -383,9 +383,7 @@ namespace TALMEBEX.EBTServices
                     itemDiff = decimal.Zero;
                     foreach (ParticipantQuantity partQuantity in msParticipantList)
                     {
-                        decimal quantity = partQuantity.Quantity;
-
-                        decimal diff = DistributeItemToParticipant(item, partQuantity.Participant, phase, quantity);
+                        decimal diff = DistributeItemToParticipant(item, partQuantity.Participant, phase, partQuantity.Quantity);
                         itemDiff += diff;
 
                         PrintItems("Pass " + passNr + ": Leftover amount of " + item.CatSubCatDescription + " for " + partQuantity.Participant.FullNameFirstNameFirst + " is " + diff, false);
