@@ -9,7 +9,6 @@ using TALMEBEX.EBTServices.Interface.BusinessEntities.Custom;
 using EDISDataDefinitions;
 using TALMEBEX.ClinicServicesDataModule.Interface.Services;
 using System.Windows.Forms;
-using ebtAlias = TALMEBEX.ClinicServicesDataModule.Interface.BusinessEntities.cEBTIssuance;
 
 namespace TALMEBEX.EBTServices
 {
@@ -25,7 +24,7 @@ namespace TALMEBEX.EBTServices
         private List<IssuanceItem> GetItemsFromLastIssuance(DateTime firstDate)
         {
             List<IssuanceItem> items = new List<IssuanceItem>();
-            ebtAlias ebtIss = FindLastEBTIssuance(firstDate, true, false);
+            cEBTIssuance ebtIss = FindLastEBTIssuance(firstDate, true, false);
             // With no earlier issuance found, an empty list is returned rather than null.
             if (ebtIss != null)
             {

@@ -76,9 +76,9 @@ namespace TALMEBEX.EBTServices
             // a positive amount to place.
             var amount = amountToRemove > 0.0m ? amountToRemove : Math.Abs(item.Quantity);
 
-            var message2 = "Distributing quantity " + amount.ToString() + " of item " + item.Description + " to " + part.FullNameFirstNameFirst + message;
+            var distributingMessage = "Distributing quantity " + amount.ToString() + " of item " + item.Description + " to " + part.FullNameFirstNameFirst + message;
 
-            PrintItems(message2, false);
+            PrintItems(distributingMessage, false);
 
             foreach (var bundle in bundlesForParticipant)
             {
@@ -189,11 +189,11 @@ namespace TALMEBEX.EBTServices
 
                 foreach (var item in itemsToCheck)
                 {
-                    var prItem = FindPurchasedFood(item);
+                    var purchaseInfo = FindPurchasedFood(item);
                     // Only items with at least one purchase are returned.
-                    if (prItem.HasAnyPurchases)
+                    if (purchaseInfo.HasAnyPurchases)
                     {
-                        ret.Add(prItem);
+                        ret.Add(purchaseInfo);
                     }    
                 }
 
@@ -316,11 +316,11 @@ namespace TALMEBEX.EBTServices
         {
             // Both the issuance and the food line must carry first and last use dates equal to the
             // item's period. A food line with either date missing never matches.
-            var issuanceDetailList = part.cParticipantEBTIssuanceList.Cast<cParticipantEBTIssuance>().Where(issue => (issue.EBTIssueTypeCd.Trim() != "REMO"  && (issue.FirstUseDtAsSaved.HasValue && issue.LastUseDtAsSaved.HasValue) && issue.FirstUseDtAsSaved.Value.Date == item.PeriodDates.FirstDate.Date && issue.LastUseDtAsSaved.Value.Date == item.PeriodDates.LastDate.Date)).SelectMany(issue => issue.cParticipantEBTIssueFoodList.Cast<cParticipantEBTIssueFood>(), (issue, food) => new { issue, food }).Where(c => c.food.PCon_ID == item.ContainerID && (c.food.FirstUseDtAsSaved.HasValue && c.food.LastUseDtAsSaved.HasValue && c.food.FirstUseDtAsSaved.Value.Date == item.PeriodDates.FirstDate.Date && c.food.LastUseDtAsSaved.Value.Date == item.PeriodDates.LastDate.Date)).Select(c => c.food).FirstOrDefault();
+            var issuedFood = part.cParticipantEBTIssuanceList.Cast<cParticipantEBTIssuance>().Where(issue => (issue.EBTIssueTypeCd.Trim() != "REMO"  && (issue.FirstUseDtAsSaved.HasValue && issue.LastUseDtAsSaved.HasValue) && issue.FirstUseDtAsSaved.Value.Date == item.PeriodDates.FirstDate.Date && issue.LastUseDtAsSaved.Value.Date == item.PeriodDates.LastDate.Date)).SelectMany(issue => issue.cParticipantEBTIssueFoodList.Cast<cParticipantEBTIssueFood>(), (issue, food) => new { issue, food }).Where(c => c.food.PCon_ID == item.ContainerID && (c.food.FirstUseDtAsSaved.HasValue && c.food.LastUseDtAsSaved.HasValue && c.food.FirstUseDtAsSaved.Value.Date == item.PeriodDates.FirstDate.Date && c.food.LastUseDtAsSaved.Value.Date == item.PeriodDates.LastDate.Date)).Select(c => c.food).FirstOrDefault();
 
             //Search every issuance detail to see if the food we are searching for was issued on any past issuance
 
-            return issuanceDetailList != null;
+            return issuedFood != null;
         }
 
         #endregion

@@ -48,21 +48,21 @@ namespace TALMEBEX.EBTServices
             quantityList.Sort(new ParticipantComparerByType());            
             // The increment comes from the first compatible food in any current bundle. When no
             // bundle matches, nobody gets a quantity and the total becomes zero.
-            var bundleWithMatch = (from bun in CurrentBundlesForIssuance.Cast<FoodBundle>()                                           
+            var compatibleDetail = (from bun in CurrentBundlesForIssuance.Cast<FoodBundle>()                                           
                                        where bun.HasCompatibleFood(itemForQuantity, false)
                                        select bun.FindCompatibleFood(itemForQuantity, false, false)).FirstOrDefault();
-            if (bundleWithMatch != null)
+            if (compatibleDetail != null)
             {
-                var increment = bundleWithMatch.IssuanceFraction;                
+                var increment = compatibleDetail.IssuanceFraction;                
                 // Whole increments are dealt round-robin in participant-type order until one more
                 // would pass the total. With a total of 5 and an increment of 2 across three
                 // participants, the first two get 2 each and 1 is left undistributed.
                 while (currentQuantity + increment <= totalQuantity)
                 {
-                    foreach (var qBun in quantityList)
+                    foreach (var partQuantity in quantityList)
                     {
                         if (currentQuantity + increment > totalQuantity) break;
-                        qBun.Quantity += increment;
+                        partQuantity.Quantity += increment;
                         currentQuantity += increment;
                     }
                 }

@@ -162,7 +162,7 @@ namespace TALMEBEX.EBTServices
             DateTime currentDate = CurrentPeriodIssuanceDate;
             // Only the first undistributed row for this period and container is read. With no row
             // the result is 0.
-            cEBTUndistributedFood food = CurrentIncomeFamily.cEBTUndistributedFoodList.Cast<cEBTUndistributedFood>().Where(food1 => food1.FirstUseDtAsSaved.Date == currentDate && food1.PCon_ID == compItem.ContainerID).FirstOrDefault();
+            cEBTUndistributedFood food = CurrentIncomeFamily.cEBTUndistributedFoodList.Cast<cEBTUndistributedFood>().Where(undFood => undFood.FirstUseDtAsSaved.Date == currentDate && undFood.PCon_ID == compItem.ContainerID).FirstOrDefault();
             if (food != null)
             {
                 quantity = food.ReturnedQty;

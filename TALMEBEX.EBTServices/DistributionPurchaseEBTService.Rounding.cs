@@ -276,9 +276,9 @@ namespace TALMEBEX.EBTServices
                                 
                                 decimal calcNEQ = fLevel.MaxOunceNr;
 
-                                foreach (TALMEBEX.CodeController.Interface.BusinessEntities.cCode ff in GetCodeList(CodeController.Interface.CodeNames.CodeType.WICFormulaForms))
+                                foreach (TALMEBEX.CodeController.Interface.BusinessEntities.cCode formulaForm in GetCodeList(CodeController.Interface.CodeNames.CodeType.WICFormulaForms))
                                 {
-                                    cWICFormulaLevelReadOnly otherForms = FoodRuleService.GetWICFormulaLevel(age.Value, ff.AssignedCd, 1);
+                                    cWICFormulaLevelReadOnly otherForms = FoodRuleService.GetWICFormulaLevel(age.Value, formulaForm.AssignedCd, 1);
                                     // The ContainsKey check stops the base form, or a repeated
                                     // form code, from being added twice, which Add would otherwise
                                     // throw on.

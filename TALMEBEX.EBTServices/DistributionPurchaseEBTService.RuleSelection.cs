@@ -101,8 +101,8 @@ namespace TALMEBEX.EBTServices
 
         private ClientList<cParticipantEBTIssuance> GetBenefitsToIssue()
         {
-            List<cParticipantEBTIssuance> removedItems = new List<cParticipantEBTIssuance>();
-            removedItems.AddRange(NewIssuances);
+            List<cParticipantEBTIssuance> issuancesToUse = new List<cParticipantEBTIssuance>();
+            issuancesToUse.AddRange(NewIssuances);
 
             foreach (cParticipantEBTIssuance issue in DeletedIssuances)
             {
@@ -111,7 +111,7 @@ namespace TALMEBEX.EBTServices
                 // skipped.
                 cEBTIssuance issuance = FindLastEBTIssuance(issue.FirstUseDtAsSaved.Value.Date, false, false);
                 if (issuance == null || issuance.EBTIssueTypeCd != "REMO")
-                    removedItems.Add(issue);
+                    issuancesToUse.Add(issue);
             }
 
             // Creation times are set before the list is returned, so callers see today's time on
@@ -119,7 +119,7 @@ namespace TALMEBEX.EBTServices
             NormalizeCreateDt();
 
             // New issuances come first and are then sorted newest first by first-use date.
-            return new ClientList<cParticipantEBTIssuance>(removedItems.OrderByDescending(ii => ii.FirstUseDtDate));
+            return new ClientList<cParticipantEBTIssuance>(issuancesToUse.OrderByDescending(ii => ii.FirstUseDtDate));
         }
 
 

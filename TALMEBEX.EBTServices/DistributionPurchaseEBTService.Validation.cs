@@ -24,7 +24,7 @@ namespace TALMEBEX.EBTServices
         public bool ValidateItemsToIssue(out ClientList<Alert> alerts)
         {
             // display violations for current period set of food bundles
-            var current = new AlertHelper(base.ErrorService);
+            var alertHelper = new AlertHelper(base.ErrorService);
             var ok = true;
             var startDate = this.CurrentPeriodIssuanceDate;
             DateTime endDate = default(DateTime);
@@ -44,7 +44,7 @@ namespace TALMEBEX.EBTServices
                              select new { bundle, detail }).GroupBy(c => c.detail.FoodRule.FoodRuleID, c => { return c.detail; }).Select(grouped => grouped.FirstOrDefault()).ToList();
 
                 var violations = new List<Tuple<IEnumerable<IssuanceItem>, IEnumerable<FoodRuleDetail>, decimal, decimal>>();
-                foreach (FoodRuleDetail res in rules)
+                foreach (FoodRuleDetail rule in rules)
                 {
                     List<FoodRuleDetail> rulesUsed;
                     List<IssuanceItem> items;
@@ -52,7 +52,7 @@ namespace TALMEBEX.EBTServices
                     decimal unitsAvailable;
                     // A violation is recorded only when its rule set is new: same count and no
                     // extra members. Two rules whose checks return the same set yield one alert.
-                    if (!this.DetermineViolationForRule(res, currPeriod, rules, out items, out rulesUsed, out unitsUsed, out unitsAvailable) && !violations.Exists(vio => vio.Item2.Count() == rulesUsed.Count && vio.Item2.Except(rulesUsed).Count() == 0))
+                    if (!this.DetermineViolationForRule(rule, currPeriod, rules, out items, out rulesUsed, out unitsUsed, out unitsAvailable) && !violations.Exists(vio => vio.Item2.Count() == rulesUsed.Count && vio.Item2.Except(rulesUsed).Count() == 0))
                     {
                         violations.Add(new Tuple<IEnumerable<IssuanceItem>, IEnumerable<FoodRuleDetail>, decimal, decimal>(items.OrderBy(it => it.Description), rulesUsed.OrderBy(rul => rul.Name), unitsUsed, unitsAvailable));
                     }
@@ -62,10 +62,10 @@ namespace TALMEBEX.EBTServices
                     ok = false;
                     // Alerts are emitted in order of the first rule name, which is already sorted
                     // by name within each set.
-                    violations.OrderBy(vio => vio.Item2.FirstOrDefault().Name).ToList().ForEach(vio => current.Error31044MaxUnitsExceeded(vio.Item1.ToList(), vio.Item2.ToList(), currPeriod, vio.Item3, vio.Item4));
+                    violations.OrderBy(vio => vio.Item2.FirstOrDefault().Name).ToList().ForEach(vio => alertHelper.Error31044MaxUnitsExceeded(vio.Item1.ToList(), vio.Item2.ToList(), currPeriod, vio.Item3, vio.Item4));
                 }
             }
-            alerts = current.CurrentAlerts;
+            alerts = alertHelper.CurrentAlerts;
             return ok;
         }
     }
