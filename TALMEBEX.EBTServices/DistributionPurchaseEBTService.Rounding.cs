@@ -276,9 +276,9 @@ namespace TALMEBEX.EBTServices
                                 
                                 decimal calcNEQ = fLevel.MaxOunceNr;
 
-                                foreach (TALMEBEX.CodeController.Interface.BusinessEntities.cCode ff in GetCodeList(CodeController.Interface.CodeNames.CodeType.WICFormulaForms))
+                                foreach (TALMEBEX.CodeController.Interface.BusinessEntities.cCode formulaForm in GetCodeList(CodeController.Interface.CodeNames.CodeType.WICFormulaForms))
                                 {
-                                    cWICFormulaLevelReadOnly otherForms = FoodRuleService.GetWICFormulaLevel(age.Value, ff.AssignedCd, 1);
+                                    cWICFormulaLevelReadOnly otherForms = FoodRuleService.GetWICFormulaLevel(age.Value, formulaForm.AssignedCd, 1);
                                     // The ContainsKey check stops the base form, or a repeated
                                     // form code, from being added twice, which Add would otherwise
                                     // throw on.
@@ -383,9 +383,7 @@ namespace TALMEBEX.EBTServices
                     itemDiff = decimal.Zero;
                     foreach (ParticipantQuantity partQuantity in msParticipantList)
                     {
-                        decimal quantity = partQuantity.Quantity;
-
-                        decimal diff = DistributeItemToParticipant(item, partQuantity.Participant, phase, quantity);
+                        decimal diff = DistributeItemToParticipant(item, partQuantity.Participant, phase, partQuantity.Quantity);
                         itemDiff += diff;
 
                         PrintItems("Pass " + passNr + ": Leftover amount of " + item.CatSubCatDescription + " for " + partQuantity.Participant.FullNameFirstNameFirst + " is " + diff, false);
