@@ -1,4 +1,4 @@
-// Stand-in for the EBT processor's history service clients that FoodIssuanceEBTService.9.cs calls: they answer from
+// Stand-in for the EBT processor's history service clients that FoodIssuanceEBTService.PersonHistory.cs calls: they answer from
 // the card file (CardFile) of the card number asked for (offline its own file, online the account last written with it). Issuances are the periods the file holds; purchases are its
 // transactions (the opening one with balance 0, then the units a write lowered). No adjustments are kept.
 using System;
