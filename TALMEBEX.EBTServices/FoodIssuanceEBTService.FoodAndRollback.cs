@@ -173,8 +173,8 @@ namespace TALMEBEX.EBTServices
         // Any associated adjustments must be added also to get the correct balance.
         //   (Especially overadjustment adjustments)
         List<cEBTAdjustmentFood> lastBalance = (from card in CurrentIncomeFamily.cEBTCardList.Cast<cEBTCard>()
-                                                where ((cEBTCard)card).IsAHotCard || ((cEBTCard)card).IsAnActiveCard
-                                                from adjust in ((cEBTCard)card).cEBTAdjustmentTransactionList.Cast<cEBTAdjustmentTransaction>()
+                                                where card.IsAHotCard || card.IsAnActiveCard
+                                                from adjust in card.cEBTAdjustmentTransactionList.Cast<cEBTAdjustmentTransaction>()
                                                 where adjust.TransTypeCd.Trim() == "MAN"
                                                    && adjust.TransactionDt >= lastIssue.IssueDt
                                                 from food in adjust.cEBTAdjustmentFoodList.Cast<cEBTAdjustmentFood>()
@@ -258,7 +258,7 @@ namespace TALMEBEX.EBTServices
             }
 
             // Adjustments without a saved transaction date are never rolled back.
-            foreach (cEBTAdjustmentTransaction eBTa in MostRecentActiveCard.cEBTAdjustmentTransactionList.FindAll(ebta => ebta.TransactionDtAsSaved.HasValue && (DateTimeOffset)ebta.TransactionDtAsSaved.Value.DateTime >= CurrentRollbackDateTime))
+            foreach (cEBTAdjustmentTransaction eBTa in MostRecentActiveCard.cEBTAdjustmentTransactionList.FindAll(ebta => ebta.TransactionDtAsSaved.HasValue && ebta.TransactionDtAsSaved.Value.DateTime >= CurrentRollbackDateTime))
             {
                 MostRecentActiveCard.cEBTAdjustmentTransactionList.Remove(eBTa);
                 MostRecentActiveCard.cEBTAdjustmentTransactionDeletedList.Add(eBTa);

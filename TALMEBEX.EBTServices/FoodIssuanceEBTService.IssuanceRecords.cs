@@ -111,8 +111,8 @@ namespace TALMEBEX.EBTServices
 
             // Both lists are drawn from NewIssuances of every type, so a REMO or other record on a
             // reissue date travels with the reissue group.
-            List<cParticipantEBTIssuance> reissues = ((List<cParticipantEBTIssuance>)DistService.NewIssuances).FindAll(iss => iss.FirstUseDtAsSaved.HasValue && reissueDates.Contains(iss.FirstUseDtAsSaved.Value.Date));
-            List<cParticipantEBTIssuance> issuances = ((List<cParticipantEBTIssuance>)DistService.NewIssuances).FindAll(iss => iss.FirstUseDtAsSaved.HasValue && issueDates.Contains(iss.FirstUseDtAsSaved.Value.Date));
+            List<cParticipantEBTIssuance> reissues = DistService.NewIssuances.FindAll(iss => iss.FirstUseDtAsSaved.HasValue && reissueDates.Contains(iss.FirstUseDtAsSaved.Value.Date));
+            List<cParticipantEBTIssuance> issuances = DistService.NewIssuances.FindAll(iss => iss.FirstUseDtAsSaved.HasValue && issueDates.Contains(iss.FirstUseDtAsSaved.Value.Date));
 
             // Deletions on dates still being issued or reissued are left out; those periods are
             // rewritten rather than removed.
@@ -216,8 +216,8 @@ namespace TALMEBEX.EBTServices
                 newIssuanceRecord.InsertStfpID = CurrentStfpID;
                 if (forReissue)
                 {
-                    newIssuanceRecord.ProrationOverrideCd = string.IsNullOrEmpty(issueOverrideReason) ? (string)null : issueOverrideReason;
-                    newIssuanceRecord.ProrationReissueOverrideCd = string.IsNullOrEmpty(reIssueOverrideReason) ? (string)null : reIssueOverrideReason;
+                    newIssuanceRecord.ProrationOverrideCd = string.IsNullOrEmpty(issueOverrideReason) ? null : issueOverrideReason;
+                    newIssuanceRecord.ProrationReissueOverrideCd = string.IsNullOrEmpty(reIssueOverrideReason) ? null : reIssueOverrideReason;
                 }
 
                 newIssuanceRecord.EBTMailedReasonCd = string.IsNullOrEmpty(cardMailedReason) ? string.Empty : cardMailedReason;
