@@ -217,18 +217,12 @@ namespace TALMEBEX.EBTServices
 
 		private Dictionary<IssuanceDates, ClientList<IssuanceItem>> CreateItemsToTransfer()
 		{
-			var transferItems = new Dictionary<IssuanceDates, ClientList<IssuanceItem>>();
-
-			transferItems = GetTransferItems();
-			return transferItems;
+			return GetTransferItems();
 		}
 
 		private Dictionary<IssuanceDates, ClientList<IssuanceItem>> CreateDisplayItemsToTransfer()
 		{
-			var displayItems = new Dictionary<IssuanceDates, ClientList<IssuanceItem>>();
-
-			displayItems = GetTransferItems(true);
-			return displayItems;
+			return GetTransferItems(true);
 		}
 
 		/// <summary>

@@ -167,14 +167,12 @@ namespace TALMEBEX.EBTServices
 
             private EventArgs<CardAccess, bool> MakeBeforeEventArgs(CardAccess access)
             {
-                EventArgs<CardAccess, bool> eventArgs = new EventArgs<CardAccess, bool>(access, true);
-                return eventArgs;
+                return new EventArgs<CardAccess, bool>(access, true);
             }
 
             private EventArgs<CardAccess, bool, string> MakeAfterEventArgs(CardAccess access, bool successful, string returnedCode = "")
             {
-                EventArgs<CardAccess, bool, string> eventArgs = new EventArgs<CardAccess, bool, string>(access, successful, returnedCode);
-                return eventArgs;
+                return new EventArgs<CardAccess, bool, string>(access, successful, returnedCode);
             }
 
             [EventPublication("BeforeCardAccess")]
