@@ -55,28 +55,28 @@ namespace TALMEBEX.EBTServices
       {
         // Items match on container and period, so several adjustments for the same container add
         // up into one item rather than adding duplicates.
-        var matches = foodToTransfer.Find(ef => ef.ContainerID == food.PCon_ID
+        var item = foodToTransfer.Find(ef => ef.ContainerID == food.PCon_ID
                        && ef.PeriodDates.Equals(periodDates));
-        if (matches != null)
+        if (item != null)
         {
-          matches.Quantity += food.Quantity.Value; 
+          item.Quantity += food.Quantity.Value; 
         }
         else
         {
           // If no item can be built from this adjustment food, it is skipped and left out of
           // processedFood.
-          matches = ItemFromAdjustmentFood(food, null);
-          if (matches != null)
+          item = ItemFromAdjustmentFood(food, null);
+          if (item != null)
           {
-            foodToTransfer.Add(matches);
+            foodToTransfer.Add(item);
           }
         }
 
         // processedFood keeps each item once, so purchases are subtracted from an item only once
         // even when several adjustments added to it.
-        if (matches != null && !processedFood.Contains(matches))
+        if (item != null && !processedFood.Contains(item))
         {
-          processedFood.Add(matches);
+          processedFood.Add(item);
         }
       }
 
@@ -133,7 +133,7 @@ namespace TALMEBEX.EBTServices
                                      && food.CategoryNr == item.Category
                                      && food.SubCategoryNr == item.SubCategory
                                select
-                                  food).ToList().Sum(e2 => e2.PurchasedUnits);
+                                  food).ToList().Sum(purchasedFood => purchasedFood.PurchasedUnits);
           usedARFInPrevCards += FindReturnedFormulaForTransfer(item, card);
         }
         // Only the gross purchase total is added to the amount already recorded for the item. For

@@ -90,7 +90,7 @@ namespace TALMEBEX.EBTServices
           if (balanceItem != null)
             balance = balanceItem.Quantity;
 
-          IssuanceItem issueItem = items.Find(balItem => balItem.Equals(item));
+          IssuanceItem issueItem = items.Find(ii => ii.Equals(item));
           if (issueItem != null)
             itemQuantity = issueItem.Quantity;
 
@@ -99,13 +99,13 @@ namespace TALMEBEX.EBTServices
           decimal quantity = itemQuantity - balance;
           // Items present only in the previous balance have no issue item, so the balance item
           // supplies the container and period dates.
-          IssuanceItem notIssueItem = issueItem ?? balanceItem;
+          IssuanceItem baseItem = issueItem ?? balanceItem;
           // Net new purchases are added on top of the difference, so an item issued 4 with balance
           // 3 and 2 net purchases yields +3.
-          quantity += DistService.GetNetNewPurchases(notIssueItem);
+          quantity += DistService.GetNetNewPurchases(baseItem);
         
           if (quantity != 0)
-            CreateAdjustmentFood(quantity, adjust, notIssueItem);
+            CreateAdjustmentFood(quantity, adjust, baseItem);
         }
       }
       else
@@ -172,7 +172,7 @@ namespace TALMEBEX.EBTServices
         
         // Any associated adjustments must be added also to get the correct balance.
         //   (Especially overadjustment adjustments)
-        List<cEBTAdjustmentFood> lastBalance = (from card in CurrentIncomeFamily.cEBTCardList.Cast<cEBTCard>()
+        List<cEBTAdjustmentFood> manualAdjustmentFoods = (from card in CurrentIncomeFamily.cEBTCardList.Cast<cEBTCard>()
                                                 where card.IsAHotCard || card.IsAnActiveCard
                                                 from adjust in card.cEBTAdjustmentTransactionList.Cast<cEBTAdjustmentTransaction>()
                                                 where adjust.TransTypeCd.Trim() == "MAN"
@@ -185,8 +185,8 @@ namespace TALMEBEX.EBTServices
                                                 select food).ToList();
         // Manual adjustments are applied in transaction-date order on top of the issued food, so
         // later adjustments build on earlier ones.
-        if (lastBalance.Count > 0)
-          foreach (cEBTAdjustmentFood food in lastBalance)
+        if (manualAdjustmentFoods.Count > 0)
+          foreach (cEBTAdjustmentFood food in manualAdjustmentFoods)
           {
             IssuanceItem item = items.Find(ii => ii.ContainerID == food.PCon_ID);
             // An adjustment with no quantity for a container already in the balance falls through
@@ -236,32 +236,32 @@ namespace TALMEBEX.EBTServices
         {
             // Participant issuances are moved to the deleted list rather than dropped, so the
             // removal can be persisted.
-            foreach (var dPIssuance in DistService.AllIssuances)
+            foreach (var participantIssuance in DistService.AllIssuances)
             {
-                if (dPIssuance != null)
+                if (participantIssuance != null)
                 {
-                    cParticipant p = dPIssuance.ParticipantReference;
+                    cParticipant p = participantIssuance.ParticipantReference;
                     if (p != null)
                     {
-                        p.cParticipantEBTIssuanceList.Remove(dPIssuance);
-                        p.cParticipantEBTIssuanceDeletedList.Add(dPIssuance);
+                        p.cParticipantEBTIssuanceList.Remove(participantIssuance);
+                        p.cParticipantEBTIssuanceDeletedList.Add(participantIssuance);
                     }
                 }
             }
 
             // FindAll returns a separate list, which allows removing from the card's list inside
             // the loop.
-            foreach (cEBTIssuance eBTi in MostRecentActiveCard.cEBTIssuanceList.FindAll(ebti => ebti.IssueDtAsSaved >= CurrentRollbackDateTime))
+            foreach (cEBTIssuance issue in MostRecentActiveCard.cEBTIssuanceList.FindAll(ebti => ebti.IssueDtAsSaved >= CurrentRollbackDateTime))
             {
-                MostRecentActiveCard.cEBTIssuanceList.Remove(eBTi);
-                MostRecentActiveCard.cEBTIssuanceDeletedList.Add(eBTi);
+                MostRecentActiveCard.cEBTIssuanceList.Remove(issue);
+                MostRecentActiveCard.cEBTIssuanceDeletedList.Add(issue);
             }
 
             // Adjustments without a saved transaction date are never rolled back.
-            foreach (cEBTAdjustmentTransaction eBTa in MostRecentActiveCard.cEBTAdjustmentTransactionList.FindAll(ebta => ebta.TransactionDtAsSaved.HasValue && ebta.TransactionDtAsSaved.Value.DateTime >= CurrentRollbackDateTime))
+            foreach (cEBTAdjustmentTransaction adjustment in MostRecentActiveCard.cEBTAdjustmentTransactionList.FindAll(ebta => ebta.TransactionDtAsSaved.HasValue && ebta.TransactionDtAsSaved.Value.DateTime >= CurrentRollbackDateTime))
             {
-                MostRecentActiveCard.cEBTAdjustmentTransactionList.Remove(eBTa);
-                MostRecentActiveCard.cEBTAdjustmentTransactionDeletedList.Add(eBTa);
+                MostRecentActiveCard.cEBTAdjustmentTransactionList.Remove(adjustment);
+                MostRecentActiveCard.cEBTAdjustmentTransactionDeletedList.Add(adjustment);
             }
 
         }

@@ -156,7 +156,7 @@ namespace TALMEBEX.EBTServices
                 && (ebtissu.IssuanceEndDate > ebtissu.IssuanceStartDate || ebtissu.IssuanceEndDate.Date != DateTime.Now.Date)
                 && (participant.IsClinicAlone == false && ebtissu.OriginalIssuance.EBTCard.Count > 0
                 && (participant.EBTAccountNumber.IsNullorEmptyOrWhiteSpace())
-                    || ebtissu.OriginalIssuance.EBTCard.Where(ebtissu1 => ebtissu1.EBTAccountNumber == participant.EBTAccountNumber).ToList().Count > 0))
+                    || ebtissu.OriginalIssuance.EBTCard.Where(card => card.EBTAccountNumber == participant.EBTAccountNumber).ToList().Count > 0))
                 .ToList();
 
             // Each issuance is added once for every unique-issuance row that passed the filter, so
@@ -251,7 +251,7 @@ namespace TALMEBEX.EBTServices
                 && ebtissu.IssuanceStartDate < DateTime.Now
                 && (ebtissu.IssuanceEndDate > ebtissu.IssuanceStartDate || ebtissu.IssuanceEndDate.Date != DateTime.Now.Date)
                 && ebtissu.OriginalIssuance.EBTCard.Count > 0
-                && ebtissu.OriginalIssuance.EBTCard.Where(ebtissu1 => ebtissu1.EBTAccountNumber == participant.EBTAccountNumber).ToList().Count > 0
+                && ebtissu.OriginalIssuance.EBTCard.Where(card => card.EBTAccountNumber == participant.EBTAccountNumber).ToList().Count > 0
                 ).ToList();
 
             // now is read once, so every item below is adjusted against the same instant.
