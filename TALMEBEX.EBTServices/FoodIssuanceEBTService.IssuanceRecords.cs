@@ -127,7 +127,7 @@ namespace TALMEBEX.EBTServices
             // loaded.
             foreach (cParticipantEBTIssuance issue in removals)
             {
-                TALMEBEX.ClinicServicesDataModule.Interface.BusinessEntities.cEBTIssuance lastPartCardIssue = FindLastEBTIssuance(issue.FirstUseDtAsSaved.Value.Date);
+                cEBTIssuance lastPartCardIssue = FindLastEBTIssuance(issue.FirstUseDtAsSaved.Value.Date);
                 if (lastPartCardIssue != null && lastPartCardIssue.EBTIssueTypeCd != "REMO")
                 {
                     finRemovals.Add(issue);
@@ -197,7 +197,7 @@ namespace TALMEBEX.EBTServices
             return retList.FindAll(pei => pei.EBTIssueTypeCd != "REMO" || (pei.EBTIssueTypeCd == "REMO" && pei.isNew)).OrderBy(pei => pei.FirstUseDtAsSaved.Value).ToList();
         }
 
-        void AddEBTIssuance(string ebtIssueTypeCd, List<cParticipantEBTIssuance> issues, Dictionary<TALMEBEX.EBTServices.Interface.BusinessEntities.Custom.IssuanceDates, ClientList<TALMEBEX.EBTServices.Interface.BusinessEntities.Custom.IssuanceItem>> itemsToUse, string issueOverrideReason = "", string reIssueOverrideReason = "", string cardMailedReason = "", string manAdjustReasonCode = null, string manAdjustReasonComment = null)
+        void AddEBTIssuance(string ebtIssueTypeCd, List<cParticipantEBTIssuance> issues, Dictionary<IssuanceDates, ClientList<IssuanceItem>> itemsToUse, string issueOverrideReason = "", string reIssueOverrideReason = "", string cardMailedReason = "", string manAdjustReasonCode = null, string manAdjustReasonComment = null)
         {
             // Proration override codes and the CRDB adjustment apply only to REIS, not RELO, ISSU
             // or REMO.
