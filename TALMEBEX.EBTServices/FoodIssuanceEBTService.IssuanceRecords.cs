@@ -111,8 +111,8 @@ namespace TALMEBEX.EBTServices
 
             // Both lists are drawn from NewIssuances of every type, so a REMO or other record on a
             // reissue date travels with the reissue group.
-            List<cParticipantEBTIssuance> reissues = ((List<cParticipantEBTIssuance>)DistService.NewIssuances).FindAll(iss => iss.FirstUseDtAsSaved.HasValue && reissueDates.Contains(iss.FirstUseDtAsSaved.Value.Date));
-            List<cParticipantEBTIssuance> issuances = ((List<cParticipantEBTIssuance>)DistService.NewIssuances).FindAll(iss => iss.FirstUseDtAsSaved.HasValue && issueDates.Contains(iss.FirstUseDtAsSaved.Value.Date));
+            List<cParticipantEBTIssuance> reissues = DistService.NewIssuances.FindAll(iss => iss.FirstUseDtAsSaved.HasValue && reissueDates.Contains(iss.FirstUseDtAsSaved.Value.Date));
+            List<cParticipantEBTIssuance> issuances = DistService.NewIssuances.FindAll(iss => iss.FirstUseDtAsSaved.HasValue && issueDates.Contains(iss.FirstUseDtAsSaved.Value.Date));
 
             // Deletions on dates still being issued or reissued are left out; those periods are
             // rewritten rather than removed.
@@ -127,7 +127,7 @@ namespace TALMEBEX.EBTServices
             // loaded.
             foreach (cParticipantEBTIssuance issue in removals)
             {
-                TALMEBEX.ClinicServicesDataModule.Interface.BusinessEntities.cEBTIssuance lastPartCardIssue = FindLastEBTIssuance(issue.FirstUseDtAsSaved.Value.Date);
+                cEBTIssuance lastPartCardIssue = FindLastEBTIssuance(issue.FirstUseDtAsSaved.Value.Date);
                 if (lastPartCardIssue != null && lastPartCardIssue.EBTIssueTypeCd != "REMO")
                 {
                     finRemovals.Add(issue);
@@ -197,7 +197,7 @@ namespace TALMEBEX.EBTServices
             return retList.FindAll(pei => pei.EBTIssueTypeCd != "REMO" || (pei.EBTIssueTypeCd == "REMO" && pei.isNew)).OrderBy(pei => pei.FirstUseDtAsSaved.Value).ToList();
         }
 
-        void AddEBTIssuance(string ebtIssueTypeCd, List<cParticipantEBTIssuance> issues, Dictionary<TALMEBEX.EBTServices.Interface.BusinessEntities.Custom.IssuanceDates, ClientList<TALMEBEX.EBTServices.Interface.BusinessEntities.Custom.IssuanceItem>> itemsToUse, string issueOverrideReason = "", string reIssueOverrideReason = "", string cardMailedReason = "", string manAdjustReasonCode = null, string manAdjustReasonComment = null)
+        void AddEBTIssuance(string ebtIssueTypeCd, List<cParticipantEBTIssuance> issues, Dictionary<IssuanceDates, ClientList<IssuanceItem>> itemsToUse, string issueOverrideReason = "", string reIssueOverrideReason = "", string cardMailedReason = "", string manAdjustReasonCode = null, string manAdjustReasonComment = null)
         {
             // Proration override codes and the CRDB adjustment apply only to REIS, not RELO, ISSU
             // or REMO.
@@ -216,8 +216,8 @@ namespace TALMEBEX.EBTServices
                 newIssuanceRecord.InsertStfpID = CurrentStfpID;
                 if (forReissue)
                 {
-                    newIssuanceRecord.ProrationOverrideCd = string.IsNullOrEmpty(issueOverrideReason) ? (string)null : issueOverrideReason;
-                    newIssuanceRecord.ProrationReissueOverrideCd = string.IsNullOrEmpty(reIssueOverrideReason) ? (string)null : reIssueOverrideReason;
+                    newIssuanceRecord.ProrationOverrideCd = string.IsNullOrEmpty(issueOverrideReason) ? null : issueOverrideReason;
+                    newIssuanceRecord.ProrationReissueOverrideCd = string.IsNullOrEmpty(reIssueOverrideReason) ? null : reIssueOverrideReason;
                 }
 
                 newIssuanceRecord.EBTMailedReasonCd = string.IsNullOrEmpty(cardMailedReason) ? string.Empty : cardMailedReason;
