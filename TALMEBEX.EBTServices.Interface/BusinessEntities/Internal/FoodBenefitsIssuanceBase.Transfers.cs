@@ -170,19 +170,19 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal
             {
                 int daysProrated;
                 byte? origProrationAmount;
-                bool anyChildsFirstIssuanceAfter;
+                bool fullTransferForVOC;
 
-                reason = GetProrationInfo(part, firstDate, out daysProrated, out origProrationAmount, out anyChildsFirstIssuanceAfter);
+                reason = GetProrationInfo(part, firstDate, out daysProrated, out origProrationAmount, out fullTransferForVOC);
 
-                bool firstIssuanceDateEqual; // date equal
-                bool firstIssuanceAlreadyExists; // issuance exists
-                bool anyChildsFirstIssuanceAfterFirstUseDate;
-                GetIssuanceStatus(part, firstDate, out firstIssuanceDateEqual, out firstIssuanceAlreadyExists, out anyChildsFirstIssuanceAfterFirstUseDate);
+                bool forNewIssue;
+                bool forReIssue;
+                bool forReload;
+                GetIssuanceStatus(part, firstDate, out forNewIssue, out forReIssue, out forReload);
 
                 // Fix as part of issue #2146
-                // If an overide is selected or any child has a first issuance date very the benefit period start date.
-                // Thus, do not prorate. Giver full benefit
-                if ((firstIssuanceDateEqual && overrideSelected) || anyChildsFirstIssuanceAfter)
+                // If an overide is selected for a new issue, or a VOC transfer gets its first issuance,
+                // do not prorate. Giver full benefit
+                if ((forNewIssue && overrideSelected) || fullTransferForVOC)
                 {
                     packageAmount = (byte)PackageAmount.Full;
                 }
@@ -190,18 +190,18 @@ namespace TALMEBEX.EBTServices.Interface.BusinessEntities.Internal
                 {
                     bool goAheadAndGetItemsFromADifferentFEBT = true;
 
-                    if (firstIssuanceDateEqual)
+                    if (forNewIssue)
                     {
                         goAheadAndGetItemsFromADifferentFEBT = false;
                     }
                     // A reissue only reuses the earlier proration code if the original is kept by
                     // override or by system setting.
-                    if (firstIssuanceAlreadyExists && !overrideOriginal && !SysParams.IsReIssueProrationOriginal)
+                    if (forReIssue && !overrideOriginal && !SysParams.IsReIssueProrationOriginal)
                     {
                         goAheadAndGetItemsFromADifferentFEBT = false;
                     }
 
-                    if ((firstIssuanceAlreadyExists || anyChildsFirstIssuanceAfterFirstUseDate)) // actually means Reissues and Transfer only
+                    if ((forReIssue || forReload)) // actually means Reissues and Transfer only
                     {
                         // On reissues and transfers, age and birth proration are worked out again
                         // rather than copied from an earlier issuance.
