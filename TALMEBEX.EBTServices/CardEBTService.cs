@@ -1516,10 +1516,6 @@ namespace TALMEBEX.EBTServices
 
         private void WriteOnlineBenefits(long euNum, string cardNum, cBenefitFamily benefitFamily, ClientList<BenefitsData> benefits, string transType, string uniquetransactionId)
         {
-            List<bool> idResult = new List<bool>();
-            idResult.Add(false);
-            idResult.Add(false);
-
             OnWriteBenefitsOnline(this, new EventArgs<long, cBenefitFamily, string, List<BenefitsData>, string, string>(euNum, benefitFamily, cardNum, benefits, transType, uniquetransactionId));
         }
 
