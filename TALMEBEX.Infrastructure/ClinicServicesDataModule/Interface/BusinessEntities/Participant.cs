@@ -113,7 +113,7 @@ namespace TALMEBEX.ClinicServicesDataModule.Interface.BusinessEntities
         }
 
         /// <summary>The breastfeeding level recorded as of refDate (or the current one), trimmed; empty when none.</summary>
-        public string GetBFLevel(DateTime refDate, DateTime startDate, DateTime packageStartDate)
+        public string GetBFLevel(DateTime refDate, DateTime startDate, DateTime lastDate)
         {
             cParticipantType type = GetLatestParticipantType(refDate) ?? CurrentParticipantType;
             return type?.BFLevelCd?.Trim() ?? string.Empty;
