@@ -66,7 +66,6 @@ namespace TALMEBEX.Shell
         {
             IClinicServicesDataModuleService clinic = root.Services.Get<IClinicServicesDataModuleService>(true);
             clinic.GetBenefitFamily(familyId);
-            clinic.CurrentIncomeFamily = clinic.BenefitFamily.cIncomeFamilyList[0];
             decimal cardNr = clinic.CurrentIncomeFamily.CurrentActiveCard?.CardNr ?? 0;
             ICardEBTService card = root.Services.Get<ICardEBTService>(true);
             card.SetBenefitFamilyDataSetEntity(clinic.BenefitFamilyDatasetEntity);
